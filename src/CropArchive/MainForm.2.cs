@@ -631,5 +631,16 @@ namespace CropArchive
             msg = "不支持 " + (ext.Length == 0 ? "这个" : ext) + " 格式。\r\n" + what;
             return false;
         }
+
+        Control BuildPatchBody() { TableLayoutPanel t = new TableLayoutPanel(); t.Dock = DockStyle.Fill; return t; }
+        void SetPatchMode(bool on) { throw new NotImplementedException("[patch]"); }
+        void PatchAutoName() { }
+        void PatchStartFromSize() { }
+        void PatchStepFromThick() { }
+        void UpdatePatchWarn() { }
+        void ShowPatchDir() { }
+        double DeviceToolDia() { throw new NotImplementedException("[patch]"); }
+        string PatchStartCorner() { throw new NotImplementedException("[patch]"); }
+        static void TransformPatchNc(string path, int originIdx, bool rotated) { throw new NotImplementedException("[patch]"); }
     }
 }

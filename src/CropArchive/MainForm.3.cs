@@ -24,30 +24,14 @@ namespace CropArchive {
             _busy = true;
             _btnCrop.Enabled = false;
             _lblFile.Text = "正在读取：" + Path.GetFileName(path);
-            // The control size is read here, on the UI thread, before the worker starts. The floor
-            // is 200×160.
-            int rw = Math.Max(200, _pic.Width), rh = Math.Max(160, _pic.Height);
-            var p = path;
-            Task.Factory.StartNew(delegate() {
-                NcInfo info = NcReader.Read(p);
-                Bitmap bmp = null;
-                NcPreview.NcDrawData dd = null;
-                // The bitmap is only drawn for files with motion and at most 400000 lines. Vector
-                // data is still collected for any parsed file, and drawing failures just leave it
-                // null.
-                if (info.Ok && info.HasMotion && info.Lines <= 400000) {
-                    try { bmp = NcPreview.Draw(info, rw, rh); } catch { }
-                }
-                if (info.Ok) {
-                    try { dd = NcPreview.Collect(info.Path); } catch { }
-                }
-                return new LoadResult() { Info = info, Path = p, Bmp = bmp, Data = dd };
-            }).ContinueWith(delegate(Task<LoadResult> task) {
+            // 后台读取：an.fo 做分析和两种方向的矢量预览
+            var loader = new an();
+            loader.p = path; loader.fn = this;
+            Task.Factory.StartNew<LoadResult>(loader.fo).ContinueWith(delegate(Task<LoadResult> task) {
                 // Runs on the UI thread through the captured synchronization context, and clears
                 // _busy before any return.
                 _busy = false;
-                // Only faults when NcReader.Read throws; Draw and Collect failures are caught
-                // inside the task.
+                // an.fo reports its own failures through Info, so a fault here is unexpected.
                 if (task.IsFaulted) {
                     var ex = task.Exception == null ? null : task.Exception.InnerException;
                     _lblFile.Text = "读取失败：" + (ex == null ? "未知错误" : ex.Message);
@@ -622,5 +606,15 @@ namespace CropArchive {
             if (w <= 0 || h <= 0) return false;
             return true;
         }
+
+        private void StartCrop() { throw new NotImplementedException("[crop]"); }
+        private void UpdateAutoName() { }
+    }
+
+    // 后台读取 NC 的结果
+    public class LoadResult {
+        public string Path;
+        public NcInfo Info;
+        public NcPreview.NcDrawData Data, DataRot;
     }
 }

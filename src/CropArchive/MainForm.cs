@@ -635,6 +635,103 @@ namespace CropArchive
 
             f.ShowDialog(this);
         }
+        // ---------- 小工具 ----------
+        static readonly string[] NcExts = new string[] { ".nc", ".txt", ".tap", ".prg" };
+
+        // 内嵌 logo（空白占位图）
+        const string LOGO_B64 = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR42mNgAAIAAAUAAen63NgAAAAASUVORK5CYII=";
+
+        // 新原点下拉框的序号 → bl/br/tl/tr/keep
+        static string OriginValue(int index)
+        {
+            switch (index)
+            {
+                case 1: return "br";
+                case 2: return "tl";
+                case 3: return "tr";
+                case 4: return "keep";
+                default: return "bl";
+            }
+        }
+
+        // 文本框里的正数，读不出来用默认值
+        static double NumOf(TextBox t, double dflt)
+        {
+            double v;
+            if (t != null && double.TryParse(t.Text.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0) return v;
+            return dflt;
+        }
+
+        // 文件名里不能用的字符换成下划线
+        static string SafeName(string name)
+        {
+            if (name == null) return "";
+            char[] cs = name.Trim().ToCharArray();
+            for (int i = 0; i < cs.Length; i++)
+                if (cs[i] < 32 || "\\/:*?\"<>|".IndexOf(cs[i]) >= 0) cs[i] = '_';
+            return new string(cs);
+        }
+
+        // 重名时加 -2、-3 …，不盖掉旧文件
+        static string UniquePath(string path)
+        {
+            if (!File.Exists(path)) return path;
+            string dir = Path.GetDirectoryName(path), stem = Path.GetFileNameWithoutExtension(path), ext = Path.GetExtension(path);
+            for (int i = 2; ; i++)
+            {
+                string p = Path.Combine(dir, stem + "-" + i + ext);
+                if (!File.Exists(p)) return p;
+            }
+        }
+
+        // 顶栏文件名：放得下显示全名，放不下截掉中间（保留首尾）；没文件时显示提示
+        void RestoreFileLabel()
+        {
+            if (_lblFile == null) return;
+            if (string.IsNullOrEmpty(_ncPath))
+            {
+                _lblFile.Font = Ui.FSmall; _lblFile.ForeColor = Ui.Sub;
+                _lblFile.Text = "拖入 NC，或点「打开 NC 文件」";
+                return;
+            }
+            _lblFile.Font = Ui.F95; _lblFile.ForeColor = Ui.Ink;
+            string name = Path.GetFileName(_ncPath), shown = name;
+            int room = _lblFile.ClientSize.Width - _lblFile.Padding.Horizontal;
+            for (int k = name.Length - 1; k > 2 && room > 0 && TextRenderer.MeasureText(shown, _lblFile.Font).Width > room; k--)
+                shown = name.Substring(0, (k + 1) / 2) + "…" + name.Substring(name.Length - k / 2);
+            _lblFile.Text = shown;
+        }
+
+        void ShowOutDir()
+        {
+            if (_lblOutDir != null) _lblOutDir.Text = _cfg.ResolvedOutputDir;
+        }
+
+        void OpenOutputDir()
+        {
+            string dir = _cfg.ResolvedOutputDir;
+            try
+            {
+                if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+                Process.Start(dir);
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("打不开输出目录：" + e.Message + "\r\n\r\n" + dir, "打开输出目录", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+
+        void OpenSettings()
+        {
+            using (SettingsForm f = new SettingsForm(_cfg, _up))
+            {
+                if (f.ShowDialog(this) == DialogResult.OK) { ShowOutDir(); ShowPatchDir(); }
+            }
+        }
+
+        void RefreshUploads() { }
+        void SafeRefreshUploads() { }
+
         // ---------- 初值 ----------
         void InitValues()
         {

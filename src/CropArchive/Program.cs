@@ -631,4 +631,16 @@ namespace CropArchive
             return card;
         }
     }
+
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Config cfg = Config.Load();
+            Application.Run(new MainForm(cfg));
+        }
+    }
 }

@@ -19,6 +19,20 @@ namespace TextureLib
     }
 
     /// <summary>
+    /// 裁剪参数：源坐标下的矩形 X0,Y0,W,H；新原点角 bl/br/tl/tr/keep；横放转 90°。
+    /// HeadLines/TailLines 不为 null 时原样写入，否则按 ApplyHead/ApplyTail 用设备模板。
+    /// </summary>
+    public class CropOptions
+    {
+        public double X0, Y0, W, H;
+        public string OriginCorner = "bl";
+        public bool Rotate90;
+        public DeviceProfile Device = new DeviceProfile();
+        public List<string> HeadLines, TailLines;
+        public bool ApplyHead = true, ApplyTail = true;
+    }
+
+    /// <summary>
     /// Result of cropping; LayoutNc checks only Ok and Error.
     /// </summary>
     public class CropResult
