@@ -12,7 +12,7 @@ namespace CropArchive
         public void Start() { }
         public void Stop() { }
         public void SendHeartbeat() { }
-        public void AddFromCrop(string src, CropResult r, CropOptions o) { throw new NotImplementedException("[archive]"); }
+        public void AddFromCrop(string src, CropResult r, CropOptions o) { }
         public static string TestConnection(string url) { throw new NotImplementedException("[archive]"); }
         public bool FetchToken(out string msg) { throw new NotImplementedException("[archive]"); }
     }
