@@ -301,7 +301,7 @@ namespace CropArchive
             if (!double.IsNaN(startX) && !double.IsNaN(startY))
             {
                 // 从下刀点坐标反推屏幕坐标（NC Y 向上，屏幕 Y 向下）
-                cx = (float)(x + (startX + r) * scale);
+                cx = (float)(x + startX * scale);
                 cy = (float)(bb - startY * scale);
             }
             using (SolidBrush sb = new SolidBrush(Color.FromArgb(226, 96, 22)))

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using TextureLib;
 
 namespace CropArchive
 {
@@ -632,15 +635,324 @@ namespace CropArchive
             return false;
         }
 
-        Control BuildPatchBody() { TableLayoutPanel t = new TableLayoutPanel(); t.Dock = DockStyle.Fill; return t; }
-        void SetPatchMode(bool on) { throw new NotImplementedException("[patch]"); }
-        void PatchAutoName() { }
-        void PatchStartFromSize() { }
-        void PatchStepFromThick() { }
-        void UpdatePatchWarn() { }
-        void ShowPatchDir() { }
-        double DeviceToolDia() { throw new NotImplementedException("[patch]"); }
-        string PatchStartCorner() { throw new NotImplementedException("[patch]"); }
-        static void TransformPatchNc(string path, int originIdx, bool rotated) { throw new NotImplementedException("[patch]"); }
+        // ==================== 补板页 ====================
+        Control BuildPatchBody()
+        {
+            TableLayoutPanel main = new TableLayoutPanel();
+            main.Dock = DockStyle.Fill;
+            main.ColumnCount = 2;
+            main.RowCount = 1;
+            main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));   // 左：补板示意
+            main.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 432f)); // 右：选项
+            main.Padding = new Padding(8, 4, 8, 4);
+            main.BackColor = Ui.Bg;
+
+            CardPanel previewCard = new CardPanel();
+            previewCard.Dock = DockStyle.Fill;
+            previewCard.Margin = new Padding(0, 0, 10, 0);
+            previewCard.Padding = new Padding(12, 6, 12, 12);
+
+            TableLayoutPanel previewGrid = new TableLayoutPanel();
+            previewGrid.Dock = DockStyle.Fill;
+            previewGrid.ColumnCount = 1;
+            previewGrid.RowCount = 2;
+            previewGrid.BackColor = Ui.Card;
+            previewGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 30f));
+            previewGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+
+            TableLayoutPanel header = new TableLayoutPanel();
+            header.Dock = DockStyle.Fill;
+            header.ColumnCount = 2;
+            header.RowCount = 1;
+            header.BackColor = Ui.Card;
+            header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92f));
+            header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            Label title = Ui.CardLbl("补板示意", Ui.FCard, Ui.Ink);
+            title.Dock = DockStyle.Fill;
+            title.TextAlign = ContentAlignment.MiddleLeft;
+            header.Controls.Add(title, 0, 0);
+            Label hint = Ui.CardLbl("虚线是刀路（刀走板外侧），点板边可指定下刀点", Ui.FTiny, Ui.Sub);
+            hint.Dock = DockStyle.Fill;
+            hint.TextAlign = ContentAlignment.MiddleRight;
+            header.Controls.Add(hint, 1, 0);
+            previewGrid.Controls.Add(header, 0, 0);
+
+            _patchPic = new PictureBox();
+            _patchPic.Dock = DockStyle.Fill;
+            _patchPic.BackColor = Color.FromArgb(251, 252, 254);
+            _patchPic.Paint += delegate(object s, PaintEventArgs e)
+            {
+                // 只有选了「指定点」才画坐标点，否则画所选的角
+                bool custom = _pwStart.SelectedIndex == 4;
+                PatchDraw.Draw(e.Graphics, _patchPic.Width, _patchPic.Height, (double)_pwW.Value, (double)_pwH.Value,
+                    DeviceToolDia(), PatchStartCorner(), custom ? _pwStartX : double.NaN, custom ? _pwStartY : double.NaN);
+            };
+            _patchPic.Resize += delegate { _patchPic.Invalidate(); };
+            _patchPic.MouseClick += delegate(object s, MouseEventArgs e)
+            {
+                double mx, my;
+                if (!PatchDraw.HitTest(_patchPic.Width, _patchPic.Height, (double)_pwW.Value, (double)_pwH.Value, DeviceToolDia(), e.Location, out mx, out my)) return;
+                // 点过就不再跟着尺寸走
+                _pwStartX = mx;
+                _pwStartY = my;
+                _pwStartAuto = false;
+                _pwStart.SelectedIndex = 4;
+                _patchPic.Invalidate();
+            };
+            previewGrid.Controls.Add(_patchPic, 0, 1);
+            previewCard.Controls.Add(previewGrid);
+            main.Controls.Add(previewCard, 0, 0);
+
+            Panel right = new Panel();
+            right.Dock = DockStyle.Fill;
+            right.BackColor = Ui.Bg;
+
+            Panel scroll = new Panel();
+            scroll.Dock = DockStyle.Fill;
+            scroll.AutoScroll = true;
+            scroll.BackColor = Ui.Bg;
+            _patchScroll = scroll;
+            aj fit = new aj();
+            fit.scroll = scroll; fit.fe = this;
+            scroll.ClientSizeChanged += fit.ff;
+
+            // 补板尺寸
+            CardPanel sizeCard = Ui.CardBox("补板尺寸（成品）", 2, 0, 416, 130);
+            scroll.Controls.Add(sizeCard);
+            sizeCard.Controls.Add(Ui.CardLblAt("宽", 14, 38, 62));
+            _pwW = Ui.Num(300, 5000, 1, 112);
+            _pwW.Location = new Point(78, 38);
+            sizeCard.Controls.Add(_pwW);
+            sizeCard.Controls.Add(Ui.CardLblAt("高", 206, 38, 62));
+            _pwH = Ui.Num(400, 5000, 1, 112);
+            _pwH.Location = new Point(270, 38);
+            sizeCard.Controls.Add(_pwH);
+            EventHandler sizeChanged = delegate
+            {
+                PatchAutoName();
+                PatchStartFromSize();
+                UpdatePatchWarn();
+                _patchPic.Invalidate();
+            };
+            _pwW.ValueChanged += sizeChanged;
+            _pwH.ValueChanged += sizeChanged;
+            sizeCard.Controls.Add(Ui.CardLblAt("板厚", 14, 70, 62));
+            _pwThick = Ui.Num(18, 200, 1, 112);
+            _pwThick.Location = new Point(78, 70);
+            _pwThick.ValueChanged += delegate { PatchStepFromThick(); };
+            sizeCard.Controls.Add(_pwThick);
+            Label thickTip = Ui.CardLbl("每刀深 = 板厚/2 + 0.1", Ui.FSmall, Ui.Sub);
+            thickTip.Bounds = new Rectangle(206, 73, 196, 22);
+            sizeCard.Controls.Add(thickTip);
+            // GeneratePatch 会拒绝的尺寸，在尺寸下面直接提示
+            _pwWarn = Ui.CardLbl("", Ui.FSmall, Ui.Warn);
+            _pwWarn.Bounds = new Rectangle(14, 102, 388, 22);
+            sizeCard.Controls.Add(_pwWarn);
+
+            // 走刀
+            CardPanel pathCard = Ui.CardBox("走刀", 2, 138, 416, 142);
+            scroll.Controls.Add(pathCard);
+            pathCard.Controls.Add(Ui.CardLblAt("铣削", 14, 40, 62));
+            _pwDirLbl = Ui.CardLbl("", Ui.FSmall, Ui.Sub);
+            _pwDirLbl.Bounds = new Rectangle(206, 43, 196, 22);
+            pathCard.Controls.Add(_pwDirLbl);
+            _pwDir = Ui.Cmb(112);
+            _pwDir.Location = new Point(78, 40);
+            _pwDir.Items.AddRange(new object[] { "顺铣", "逆铣" });
+            // 顺铣：刀路从左下往上走，绕板顺时针一圈
+            _pwDir.SelectedIndexChanged += delegate
+            {
+                _pwDirLbl.Text = _pwDir.SelectedIndex == 0 ? "沿刀路顺时针走一圈" : "沿刀路逆时针走一圈";
+            };
+            _pwDir.SelectedIndex = 0;
+            pathCard.Controls.Add(_pwDir);
+
+            pathCard.Controls.Add(Ui.CardLblAt("下刀点", 14, 74, 62));
+            _pwStart = Ui.Cmb(112);
+            _pwStart.Location = new Point(78, 74);
+            // 前四项的顺序就是 GeneratePatch 提示里读的顺序；第 5 项用点图得到的坐标
+            _pwStart.Items.AddRange(new object[] { "左下", "右下", "左上", "右上", "指定点" });
+            _pwStart.SelectedIndex = 3;
+            _pwStart.SelectedIndexChanged += delegate { _patchPic.Invalidate(); };
+            pathCard.Controls.Add(_pwStart);
+
+            pathCard.Controls.Add(Ui.CardLblAt("新原点", 206, 74, 62));
+            _pwOrigin2 = Ui.Cmb(112);
+            _pwOrigin2.Location = new Point(270, 74);
+            _pwOrigin2.Items.AddRange(new object[] { "左下角", "右下角", "左上角", "右上角" });
+            _pwOrigin2.SelectedIndex = 0;
+            pathCard.Controls.Add(_pwOrigin2);
+
+            pathCard.Controls.Add(Ui.CardLblAt("方向", 14, 108, 62));
+            _pwRotate2 = Ui.Cmb(112);
+            _pwRotate2.Location = new Point(78, 108);
+            _pwRotate2.Items.AddRange(new object[] { "竖放", "横放" });
+            _pwRotate2.SelectedIndex = 0;
+            pathCard.Controls.Add(_pwRotate2);
+            Label pathTip = Ui.CardLbl("横放：整个刀路转 90°", Ui.FSmall, Ui.Sub);
+            pathTip.Bounds = new Rectangle(206, 111, 196, 22);
+            pathCard.Controls.Add(pathTip);
+
+            // 288 到 874 留给共用的设备参数卡和程序头尾卡（SetPatchMode 里挂上来）
+            // 输出
+            CardPanel outCard = Ui.CardBox("输出", 2, 892, 416, 80);
+            scroll.Controls.Add(outCard);
+            outCard.Controls.Add(Ui.CardLblAt("文件名", 14, 40, 62));
+            _pwName = Ui.Txt("", 324);
+            _pwName.Location = new Point(78, 40);
+            // 手动改过文件名就不再自动起名；_pwSettingName 挡住程序自己写名字
+            _pwName.TextChanged += delegate { if (!_pwSettingName) _pwAutoName = false; };
+            outCard.Controls.Add(_pwName);
+            scroll.AutoScrollMinSize = new Size(0, 992);
+            right.Controls.Add(scroll);
+
+            Panel bottom = new Panel();
+            bottom.Dock = DockStyle.Bottom;
+            bottom.Height = 54;
+            bottom.BackColor = Ui.Bg;
+            bottom.Padding = new Padding(2, 4, 0, 4);
+            Button btnGen = Ui.PrimaryBtn("▣  生成补板 NC", 400, 44);
+            btnGen.Dock = DockStyle.Fill;
+            btnGen.Font = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold);
+            btnGen.Click += delegate { GeneratePatch(); };
+            bottom.Controls.Add(btnGen);
+            right.Controls.Add(bottom);
+            main.Controls.Add(right, 1, 0);
+
+            Ui.AutoSelect(_pwW);
+            Ui.AutoSelect(_pwH);
+            Ui.AutoSelect(_pwThick);
+            Ui.AutoSelect(_pwName);
+            return main;
+        }
+
+        // 补板模式（和排版模式互斥）
+        void SetPatchMode(bool on)
+        {
+            _patchMode = on;
+            if (on)
+            {
+                AttachSharedCards(_patchScroll, 288, 636);
+                try { _patchScroll.AutoScrollPosition = Point.Empty; } catch { }
+                // 刀径改了示意图和提示跟着变；先摘再挂，来回切页也只挂一份
+                if (_dvDia != null) { _dvDia.ValueChanged -= PatchDiaChanged; _dvDia.ValueChanged += PatchDiaChanged; }
+                _layoutMode = false;
+            }
+            if (_cropBody != null) _cropBody.Visible = !on;
+            if (_layoutBody != null) _layoutBody.Visible = false;
+            if (_patchBody != null) _patchBody.Visible = on;
+
+            UpdateTabs();
+            if (on)
+            {
+                if (_lblInfo != null) { _cropInfo = _lblInfo.Text; _lblInfo.Text = "补板：按成品尺寸走外轮廓，原点在刀路左下角"; }
+                ShowPatchDir();
+                UpdatePatchWarn();
+                if (_patchPic != null) _patchPic.Invalidate();
+            }
+            else
+            {
+                RestoreFileLabel();
+                if (_lblInfo != null) _lblInfo.Text = _cropInfo == null ? "" : _cropInfo;
+            }
+        }
+
+        void PatchDiaChanged(object s, EventArgs e)
+        {
+            UpdatePatchWarn();
+            if (_patchPic != null) _patchPic.Invalidate();
+        }
+
+        // 自动起名：补板_宽x高.nc（和 GeneratePatch 的默认名一样）
+        void PatchAutoName()
+        {
+            if (!_pwAutoName || _pwName == null) return;
+            _pwSettingName = true;
+            _pwName.Text = "补板_" + (long)_pwW.Value + "x" + (long)_pwH.Value + ".nc";
+            _pwSettingName = false;
+        }
+
+        // 没点过图：下刀点跟着尺寸放在右边中点（和排版每块的下刀点一样）；点过的点收进新尺寸里
+        void PatchStartFromSize()
+        {
+            if (_pwW == null || _pwH == null) return;
+            double w = (double)_pwW.Value, h = (double)_pwH.Value;
+            if (_pwStartAuto || double.IsNaN(_pwStartX)) { _pwStartX = w; _pwStartY = h / 2; }
+            else { _pwStartX = Math.Min(_pwStartX, w); _pwStartY = Math.Min(_pwStartY, h); }
+        }
+
+        // 每刀深跟板厚：规则同 LayStepFromParts（板厚/2+0.1，保留一位，限 0.5~60）
+        void PatchStepFromThick()
+        {
+            if (_dvStep == null || _pwThick == null) return;
+            double th = _pwThick.Value > 0 ? (double)_pwThick.Value : 18;
+            decimal s = Math.Round((decimal)(th / 2 + 0.1), 1);
+            if (s < 0.5M) s = 0.5M;
+            if (s > 60) s = 60;
+            string sv = s.ToString("0.#", CultureInfo.InvariantCulture);
+            if (_dvStep.Text != sv) _dvStep.Text = sv;
+        }
+
+        // GeneratePatch 会拒绝的情况先在页面上提示
+        void UpdatePatchWarn()
+        {
+            if (_pwWarn == null || _pwW == null || _pwH == null) return;
+            double dia = DeviceToolDia();
+            _pwWarn.Text = dia >= (double)_pwW.Value || dia >= (double)_pwH.Value
+                ? "刀具直径 " + dia.ToString("0.#") + " mm 不小于补板宽或高，生成不了。换小刀或加大尺寸"
+                : "";
+        }
+
+        // 补板页顶栏显示输出目录
+        void ShowPatchDir()
+        {
+            if (!_patchMode || _lblFile == null) return;
+            _lblFile.Font = Ui.FSmall; _lblFile.ForeColor = Ui.Sub;
+            _lblFile.Text = "补板 NC 输出到：" + _cfg.ResolvedOutputDir;
+        }
+
+        // 设备卡上的刀具直径；没有设备卡时用配置里的，再没有就 6
+        double DeviceToolDia()
+        {
+            if (_dvDia != null) return (double)_dvDia.Value;
+            return _cfg.Device != null && _cfg.Device.ToolDia > 0 ? _cfg.Device.ToolDia : 6;
+        }
+
+        // 下刀点序号 → bl/br/tl/tr；「指定点」按右上角排，真正起点由坐标定
+        string PatchStartCorner()
+        {
+            int i = _pwStart == null ? 3 : _pwStart.SelectedIndex;
+            return OriginValue(i > 3 ? 3 : i);
+        }
+
+        /// <summary>
+        /// 就地改写补板 NC（936 编码）：横放先顺时针转 90°（新 X = 旧 Y，新 Y = 宽 − 旧 X），
+        /// 再把刀路矩形（0..W+刀径 × 0..H+刀径，横放时已转过）所选的角移到 0,0。
+        /// originIdx 同裁剪页「新原点」：0 左下、1 右下、2 左上、3 右上。
+        /// </summary>
+        static void TransformPatchNc(string path, int originIdx, bool rotated)
+        {
+            NcInfo info = NcEngine.Analyze(path);
+            double w = info.MaxX, h = info.MaxY;
+            double rw = rotated ? h : w, rh = rotated ? w : h;
+            string corner = OriginValue(originIdx);
+            double sx = (corner == "br" || corner == "tr") ? rw : 0;
+            double sy = (corner == "tl" || corner == "tr") ? rh : 0;
+            Encoding gbk = Encoding.GetEncoding(936);
+            // 按 '\n' 拆、原样拼回，行尾的 '\r' 不动
+            string[] lines = File.ReadAllText(path, gbk).Split('\n');
+            Regex xy = new Regex(@"X(-?[0-9.]+)Y(-?[0-9.]+)");
+            for (int i = 0; i < lines.Length; i++)
+            {
+                Match m = xy.Match(lines[i]);
+                if (!m.Success) continue;
+                double x = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                double y = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+                if (rotated) { double t = x; x = y; y = w - t; }
+                lines[i] = lines[i].Substring(0, m.Index) + "X" + NcEngine.Num(x - sx) + "Y" + NcEngine.Num(y - sy)
+                    + lines[i].Substring(m.Index + m.Length);
+            }
+            File.WriteAllText(path, string.Join("\n", lines), gbk);
+        }
     }
 }

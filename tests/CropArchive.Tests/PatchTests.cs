@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using CropArchive;
+using Xunit;
+
+namespace CropArchive.Tests
+{
+    public class PatchTests
+    {
+        static readonly Encoding Gbk = Encoding.GetEncoding(936);
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+
+        static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
+
+        // 所有带 X..Y.. 的行的坐标，按文件顺序
+        static List<double[]> Points(string nc)
+        {
+            var pts = new List<double[]>();
+            foreach (Match m in Regex.Matches(nc, @"X(-?[0-9.]+)Y(-?[0-9.]+)"))
+                pts.Add(new[] { double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) });
+            return pts;
+        }
+
+        static void AssertSpan(List<double[]> pts, double x0, double x1, double y0, double y1)
+        {
+            double minX = double.MaxValue, maxX = double.MinValue, minY = double.MaxValue, maxY = double.MinValue;
+            foreach (var p in pts) { minX = Math.Min(minX, p[0]); maxX = Math.Max(maxX, p[0]); minY = Math.Min(minY, p[1]); maxY = Math.Max(maxY, p[1]); }
+            Assert.Equal(new[] { x0, x1, y0, y1 }, new[] { minX, maxX, minY, maxY });
+        }
+
+        // GeneratePatch 的选项：设备卡默认值、每刀深 9.1（板厚 18）、顺铣
+        static PatchNc.Options Opt()
+        {
+            var d = new DeviceCfg();
+            var o = new PatchNc.Options();
+            o.W = 300; o.H = 400; o.Thick = 18; o.StepDown = 9.1; o.ToolDia = 6; o.Climb = true;
+            o.StartCorner = "tr"; o.ToolNo = d.ToolNo; o.Spindle = d.Spindle; o.SafeZ = d.SafeZ; o.LocalSafeZ = d.LocalSafeZ;
+            o.PlungeF = d.PlungeF; o.CutF = d.CutF; o.HeadTemplate = d.HeadTemplate; o.TailTemplate = d.TailTemplate;
+            return o;
+        }
+
+        // 补板页：设备卡改刀号/转速，右上角 + 横放，生成补板 NC
+        [Fact]
+        public void PatchTab_GeneratePatch_WritesTurnedFileWithDeviceHead()
+        {
+            string cfgPath = Path.Combine(Config.BaseDir, "config.json");
+            string oldCfg = File.Exists(cfgPath) ? File.ReadAllText(cfgPath) : null;
+            string dir = Path.Combine(Path.GetTempPath(), "patch-test-" + Guid.NewGuid().ToString("N"));
+            var cfg = new Config();
+            cfg.OutputDir = dir;
+            try
+            {
+                using (var f = new MainForm(cfg))
+                {
+                    // 窗体没显示，PerformClick 不触发：直接走按钮的 OnClick
+                    typeof(Control).GetMethod("OnClick", Any).Invoke(Get(f, "_tabPatch"), new object[] { EventArgs.Empty });
+                    Assert.True((bool)Get(f, "_patchMode"));
+                    Assert.Same(Get(f, "_patchScroll"), ((Control)Get(f, "_devCard")).Parent);
+                    Assert.Contains(dir, ((Label)Get(f, "_lblFile")).Text);
+
+                    ((NumericUpDown)Get(f, "_pwW")).Value = 300;
+                    ((NumericUpDown)Get(f, "_pwH")).Value = 400;
+                    ((NumericUpDown)Get(f, "_pwThick")).Value = 18;
+                    ((ComboBox)Get(f, "_pwOrigin2")).SelectedIndex = 3;
+                    ((ComboBox)Get(f, "_pwRotate2")).SelectedIndex = 1;
+                    ((TextBox)Get(f, "_dvTool")).Text = "3";
+                    ((TextBox)Get(f, "_dvSpindle")).Text = "20000";
+
+                    // 结果框是模态的：定时器记下标题再关掉
+                    var titles = new List<string>();
+                    var t = new Timer();
+                    t.Interval = 200;
+                    t.Tick += delegate
+                    {
+                        var open = new List<Form>();
+                        foreach (Form o in Application.OpenForms) if (o != f) open.Add(o);
+                        foreach (Form o in open) { titles.Add(o.Text); o.Close(); }
+                    };
+                    t.Start();
+                    f.GetType().GetMethod("GeneratePatch", Any).Invoke(f, null);
+                    t.Stop();
+                    Assert.Equal(new[] { "补板 NC 已生成" }, titles.ToArray());
+                }
+                string nc = File.ReadAllText(Path.Combine(dir, "补板_300x400.nc"), Gbk);
+                Assert.StartsWith("T3\r\nM03 S20000\r\nG43 H3\r\n", nc);
+                Assert.Contains("Z-18.100", nc);
+                // 0..306 × 0..406 转 90° 后是 406 × 306，右上角在 0,0
+                AssertSpan(Points(nc), -406, 0, -306, 0);
+                // 下刀点（原右上角）顺时针转到右下角
+                Assert.Contains("\r\nG0X0.000Y-306.000\r\n", nc);
+            }
+            finally
+            {
+                if (oldCfg == null) File.Delete(cfgPath); else File.WriteAllText(cfgPath, oldCfg);
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void Build_PassesRampCornerAndCustomStart()
+        {
+            var o = Opt();
+            string nc = PatchNc.Build(o);
+            var pts = Points(nc);
+            AssertSpan(pts, 0, 306, 0, 406);
+            // 9.1 一刀，剩下 9.0 不并入，末刀切到 18.1
+            var zs = new List<string>();
+            foreach (Match m in Regex.Matches(nc, @"Z(-\d+\.\d+)")) zs.Add(m.Groups[1].Value);
+            Assert.Equal(new[] { "-9.100", "-18.100" }, zs.ToArray());
+            string[] lines = nc.Split(new[] { "\r\n" }, StringSplitOptions.None);
+            int plunge = Array.IndexOf(lines, "G1Z0.000F4000");
+            Assert.Equal("G0X306.000Y406.000", lines[plunge - 2]);
+            // 10° 斜线下刀：9.1 / tan10° ≈ 51.609 mm，顺着右边往下（顺铣先去右下角）
+            Assert.Equal("G1X306.000Y354.391Z-9.100F10000", lines[plunge + 1]);
+            Assert.Equal("G1X306.000Y0.000", lines[plunge + 2]);
+
+            o.Climb = false;
+            lines = PatchNc.Build(o).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            plunge = Array.IndexOf(lines, "G1Z0.000F4000");
+            Assert.StartsWith("G1X254.391Y406.000Z-9.100", lines[plunge + 1]);
+
+            // 指定点在板的左边中间 → 从刀路左边 (0, 203) 开始
+            o.StartX = 0; o.StartY = 200;
+            lines = PatchNc.Build(o).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            plunge = Array.IndexOf(lines, "G1Z0.000F4000");
+            Assert.Equal("G0X0.000Y203.000", lines[plunge - 2]);
+        }
+
+        static string Transform(int originIdx, bool rotated)
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, PatchNc.Build(Opt()), Gbk);
+                typeof(MainForm).GetMethod("TransformPatchNc", Any).Invoke(null, new object[] { path, originIdx, rotated });
+                return File.ReadAllText(path, Gbk);
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public void TransformPatchNc_MovesOriginAndTurns()
+        {
+            // 右下角：整体左移 306，Y 不动
+            string br = Transform(1, false);
+            AssertSpan(Points(br), -306, 0, 0, 406);
+            Assert.Contains("\r\nG0X0.000Y406.000\r\n", br);
+            // 头尾不动，行尾还是 CRLF
+            Assert.StartsWith("T1\r\nM03 S18000\r\nG43 H1\r\nG00 Z30.000\r\n", br);
+            Assert.EndsWith("G00 Z30.000\r\nM30\r\n", br);
+
+            // 横放（左下角）：顺时针转 90°，新 X = 旧 Y，新 Y = 306 − 旧 X
+            string rot = Transform(0, true);
+            AssertSpan(Points(rot), 0, 406, 0, 306);
+            Assert.Contains("\r\nG0X406.000Y0.000\r\n", rot);
+            Assert.Contains("\r\nG1X354.391Y0.000Z-9.100F10000\r\n", rot);
+        }
+
+        // 点图：点在哪，下刀点就画在哪（刀径大时也不偏）
+        [Fact]
+        public void PatchDraw_ClickedStartIsDrawnWhereClicked()
+        {
+            using (var bmp = new Bitmap(640, 560))
+            using (var g = Graphics.FromImage(bmp))
+            {
+                PatchDraw.Draw(g, 640, 560, 300, 400, 40, "tr", double.NaN, double.NaN);
+                var pt = new Point((int)(PatchDraw.LastOx + 100 * PatchDraw.LastScale), (int)(PatchDraw.LastOy + 100 * PatchDraw.LastScale));
+                double mx, my;
+                Assert.True(PatchDraw.HitTest(640, 560, 300, 400, 40, pt, out mx, out my));
+                PatchDraw.Draw(g, 640, 560, 300, 400, 40, "tr", mx, my);
+                Color c = bmp.GetPixel(pt.X, pt.Y);
+                Assert.Equal(Color.FromArgb(226, 96, 22).ToArgb(), c.ToArgb());
+            }
+        }
+    }
+}
