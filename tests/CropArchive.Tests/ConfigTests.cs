@@ -2,6 +2,9 @@ using System.IO;
 using CropArchive;
 using Xunit;
 
+// 好几个测试都读写 exe 旁边的 config.json，不能同时跑
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CropArchive.Tests
 {
     public class ConfigTests
