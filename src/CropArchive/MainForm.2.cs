@@ -549,17 +549,9 @@ namespace CropArchive
             // The chip text doubles as its value. "1220×2440" is split on the multiplication sign
             // into 1220 and 2440.
             b.Tag = text;
-            b.Click += delegate
-            {
-                var parts = ((string)b.Tag).Replace("×", "x").Split('x');
-                double w0, h0;
-                if (parts.Length == 2 && double.TryParse(parts[0], out w0) && double.TryParse(parts[1], out h0))
-                {
-                    _layBoardW = w0;
-                    _layBoardH = h0;
-                    UpdateLayBoardButtons();
-                }
-            };
+            // al.fk 换板材尺寸，同时刷新按钮颜色、排版结果和预览
+            al h = new al(); h.fj = this; h.text = text;
+            b.Click += h.fk;
             g.Controls.Add(b);
             _layBoardBtns.Add(b);
             // Each new chip is coloured at once, so a preset matching the current board shows as

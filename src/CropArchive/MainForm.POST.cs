@@ -296,8 +296,10 @@ namespace CropArchive
 
         private void UpdateLaySrc()
         {
+            // 零件变了（导入、清空），排版结果卡跟着重算
+            UpdateLayoutInfo();
             if (_lblLaySrc == null) return;
-            if (_layParts.Count == 0) { _lblLaySrc.Text = "没导入板件时，按「单块补板尺寸」补一块"; return; }
+            if (_layParts.Count == 0) { _lblLaySrc.Text = "没导入零件时，就把当前打开的这个单块刀路复制排满整板"; return; }
             int n = 0;
             // A quantity below 1 counts as 1, both in the piece total and in the area. Area is mm²
             // divided by 1e6; 600 × 400 × 2 gives 0.480 m².
@@ -475,7 +477,7 @@ namespace CropArchive
                 else
                 {
                     List<string> files = new List<string>();
-                    int totalPieces = 0, totalPasses = 0;
+                    int totalPasses = 0;
                     for (int b = 0; b < boardsNeeded; b++)
                     {
                         string path = UniquePath(Path.Combine(outDir, root + "_板" + (b + 1) + ".nc"));
@@ -485,12 +487,12 @@ namespace CropArchive
                         if (!res.Ok)
                         { MessageBox.Show("第 " + (b + 1) + " 张板生成失败：\r\n" + res.Error, "排版", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                         files.Add(Path.GetFileName(path));
-                        totalPieces += res.Placed; totalPasses += res.Passes;
+                        totalPasses += res.Passes;
                     }
                     MessageBox.Show("已生成 " + boardsNeeded + " 个 NC（每张板一个）：\r\n" + outDir
                         + "\r\n\r\n" + string.Join("\r\n", files.ToArray())
                         + "\r\n\r\n板材 " + opt.BoardW.ToString("0") + " × " + opt.BoardH.ToString("0") + " mm，刀径 " + opt.ToolDia.ToString("0.#") + " mm"
-                        + "\r\n共 " + totalPieces + " 件，下刀 " + totalPasses + " 次",
+                        + "\r\n共 " + allPl.Count + " 件，下刀 " + totalPasses + " 次",
                         "排版完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     RefreshActiveBody();
                 }

@@ -271,6 +271,11 @@ namespace CropArchive
             _lblLaySrc.Bounds = new Rectangle(14, 78, 272, 74);
             srcCard.Controls.Add(_lblLaySrc);
 
+            // 排版间距（刀具直径 + 1，SyncGapFromDia 跟着刀径改）和块数（0 = 排满整板）：只参与计算，不单独显示
+            _numLayGap = Ui.Num(7, 100, 1, 80);
+            _numLayGap.ValueChanged += delegate { UpdateLayoutInfo(); };
+            _numLayCount = Ui.Num(0, 9999, 0, 80);
+
             _layScroll = scroll;
             scroll.ClientSizeChanged += delegate { FitCardWidths(scroll); };
 
@@ -294,7 +299,7 @@ namespace CropArchive
             Button btnGen = Ui.PrimaryBtn("▦  生成排版 NC", 400, 44);
             btnGen.Dock = DockStyle.Fill;
             btnGen.Font = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold);
-            btnGen.Click += delegate { GeneratePatch(); };
+            btnGen.Click += delegate { GenerateLayoutNc(); };
             bottom.Controls.Add(btnGen);
             right.Controls.Add(bottom);
             main.Controls.Add(right, 1, 0);
@@ -304,9 +309,9 @@ namespace CropArchive
         // ---------- 只排版 ----------
         void SyncLayoutPiece()
         {
-            // The gap follows the tool diameter, limited to the gap box's range. A count of 0
-            // means fill the board.
-            if (_dvDia != null && _numLayGap != null) _numLayGap.Value = Clamp(_dvDia.Value, _numLayGap);
+            // The gap is the tool diameter + 1, as the device card says, limited to the gap box's
+            // range. A count of 0 means fill the board.
+            if (_dvDia != null && _numLayGap != null) _numLayGap.Value = Clamp(_dvDia.Value + 1, _numLayGap);
             if (_numLayCount != null) _numLayCount.Value = 0;
         }
 

@@ -107,6 +107,8 @@ namespace TextureLib
                             // cropped seed size.
                             double ox = col * (pieceW + gap);
                             double oy = row * (pieceH + gap);
+                            // 单块刀路停在切深处，换下一块前先抬到安全高度，不能带刀斜插过去
+                            if (made > 0) w.WriteLine("G00 Z" + safeZ.ToString("0.###"));
                             foreach (var ln in body)
                                 w.WriteLine(ShiftXY(ln, ox, oy));
                             made++;
