@@ -607,8 +607,47 @@ namespace CropArchive {
             return true;
         }
 
-        private void StartCrop() { throw new NotImplementedException("[crop]"); }
-        private void UpdateAutoName() { }
+        // 裁剪并生成 NC：按红框裁，竖放走 CropOnly，横放走 Crop 并转 90°；后台做，完了回到界面线程
+        private void StartCrop() {
+            if (_busy || _info == null || !_info.Ok || _ncPath.Length == 0) return;
+            string name = SafeName(_txtName.Text);
+            if (!name.EndsWith(".nc", StringComparison.OrdinalIgnoreCase)) name += ".nc";
+            string dir = _cfg.ResolvedOutputDir;
+            if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+            // Z 高度和进给按源文件来，不用设备默认值
+            DeviceCfg dev = _cfg.Device.Clone();
+            dev.LocalSafeZ = _info.LocalSafeZ; dev.PlungeF = _info.PlungeF; dev.CutF = _info.CutF;
+            var w = new ao();
+            w.fp = this;
+            w.rotate = RotateView;
+            w.src = _ncPath;
+            w.dst = UniquePath(Path.Combine(dir, name));
+            w.o = new CropOptions();
+            w.o.X0 = _rectX0; w.o.Y0 = _rectY0; w.o.W = _rectW; w.o.H = _rectH;
+            w.o.OriginCorner = OriginValue(_cmbOrigin.SelectedIndex);
+            w.o.Rotate90 = w.rotate;
+            w.o.Device = dev;
+            _cfg.LastCropW = Math.Round(_rectW, 1).ToString(); _cfg.LastCropH = Math.Round(_rectH, 1).ToString();
+            _cfg.Save();
+            _btnCrop.Enabled = false; _btnCrop.Text = "正在裁剪…";
+            Task.Factory.StartNew<CropResult>(delegate {
+                // 横放：程序头尾取源文件自己的（整文件读一遍，放后台）
+                if (w.rotate) {
+                    List<string> head, tail;
+                    NcEngine.SplitHeadTail(w.src, out head, out tail);
+                    w.o.HeadLines = head; w.o.TailLines = tail;
+                }
+                return w.fr();
+            }).ContinueWith(w.fq, TaskScheduler.FromCurrentSynchronizationContext());
+        }
+
+        // 自动文件名：源文件名_宽x高（横放再加 _横放）；手动改过文件名就不再动
+        private void UpdateAutoName() {
+            if (!_autoName || _ncPath.Length == 0) return;
+            _updatingName = true;
+            _txtName.Text = Path.GetFileNameWithoutExtension(_ncPath) + "_" + _rectW.ToString("0.#") + "x" + _rectH.ToString("0.#") + (RotateView ? "_横放" : "") + ".nc";
+            _updatingName = false;
+        }
     }
 
     // 后台读取 NC 的结果

@@ -504,7 +504,7 @@ namespace TextureLib
                     {
                         seg = "G" + (int)s[6] + "X" + Num(x1) + "Y" + Num(y1) + "Z" + Num(z1) + "R" + Num(s[7]);
                     }
-                    if (double.IsNaN(curF)) { seg += "F" + Int(dev.CutF); curF = dev.CutF; }
+                    if (double.IsNaN(curF) || Math.Abs(dev.CutF - curF) > 0.5) { seg += "F" + Int(dev.CutF); curF = dev.CutF; }
                 }
                 else if (isRetract)
                 {
@@ -721,11 +721,13 @@ namespace TextureLib
                             if (!keep)
                             {
                                 // Rapids more than 0.001 outside the rectangle in output
-                                // coordinates are dropped. Those within the tolerance are clamped
-                                // to the edge.
-                                if (px < -0.001 || py < -0.001 || px > o.W + 0.001 || py > o.H + 0.001) inRange = false;
-                                if (px < 0) px = 0; else if (px > o.W) px = o.W;
-                                if (py < 0) py = 0; else if (py > o.H) py = o.H;
+                                // coordinates (X0−tx..X1−tx × Y0−ty..Y1−ty, so negative for the
+                                // right/top corners) are dropped. Those within the tolerance are
+                                // clamped to the edge.
+                                double ox0 = X0 - tx, ox1 = X1 - tx, oy0 = Y0 - ty, oy1 = Y1 - ty;
+                                if (px < ox0 - 0.001 || py < oy0 - 0.001 || px > ox1 + 0.001 || py > oy1 + 0.001) inRange = false;
+                                if (px < ox0) px = ox0; else if (px > ox1) px = ox1;
+                                if (py < oy0) py = oy0; else if (py > oy1) py = oy1;
                             }
                             if (!inRange)
                             {
@@ -808,9 +810,15 @@ namespace TextureLib
                             // copied with translated X/Y and its I/J left as written.
                             if (arcInRange)
                             {
+                                // 缓存的下刀 Z 先写出，否则圆弧在空中走
+                                FlushPendingZ(ws, pendingZ, o, ref linesOut, ref cz);
                                 ws.WriteLine(RewriteXY(line, nx - tx, ny - ty));
                                 linesOut++; paths++;
                                 Track(ref minX, ref maxX, ref minY, ref maxY, ref minZ, ref maxZ, nx - tx, ny - ty, nz);
+                            }
+                            else
+                            {
+                                pendingZ.Clear();
                             }
                             x = nx; y = ny; cz = nz;
                         }
@@ -882,7 +890,7 @@ namespace TextureLib
         // 计算圆弧（顺时针 G02 或 逆时针 G03，半径 r 带符号）的几何：
         //   返回圆心 (cx,cy)、半径 R、起始极角 a0、圆心角 sweep（弧度，带方向符号）
         //   - r 为负取大弧；r 小于弦长一半时按弦长一半计
-        private static void ArcGeom(double x0, double y0, double x1, double y1, int g, double r,
+        internal static void ArcGeom(double x0, double y0, double x1, double y1, int g, double r,
                                     bool hasI, double iv, bool hasJ, double jv,
                                     out double cx, out double cy, out double R, out double a0, out double sweep)
         {
@@ -1357,7 +1365,7 @@ namespace TextureLib
         }
 
         // 逐字符扫描提取一行的 G 号与轴值（兼容换行/尾注释）
-        private static bool ParseLine(string line, ref int modalG, ref int modalDrill, out Mot m)
+        internal static bool ParseLine(string line, ref int modalG, ref int modalDrill, out Mot m)
         {
             // Reads one line into m and updates the modal G and drill codes. Returns false unless
             // the line has an X/Y/Z word, a G0–G3 or a drill cycle code; R, I, J, F and G80 alone
@@ -1488,7 +1496,7 @@ namespace TextureLib
         private static readonly Encoding Gbk = Encoding.GetEncoding(936);
 
         // ---- 一行指令解析结果 ----
-        private struct Mot
+        internal struct Mot
         {
             public int G;                 // -1 表示无 G
             public bool HasX, HasY, HasZ, HasR, HasI, HasJ, HasF;
