@@ -729,8 +729,28 @@ namespace CropArchive
             }
         }
 
-        void RefreshUploads() { }
-        void SafeRefreshUploads() { }
+        // 上传面板（建好时是隐藏的）：统计、提示、队列
+        void RefreshUploads()
+        {
+            List<Uploader.Item> items = _up.Items();
+            int done = 0;
+            _lvUpload.BeginUpdate();
+            _lvUpload.Items.Clear();
+            foreach (Uploader.Item it in items)
+            {
+                if (it.Done) done++;
+                _lvUpload.Items.Add(new ListViewItem(new string[] { Path.GetFileName(it.Path), (it.Size + 1023) / 1024 + " KB", it.Status }));
+            }
+            _lvUpload.EndUpdate();
+            _lblUpStats.Text = "存档 " + done + "/" + items.Count;
+            _lblUpHint.Text = _up.Paused ? "服务器暂停上传，恢复后自动继续" : "";
+        }
+
+        // 上传线程里触发：切回界面线程再刷新
+        void SafeRefreshUploads()
+        {
+            if (IsHandleCreated) BeginInvoke((MethodInvoker)delegate { RefreshUploads(); });
+        }
 
         // ---------- 初值 ----------
         void InitValues()
