@@ -877,12 +877,7 @@ namespace CropArchive
         void PatchStepFromThick()
         {
             if (_dvStep == null || _pwThick == null) return;
-            double th = _pwThick.Value > 0 ? (double)_pwThick.Value : 18;
-            decimal s = Math.Round((decimal)(th / 2 + 0.1), 1);
-            if (s < 0.5M) s = 0.5M;
-            if (s > 60) s = 60;
-            string sv = s.ToString("0.#", CultureInfo.InvariantCulture);
-            if (_dvStep.Text != sv) _dvStep.Text = sv;
+            StepFromThick(_pwThick.Value > 0 ? (double)_pwThick.Value : 18);
         }
 
         // GeneratePatch 会拒绝的情况先在页面上提示

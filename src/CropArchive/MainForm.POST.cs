@@ -282,7 +282,12 @@ namespace CropArchive
         private void LayStepFromParts()
         {
             if (_dvStep == null || _layParts.Count == 0) return;
-            double th = _layParts[0].Thick > 0 ? _layParts[0].Thick : 18;
+            StepFromThick(_layParts[0].Thick > 0 ? _layParts[0].Thick : 18);
+        }
+
+        // 每刀深 = 板厚/2+0.1（补板页按它自己的板厚也用这条）
+        private void StepFromThick(double th)
+        {
             // For example, thickness 18 gives 9.1, and thickness 120 gives 60.1, which is clamped
             // to 60.
             decimal s = Math.Round((decimal)(th / 2 + 0.1), 1);
