@@ -639,36 +639,6 @@ namespace CropArchive
             main.Padding = new Padding(8, 4, 8, 4);
             main.BackColor = Ui.Bg;
 
-            CardPanel previewCard = new CardPanel();
-            previewCard.Dock = DockStyle.Fill;
-            previewCard.Margin = new Padding(0, 0, 10, 0);
-            previewCard.Padding = new Padding(12, 6, 12, 12);
-
-            TableLayoutPanel previewGrid = new TableLayoutPanel();
-            previewGrid.Dock = DockStyle.Fill;
-            previewGrid.ColumnCount = 1;
-            previewGrid.RowCount = 2;
-            previewGrid.BackColor = Ui.Card;
-            previewGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 30f));
-            previewGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-
-            TableLayoutPanel header = new TableLayoutPanel();
-            header.Dock = DockStyle.Fill;
-            header.ColumnCount = 2;
-            header.RowCount = 1;
-            header.BackColor = Ui.Card;
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92f));
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            Label title = Ui.CardLbl("补板示意", Ui.FCard, Ui.Ink);
-            title.Dock = DockStyle.Fill;
-            title.TextAlign = ContentAlignment.MiddleLeft;
-            header.Controls.Add(title, 0, 0);
-            Label hint = Ui.CardLbl("虚线是刀路（刀走板外侧），点板边可指定下刀点", Ui.FTiny, Ui.Sub);
-            hint.Dock = DockStyle.Fill;
-            hint.TextAlign = ContentAlignment.MiddleRight;
-            header.Controls.Add(hint, 1, 0);
-            previewGrid.Controls.Add(header, 0, 0);
-
             _patchPic = new PictureBox();
             _patchPic.Dock = DockStyle.Fill;
             _patchPic.BackColor = Color.FromArgb(251, 252, 254);
@@ -691,9 +661,7 @@ namespace CropArchive
                 _pwStart.SelectedIndex = 4;
                 _patchPic.Invalidate();
             };
-            previewGrid.Controls.Add(_patchPic, 0, 1);
-            previewCard.Controls.Add(previewGrid);
-            main.Controls.Add(previewCard, 0, 0);
+            main.Controls.Add(PreviewCard("补板示意", "虚线是刀路（刀走板外侧），点板边可指定下刀点", _patchPic), 0, 0);
 
             Panel right = new Panel();
             right.Dock = DockStyle.Fill;

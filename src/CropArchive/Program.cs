@@ -167,18 +167,9 @@ namespace CropArchive
             return outer;
         }
 
-        // ---------- 只排版页 ----------
-        Control BuildLayoutBody()
+        // 左侧预览卡：标题行（标题 + 右对齐提示）+ 预览控件；排版页和补板页共用
+        CardPanel PreviewCard(string titleText, string hintText, Control pic)
         {
-            TableLayoutPanel main = new TableLayoutPanel();
-            main.Dock = DockStyle.Fill;
-            main.ColumnCount = 2;
-            main.RowCount = 1;
-            main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));   // 左：排版预览
-            main.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 432f)); // 右：选项
-            main.Padding = new Padding(8, 4, 8, 4);
-            main.BackColor = Ui.Bg;
-
             CardPanel previewCard = new CardPanel();
             previewCard.Dock = DockStyle.Fill;
             previewCard.Margin = new Padding(0, 0, 10, 0);
@@ -199,24 +190,39 @@ namespace CropArchive
             header.BackColor = Ui.Card;
             header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92f));
             header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            Label title = Ui.CardLbl("排版预览", Ui.FCard, Ui.Ink);
+            Label title = Ui.CardLbl(titleText, Ui.FCard, Ui.Ink);
             title.Dock = DockStyle.Fill;
             title.TextAlign = ContentAlignment.MiddleLeft;
             header.Controls.Add(title, 0, 0);
-            Label hint = Ui.CardLbl("白底是板材，蓝框是每块的位置，原点在左下角", Ui.FTiny, Ui.Sub);
+            Label hint = Ui.CardLbl(hintText, Ui.FTiny, Ui.Sub);
             hint.Dock = DockStyle.Fill;
             hint.TextAlign = ContentAlignment.MiddleRight;
             header.Controls.Add(hint, 1, 0);
             previewGrid.Controls.Add(header, 0, 0);
+
+            previewGrid.Controls.Add(pic, 0, 1);
+            previewCard.Controls.Add(previewGrid);
+            return previewCard;
+        }
+
+        // ---------- 只排版页 ----------
+        Control BuildLayoutBody()
+        {
+            TableLayoutPanel main = new TableLayoutPanel();
+            main.Dock = DockStyle.Fill;
+            main.ColumnCount = 2;
+            main.RowCount = 1;
+            main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));   // 左：排版预览
+            main.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 432f)); // 右：选项
+            main.Padding = new Padding(8, 4, 8, 4);
+            main.BackColor = Ui.Bg;
 
             _layoutPic = new PictureBox();
             _layoutPic.Dock = DockStyle.Fill;
             _layoutPic.BackColor = Color.FromArgb(247, 249, 252);
             _layoutPic.Paint += delegate(object s, PaintEventArgs e) { DrawLayoutPreview(e.Graphics); };
             _layoutPic.Resize += delegate { if (_layoutPic != null) _layoutPic.Invalidate(); };
-            previewGrid.Controls.Add(_layoutPic, 0, 1);
-            previewCard.Controls.Add(previewGrid);
-            main.Controls.Add(previewCard, 0, 0);
+            main.Controls.Add(PreviewCard("排版预览", "白底是板材，蓝框是每块的位置，原点在左下角", _layoutPic), 0, 0);
 
             Panel right = new Panel();
             right.Dock = DockStyle.Fill;
