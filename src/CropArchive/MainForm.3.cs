@@ -28,9 +28,11 @@ namespace CropArchive {
             var loader = new an();
             loader.p = path; loader.fn = this;
             Task.Factory.StartNew<LoadResult>(loader.fo).ContinueWith(delegate(Task<LoadResult> task) {
-                // Runs on the UI thread through the captured synchronization context, and clears
-                // _busy before any return.
+                // Runs on the UI thread through the captured synchronization context. It clears
+                // _busy before any return, and a failed load leaves the button as the file still
+                // loaded allows.
                 _busy = false;
+                _btnCrop.Enabled = _info != null && _info.Ok;
                 // an.fo reports its own failures through Info, so a fault here is unexpected.
                 if (task.IsFaulted) {
                     var ex = task.Exception == null ? null : task.Exception.InnerException;

@@ -656,6 +656,7 @@ namespace TextureLib
             bool seenXY = false;
             // 记录最近一次抬到正高度的 Z 值，作为深度内抬刀保护的依据
             double lastGoodPlungeZ = double.NaN;
+            double srcF = double.NaN;
             try
             {
                 using (FileStream fi = new FileStream(srcPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20))
@@ -672,7 +673,9 @@ namespace TextureLib
                         linesIn++;
                         if (cutIdxR >= 0 && linesIn > cutIdxR + 1) break; // 末行以后丢弃
                         Mot m;
-                        if (!ParseLine(line, ref modalG, ref modalDrill, out m))
+                        bool motion = ParseLine(line, ref modalG, ref modalDrill, out m);
+                        if (m.HasF) srcF = m.F;   // 源文件当前的模态进给
+                        if (!motion)
                         {
                             // 普通行：直接拷贝（可能是 G04 P., G9 暂停 等）
                             FlushPendingZ(ws, pendingZ, o, ref linesOut, ref cz);
@@ -782,7 +785,7 @@ namespace TextureLib
                                     for (int iz2 = 0; iz2 < pendingZ.Count; iz2++)
                                         if (iz2 != currentZIdx) { ws.WriteLine(pendingZ[iz2]); linesOut++; }
                                     pendingZ.Clear();
-                                    ws.WriteLine("G1X" + Num(ax1 - tx) + "Y" + Num(ay1 - ty) + (m.HasZ ? "Z" + Num(nz) : "") + (m.HasF ? "F" + Int(m.F) : ""));
+                                    ws.WriteLine("G1X" + Num(ax1 - tx) + "Y" + Num(ay1 - ty) + (m.HasZ ? "Z" + Num(nz) : "") + (double.IsNaN(srcF) ? "" : "F" + Int(srcF)));
                                     linesOut++;
                                 }
                                 else

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Windows.Forms;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -73,114 +74,146 @@ namespace CropArchive.Tests
             Assert.True(c.R > 200 && c.G < 120, c.ToString());
         }
 
+        // 裁剪页：打开 NC，填宽高和原点，竖放裁一次、横放裁一次，读输出目录里的新文件
         [Fact]
-        public void Crop_Upright_CropOnlyKeepsSourceHeadTailAndStartsAtTheCorner()
+        public void CropPage_OpenThenCropUprightAndTurned()
         {
-            string dst = Path.Combine(_dir, "竖放.nc");
-            CropResult res = NcEngine.CropOnly(_src, dst, Options("bl", false));
-            Assert.True(res.Ok, res.Error);
-            string[] lines = File.ReadAllLines(dst, Gbk);
-            Assert.Equal(Head, lines.Take(Head.Length).ToArray());
-            Assert.Equal(Tail, lines.Skip(lines.Length - Tail.Length).ToArray());
-            AssertInside(dst, 0, W, 0, H);
-            Assert.Contains("G0 X40.000 Y90.000", lines);   // 圆弧起点 (100,150) 平移到新原点
-        }
-
-        [Fact]
-        public void Crop_Rotated_CropTurnsTheBoxWithSourceHeadTail()
-        {
-            string dst = Path.Combine(_dir, "横放.nc");
-            CropOptions o = Options("bl", true);
-            List<string> head, tail;
-            NcEngine.SplitHeadTail(_src, out head, out tail);
-            o.HeadLines = head; o.TailLines = tail;
-            CropResult res = NcEngine.Crop(_src, dst, o);
-            Assert.True(res.Ok, res.Error);
-            Assert.True(res.VerifyOk, res.VerifyMessage);
-            Assert.Equal(2, res.ToolSections);
-            string[] lines = File.ReadAllLines(dst, Gbk);
-            Assert.Equal(Head, lines.Take(Head.Length).ToArray());
-            Assert.Equal(Tail, lines.Skip(lines.Length - Tail.Length).ToArray());
-            // 转 90°：新 X = 框内 y，新 Y = W − 框内 x；(100,150) → (90,160)
-            AssertInside(dst, 0, H, 0, W);
-            Assert.Contains("G0X90.000Y160.000", lines);
-        }
-
-        [Fact]
-        public void Crop_EachOriginCorner_PutsTheCutsInThatQuadrant()
-        {
-            foreach (bool rot in new[] { false, true })
+            using (FormRun run = new FormRun())
             {
-                double w = rot ? H : W, h = rot ? W : H;
-                int moves = -1;
-                foreach (string corner in new[] { "bl", "br", "tl", "tr" })
-                {
-                    string dst = Path.Combine(_dir, corner + rot + ".nc");
-                    CropResult res = rot ? NcEngine.Crop(_src, dst, Options(corner, true)) : NcEngine.CropOnly(_src, dst, Options(corner, false));
-                    Assert.True(res.Ok, res.Error);
-                    double x0 = corner.EndsWith("r") ? -w : 0, y0 = corner.StartsWith("t") ? -h : 0;
-                    AssertInside(dst, x0, x0 + w, y0, y0 + h);
-                    // 原点只平移，快移和切削一条都不少
-                    int n = File.ReadAllLines(dst, Gbk).Count(l => Regex.IsMatch(l, "^G[0-3].*[XY]"));
-                    if (moves < 0) moves = n;
-                    Assert.True(moves == n, corner + (rot ? " 横放" : " 竖放") + ": " + n + " ≠ " + moves);
-                }
+                run.Open(_src);
+                Assert.StartsWith("源尺寸 380 × 330 mm　换刀文件 T1+T2", run.Get<Label>("_lblInfo").Text);
+                string[] up = CropAt(run, "bl", false), turned = CropAt(run, "bl", true);
+                Assert.Equal(new[] { "裁剪完成", "裁剪完成" }, run.Titles.ToArray());
+                Assert.Equal("200", run.Cfg.LastCropW);
+                Assert.Equal("150", run.Cfg.LastCropH);
+                // 竖放保留源文件的行，只平移 XY；圆弧起点 (100,150) 平移到新原点
+                Assert.Equal(Head, up.Take(Head.Length).ToArray());
+                Assert.Equal(Tail, up.Skip(up.Length - Tail.Length).ToArray());
+                Assert.Contains("G0 X40.000 Y90.000", up);
+                // 横放用源文件自己的头尾，转 90°：新 X = 框内 y，新 Y = W − 框内 x；(100,150) → (90,160)
+                Assert.Equal(Head, turned.Take(Head.Length).ToArray());
+                Assert.Equal(Tail, turned.Skip(turned.Length - Tail.Length).ToArray());
+                Assert.Contains("G0X90.000Y160.000", turned);
             }
-            // 保持原坐标：写源坐标
-            string keep = Path.Combine(_dir, "keep.nc");
-            Assert.True(NcEngine.Crop(_src, keep, Options("keep", false)).Ok);
-            AssertInside(keep, X0, X0 + W, Y0, Y0 + H);
         }
 
         [Fact]
-        public void Crop_ClipsAtTheBoxEdge_KeepsToolChangeAndInsideArc()
+        public void CropPage_EachOriginCorner_PutsTheCutsInThatQuadrant()
         {
-            string only = Path.Combine(_dir, "only.nc"), full = Path.Combine(_dir, "full.nc");
-            Assert.True(NcEngine.CropOnly(_src, only, Options("bl", false)).Ok);
-            Assert.True(NcEngine.Crop(_src, full, Options("bl", false)).Ok);
-            string[] a = File.ReadAllLines(only, Gbk), b = File.ReadAllLines(full, Gbk);
+            using (FormRun run = new FormRun())
+            {
+                run.Open(_src);
+                foreach (bool rot in new[] { false, true })
+                {
+                    double w = rot ? H : W, h = rot ? W : H;
+                    int moves = -1;
+                    foreach (string corner in new[] { "bl", "br", "tl", "tr" })
+                    {
+                        string[] lines = CropAt(run, corner, rot);
+                        double x0 = corner.EndsWith("r") ? -w : 0, y0 = corner.StartsWith("t") ? -h : 0;
+                        AssertInside(lines, x0, x0 + w, y0, y0 + h);
+                        // 原点只平移，快移和切削一条都不少
+                        int n = lines.Count(l => Regex.IsMatch(l, "^G[0-3].*[XY]"));
+                        if (moves < 0) moves = n;
+                        Assert.True(moves == n, corner + (rot ? " 横放" : " 竖放") + ": " + n + " ≠ " + moves);
+                    }
+                }
+                // 保持原坐标：切削写源坐标（竖放的快移不收进框）
+                AssertInside(CropAt(run, "keep", false).Where(l => !l.StartsWith("G0")).ToArray(), X0, X0 + W, Y0, Y0 + H);
+            }
+        }
 
-            // 横线 y=80 从 x=20 切到 380：进出框都停在框边 x=0 / x=200
+        [Fact]
+        public void CropPage_ClipsAtTheBoxEdge_KeepsFeedToolChangeAndInsideArc()
+        {
+            string[] a, b;
+            using (FormRun run = new FormRun())
+            {
+                run.Open(_src);
+                a = CropAt(run, "bl", false);
+                b = CropAt(run, "bl", true);
+            }
+            // 横线 y=80 从 x=20 切到 380：进出框都停在框边 x=0 / x=200（横放后 Y=200 / Y=0）
             Assert.Contains("G0X0.000Y20.000", a);
-            Assert.Contains("G1X200.000Y20.000", a);
-            Assert.Contains("G0X0.000Y20.000", b);
-            Assert.Contains(b, l => l.StartsWith("G1X200.000Y20.000"));
+            Assert.Contains(a, l => l.StartsWith("G1X200.000Y20.000"));
+            Assert.Contains("G0X20.000Y200.000", b);
+            Assert.Contains(b, l => l.StartsWith("G1X20.000Y0.000"));
             // 斜线 (50,50)→(350,250) 从框底 y=60 进：(65,60) → (5,0)
             Assert.Contains("G0X5.000Y0.000", a);
-            Assert.Contains("G0X5.000Y0.000", b);
+            Assert.Contains("G0X0.000Y195.000", b);
 
-            // 换刀：第二把刀的刀号段在第一把刀的切削之后保留
             foreach (string[] f in new[] { a, b })
             {
+                // 进框后重建的切削回到源文件的进给：没有一条切削按下刀进给 F3000 / F2000 走
+                double feed = 0;
+                foreach (string l in f)
+                {
+                    Match m = Regex.Match(l, "F([0-9]+)");
+                    if (m.Success) feed = double.Parse(m.Groups[1].Value);
+                    if (Regex.IsMatch(l, "^G[1-3].*[XY]")) Assert.True(feed >= 8000, l + " 按 F" + feed + " 走");
+                }
+                // 换刀：第二把刀的刀号段在第一把刀的切削之后保留
                 int t2 = Array.IndexOf(f, "T2");
                 Assert.True(t2 > Head.Length, "T2 丢了");
                 Assert.Equal("G43 H2", f[t2 + 2]);
                 Assert.Contains(f.Take(t2), l => l.StartsWith("G1X"));
+                // 跨框的 G3 不保留为圆弧
+                Assert.DoesNotContain(f, l => l.StartsWith("G3"));
             }
 
-            // 整段在框内的 G2 保留为圆弧，下刀深度先到 -2；跨框的 G3 不保留为圆弧
+            // 整段在框内的 G2 保留为圆弧，下刀深度先到 -2
             int ia = Array.FindIndex(a, l => l.StartsWith("G2"));
             Assert.Equal("G2 X140.000 Y90.000 I50 J0 F9000", a[ia]);
             Assert.Contains("Z-2", a[ia - 1]);
-            Assert.Contains(b, l => l == "G2X140.000Y90.000Z-2.000I50.000J0.000F9000");
-            Assert.DoesNotContain(a, l => l.StartsWith("G3"));
-            Assert.DoesNotContain(b, l => l.StartsWith("G3"));
+            Assert.Contains(b, l => l.StartsWith("G2X90.000Y60.000Z-2.000"));
         }
 
-        // StartCrop 的做法：框、新原点、方向；设备带源文件自己的局部抬刀、下刀和走刀进给
-        CropOptions Options(string corner, bool rotate)
+        // 打开失败（格式不对、文件不存在、没有切削）各有提示；已打开的文件照样能裁
+        [Fact]
+        public void CropPage_FailedOpen_KeepsTheLoadedFileCroppable()
         {
-            NcInfo info = NcEngine.Analyze(_src);
-            DeviceCfg dev = new DeviceCfg();
-            dev.LocalSafeZ = info.LocalSafeZ; dev.PlungeF = info.PlungeF; dev.CutF = info.CutF;
-            return new CropOptions { X0 = X0, Y0 = Y0, W = W, H = H, OriginCorner = corner, Rotate90 = rotate, Device = dev };
+            string empty = Path.Combine(_dir, "空.nc");
+            File.WriteAllLines(empty, new[] { "%", "G0 Z50", "M30", "%" });
+            using (FormRun run = new FormRun())
+            {
+                Button crop = run.Get<Button>("_btnCrop");
+                run.Open(empty);
+                Assert.False(crop.Enabled);
+                run.Open(_src);
+                run.Open(Path.Combine(_dir, "纹样.eng"));
+                run.Open(Path.Combine(_dir, "没有.nc"));
+                run.Open(empty);
+                Assert.Equal(new[] { "肌理裁剪", "不支持的格式", "肌理裁剪", "肌理裁剪" }, run.Titles.ToArray());
+                Assert.Equal("读取失败：", run.Get<Label>("_lblFile").Text);
+                Assert.True(crop.Enabled);
+                AssertInside(CropAt(run, "bl", false), 0, W, 0, H);
+            }
+        }
+
+        // 像用户那样填裁剪页：框按竖放、左下角原点填（源文件从 (10,10) 起，显示坐标 = 源坐标 − 10），
+        // 再选方向和新原点，点「裁剪并生成 NC」，读回新文件
+        static string[] CropAt(FormRun run, string corner, bool rotate)
+        {
+            ComboBox dir = run.Get<ComboBox>("_cmbDir"), origin = run.Get<ComboBox>("_cmbOrigin");
+            dir.SelectedIndex = 0;
+            origin.SelectedIndex = 0;
+            run.Get<NumericUpDown>("_numW").Value = (decimal)W;
+            run.Get<NumericUpDown>("_numH").Value = (decimal)H;
+            run.Get<NumericUpDown>("_numX0").Value = (decimal)(X0 - 10);
+            run.Get<NumericUpDown>("_numY0").Value = (decimal)(Y0 - 10);
+            dir.SelectedIndex = rotate ? 1 : 0;
+            origin.SelectedIndex = Array.IndexOf(new[] { "bl", "br", "tl", "tr", "keep" }, corner);
+            int before = run.Titles.Count;
+            run.Crop();
+            Assert.Equal("裁剪完成", run.Titles[before]);
+            return File.ReadAllLines(Path.Combine(run.Cfg.ResolvedOutputDir, run.Get<TextBox>("_txtName").Text), Gbk);
         }
 
         // 切削和快移行的 X/Y 都在范围内（容差 0.001），至少有一行切削
-        static void AssertInside(string path, double x0, double x1, double y0, double y1)
+        static void AssertInside(string[] lines, double x0, double x1, double y0, double y1)
         {
             int cuts = 0;
-            foreach (string l in File.ReadAllLines(path, Gbk))
+            foreach (string l in lines)
             {
                 if (!Regex.IsMatch(l, "^G[0-3]")) continue;
                 if (Regex.IsMatch(l, "^G[1-3].*[XY]")) cuts++;
@@ -188,7 +221,7 @@ namespace CropArchive.Tests
                 {
                     double v = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
                     bool x = m.Groups[1].Value == "X";
-                    Assert.True(v >= (x ? x0 : y0) - 0.001 && v <= (x ? x1 : y1) + 0.001, Path.GetFileName(path) + ": " + l);
+                    Assert.True(v >= (x ? x0 : y0) - 0.001 && v <= (x ? x1 : y1) + 0.001, l);
                 }
             }
             Assert.True(cuts > 0);
