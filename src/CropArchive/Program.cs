@@ -369,10 +369,10 @@ namespace CropArchive
                 cols = 0; rows = 0;
                 n = pl.Count;
                 double a = 0;
-                foreach (var p in pl) a += p.W * p.H;
-                // Placed area is divided by a single board's area, so when the placements cover
-                // more than one board this ratio can go above 1.
-                used = a / (bw * bh);
+                int boards = 1;
+                foreach (var p in pl) { a += p.W * p.H; if (p.Board + 1 > boards) boards = p.Board + 1; }
+                // 和 CutNc.Build 一样除以零件要用的几张板的面积
+                used = a / (bw * bh * boards);
                 return;
             }
             double pw = _numW == null ? 300 : (double)_numW.Value;

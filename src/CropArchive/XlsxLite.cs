@@ -76,7 +76,7 @@ namespace CropArchive
             catch (Exception ex) { err = ex.Message; return false; }
         }
 
-        // 读第一张表：每行按列位置排成 string[]（中间空的格子补 ""），表头行也在里面
+        // 读第一张表：每行按列位置排成 string[]（空的格子补 ""，至少补到表头的列数），表头行也在里面
         public static bool Read(string path, out List<string[]> rows, out string err)
         {
             rows = new List<string[]>();
@@ -111,6 +111,7 @@ namespace CropArchive
                             else if (t == "inlineStr") v = Text(c.Element(Ns + "is"));
                             vals.Add(v ?? "");
                         }
+                        while (rows.Count > 0 && vals.Count < rows[0].Length) vals.Add("");
                         rows.Add(vals.ToArray());
                     }
                 }

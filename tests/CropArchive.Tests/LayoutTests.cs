@@ -68,70 +68,98 @@ namespace CropArchive.Tests
             }
         }
 
-        // 表格零件：一张板放得下就一个文件；放不下时整文件换板停 M00，按板出的每个文件只有自己那张板
+        // 排版页导入表格（板厚、数量空着的行按 18 厚、1 件）：一张板放得下出一个文件；
+        // 放不下时每张板一个文件，结果卡的利用率按要用的几张板算；板放不下的零件给提示
         [Fact]
-        public void CutNc_Build_OneFileOrOneFilePerBoard()
+        public void LayoutPage_TableParts_OneFileOrOneFilePerBoard()
         {
-            string dir = TempDir();
-            try
+            using (FormRun run = new FormRun())
             {
-                CutOptions o = new CutOptions(); o.ToolDia = 6; o.Gap = 7; o.StepDown = 9.1;
-                List<PartItem> small = new List<PartItem> { Part("1", 600, 400, 3), Part("2", 300, 300, 1), Part("3", 500, 800, 1) };
-                CutResult one = CutNc.Build(small, o, Path.Combine(dir, "one.nc"));
-                Assert.True(one.Ok, one.Error);
-                Assert.Equal(1, one.Boards);
-                Assert.Equal(5, one.Placed);
-                string nc = File.ReadAllText(one.Path);
+                run.Call("SetLayoutMode", true);
+                string outDir = run.Cfg.ResolvedOutputDir;
+                LoadTable(run, new[] { "1", "600", "400", "18", "3" }, new[] { "抽屉", "300", "200" }, new[] { "3", "500", "800", "18", "1" });
+                Assert.StartsWith("已导入 3 种零件，共 5 件", run.Get<Label>("_lblLaySrc").Text);
+                run.Call("GenerateLayoutNc");
+                string nc = File.ReadAllText(Directory.GetFiles(outDir).Single());
                 Assert.Equal(5, Count(nc, "G1Z0.000F"));
                 Assert.DoesNotContain("M00", nc);
                 Assert.Contains("Z-18.100", nc);
-                // 第一件最高的 500×800 放在边距 10 处，刀路在外面让出半个刀径
+                // 第一件最高的 500×800 放在边距 10 处，6 mm 刀的刀路在外面让出半个刀径
                 Assert.Contains("G1X7.000Y7.000", nc);
 
-                List<PartItem> big = new List<PartItem> { Part("大", 1100, 2000, 2) };
-                CutResult all = CutNc.Build(big, o, Path.Combine(dir, "all.nc"));
-                Assert.Equal(2, all.Boards);
-                Assert.Equal(1, Count(File.ReadAllText(all.Path), "M00"));
-                for (int b = 0; b < 2; b++)
+                LoadTable(run, new[] { "大", "1100", "2000", "18", "2" });
+                // 2 × 1100 × 2000 / (2 × 1220 × 2440)
+                string info = run.Get<Label>("_lblLayoutInfo").Text;
+                Assert.Contains("需要 2 张板", info);
+                Assert.EndsWith("板材利用率：73.9%", info);
+                run.Call("GenerateLayoutNc");
+                string[] boards = Directory.GetFiles(outDir, "*_板?.nc");
+                Assert.Equal(2, boards.Length);
+                foreach (string f in boards)
                 {
-                    CutResult r = CutNc.Build(big, o, Path.Combine(dir, "板" + (b + 1) + ".nc"), b);
-                    Assert.True(r.Ok, r.Error);
-                    string t = File.ReadAllText(r.Path);
+                    string t = File.ReadAllText(f);
                     Assert.Equal(1, Count(t, "G1Z0.000F"));
                     Assert.DoesNotContain("M00", t);
                 }
 
-                Assert.False(CutNc.Build(new List<PartItem> { Part("太大", 3000, 3000, 1) }, o, Path.Combine(dir, "x.nc")).Ok);
+                LoadTable(run, new[] { "太大", "3000", "3000" });
+                run.Call("GenerateLayoutNc");
+                Assert.Equal(new[] { "排版完成", "排版完成", "排版" }, run.Titles.ToArray());
+                Assert.Equal(3, Directory.GetFiles(outDir).Length);
             }
-            finally { Directory.Delete(dir, true); }
         }
 
-        // 没导入零件：打开的单块 NC 按板尺寸复制排满，每块按 块尺寸 + 间距 平移
+        // 写一张模板那样的表（空格子不写），像用户那样点「导入表格」选它
+        static void LoadTable(FormRun run, params string[][] rows)
+        {
+            string path = Path.Combine(run.Dir, "parts.xlsx"), err;
+            Assert.True(XlsxLite.Write(path, "排版", new[] { "编号", "宽(mm)", "高(mm)", "板厚(mm)", "数量" }, rows.ToList(), null, out err), err);
+            run.Pick = path;
+            run.Call("LayLoadTable");
+        }
+
+        // 整张表放进一个文件而要几张板时，换板处停 M00（排版页按板分文件，走不到这里）
         [Fact]
-        public void LayoutNc_Build_TilesOpenedNcOverBoard()
+        public void CutNc_Build_AllBoardsInOneFile_StopsBetweenBoards()
         {
             string dir = TempDir();
             try
             {
+                CutOptions o = new CutOptions(); o.ToolDia = 6; o.Gap = 7;
+                CutResult all = CutNc.Build(new List<PartItem> { Part("大", 1100, 2000, 2) }, o, Path.Combine(dir, "all.nc"));
+                Assert.Equal(2, all.Boards);
+                Assert.Equal(1, Count(File.ReadAllText(all.Path), "M00"));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        // 没导入零件：打开的单块 NC 按板尺寸复制排满，每块按 块尺寸 + 间距 平移；刀号、转速取设备卡
+        [Fact]
+        public void LayoutPage_TilesTheOpenedNcOverTheBoard()
+        {
+            using (FormRun run = new FormRun())
+            {
                 StringBuilder sb = new StringBuilder("T1\r\nM03 S18000\r\nG00 Z50\r\nG00 X0 Y0\r\nG01 Z-2 F3000\r\n");
                 for (int y = 0; y <= 100; y += 20) sb.Append("G01 X" + (y % 40 == 0 ? 100 : 0) + " Y" + y + " F8000\r\nG01 Y" + Math.Min(100, y + 20) + "\r\n");
                 sb.Append("G00 Z50\r\nM30\r\n");
-                string src = Path.Combine(dir, "src.nc"), dst = Path.Combine(dir, "out.nc");
+                string src = Path.Combine(run.Dir, "块.nc");
                 File.WriteAllText(src, sb.ToString());
-
-                LayoutResult r = LayoutNc.Build(src, dst, 100, 100, 300, 250, 10, 0, "3", "16000", 40, "", "");
-                Assert.True(r.Ok, r.Error);
-                Assert.Equal(2, r.Cols);
-                Assert.Equal(2, r.Rows);
-                Assert.Equal(4, r.Count);
+                run.Open(src);
+                run.Call("SetLayoutMode", true);
+                run.Get<TextBox>("_dvTool").Text = "3";
+                run.Get<TextBox>("_dvSpindle").Text = "16000";
+                run.Call("GenerateLayoutNc");
+                Assert.Equal(new[] { "排版完成" }, run.Titles.ToArray());
+                // 块 100×100，间距 7：(1220+7)/107 = 11 列，(2440+7)/107 = 22 行
+                string dst = Directory.GetFiles(run.Cfg.ResolvedOutputDir).Single();
+                Assert.EndsWith("_100x100_242块.nc", dst);
                 NcInfo info = NcEngine.Analyze(dst);
                 Assert.Equal(0, info.MinX, 3);
-                Assert.Equal(210, info.MaxX, 3);
-                Assert.Equal(210, info.MaxY, 3);
+                Assert.Equal(10 * 107 + 100, info.MaxX, 3);
+                Assert.Equal(21 * 107 + 100, info.MaxY, 3);
                 string t = File.ReadAllText(dst);
                 Assert.Contains("T3", t);
                 Assert.Contains("S16000", t);
-                Assert.False(File.Exists(dst + ".piece.tmp"));
                 // 块与块之间不能在切深处快移
                 double z = 0;
                 foreach (string ln in File.ReadAllLines(dst))
@@ -141,7 +169,6 @@ namespace CropArchive.Tests
                     if (mz.Success) z = double.Parse(mz.Groups[1].Value, CultureInfo.InvariantCulture);
                 }
             }
-            finally { Directory.Delete(dir, true); }
         }
 
         static void Poly(StringBuilder sb, params double[] xy)
@@ -212,7 +239,8 @@ namespace CropArchive.Tests
                 Assert.Equal(3, back.Count);
                 Assert.Equal(header, back[0]);
                 Assert.Equal(rows[0], back[1]);
-                Assert.Equal(new[] { "柜门 <A&B>", "", "", "18" }, back[2]);
+                // 行尾空着的格子也补到表头的列数
+                Assert.Equal(rows[1], back[2]);
                 using (ZipArchive z = ZipFile.OpenRead(path))
                 using (StreamReader sr = new StreamReader(z.GetEntry("xl/worksheets/sheet1.xml").Open()))
                     Assert.Contains("<col min=\"1\" max=\"1\" width=\"16\" customWidth=\"1\"/>", sr.ReadToEnd());
