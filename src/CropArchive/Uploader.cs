@@ -9,7 +9,7 @@ using TextureLib;
 
 namespace CropArchive
 {
-    // 后台存档：裁剪过的源 NC 连同裁剪参数、客户名、机器码上传到 Config.ServerBase。
+    // 后台存档：裁剪过的源 NC 连同裁剪参数和结果、客户名、机器码上传到 Config.ServerBase。
     // 协议（HTTP + JSON，回复里都带 AllowUpload）：
     //   GET  /api/ping                                  → {Ok, Name, AllowUpload}
     //   POST /api/token     {Machine, Customer}          → {Ok, Token, Expire, AllowUpload}
@@ -78,7 +78,7 @@ namespace CropArchive
             });
         }
 
-        // 裁剪成功后排队：源文件 + 裁剪框、原点、方向、客户名、机器码
+        // 裁剪成功后排队：源文件 + 裁剪框、原点、方向、裁剪结果（行数、刀路块、包络、核对）、客户名、机器码
         public void AddFromCrop(string src, CropResult r, CropOptions o)
         {
             if (!_cfg.UploadEnabled) return;
@@ -90,6 +90,9 @@ namespace CropArchive
                 { "File", Path.GetFileName(src) }, { "Size", it.Size },
                 { "X0", o.X0 }, { "Y0", o.Y0 }, { "W", o.W }, { "H", o.H },
                 { "OriginCorner", o.OriginCorner }, { "Rotate90", o.Rotate90 },
+                { "LinesIn", r.LinesIn }, { "LinesOut", r.LinesOut }, { "Paths", r.Paths },
+                { "MinX", r.MinX }, { "MaxX", r.MaxX }, { "MinY", r.MinY }, { "MaxY", r.MaxY }, { "MinZ", r.MinZ }, { "MaxZ", r.MaxZ },
+                { "VerifyMessage", r.VerifyMessage },
                 { "Customer", _cfg.CustomerName }, { "Machine", _cfg.MachineCode },
                 { "Time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }
             });

@@ -1,4 +1,8 @@
+using System;
+using System.Drawing;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using CropArchive;
 using Xunit;
 
@@ -9,30 +13,51 @@ namespace CropArchive.Tests
 {
     public class ConfigTests
     {
+        // 像 Program.Main 那样从 config.json 起主窗体：用上次的窗口尺寸和裁剪宽度；关窗写回新尺寸，别的字段照旧
         [Fact]
-        public void SaveThenLoad_KeepsDeviceAndWindowFields()
+        public void Start_ReadsConfigJson_WritesWindowSizeBackOnClose()
         {
-            string path = Path.Combine(Config.BaseDir, "config.json");
-            string old = File.Exists(path) ? File.ReadAllText(path) : null;
-            try
+            using (FormRun run = new FormRun("{\"WindowW\":1200,\"WindowH\":900,\"LastCropW\":\"250\",\"Device\":{\"ToolNo\":\"5\",\"CutF\":8000,\"HeadTemplate\":\"T{T}\\r\\nM03 S{S}\"}}"))
             {
-                Config c = Config.Load();
-                c.WindowW = 1234; c.WindowH = 777;
-                c.Device.ToolNo = "5"; c.Device.CutF = 8000; c.Device.Rotate90 = true;
-                c.Device.HeadTemplate = "T{T}\r\nM03 S{S}";
-                c.Save();
+                Assert.Equal(new Size(1200, 900), run.Form.Size);
+                Assert.Equal(250, run.Get<NumericUpDown>("_numW").Value);
+                run.Form.Show();
+                run.Form.Size = new Size(1100, 800);
+                run.Form.Close();
 
-                Config d = Config.Load();
-                Assert.Equal(1234, d.WindowW);
-                Assert.Equal(777, d.WindowH);
-                Assert.Equal("5", d.Device.ToolNo);
-                Assert.Equal(8000, d.Device.CutF);
-                Assert.True(d.Device.Rotate90);
-                Assert.Equal("T{T}\r\nM03 S{S}", d.Device.HeadTemplate);
+                Config c = Config.Load();
+                Assert.Equal(new[] { 1100, 800 }, new[] { c.WindowW, c.WindowH });
+                Assert.Equal("250", c.LastCropW);
+                Assert.Equal("5", c.Device.ToolNo);
+                Assert.Equal(8000, c.Device.CutF);
+                Assert.Equal("T{T}\r\nM03 S{S}", c.Device.HeadTemplate);
             }
-            finally
+        }
+
+        // 设置：输出目录建不出来就提示、不存；建得出来就连同「自动打开输出目录」存进 config.json
+        [Fact]
+        public void Settings_SavesOutputDirAndAutoOpen_RefusesUncreatableDir()
+        {
+            using (FormRun run = new FormRun("{}"))
+            using (SettingsForm f = new SettingsForm(run.Cfg, run.Get<Uploader>("_up")))
             {
-                if (old == null) File.Delete(path); else File.WriteAllText(path, old);
+                Func<string, object> field = n => typeof(SettingsForm).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+                Action save = () => typeof(SettingsForm).GetMethod("SaveAndClose", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, null);
+                string file = Path.Combine(run.Dir, "文件"), dir = Path.Combine(run.Dir, "输出");
+                File.WriteAllText(file, "");
+                ((TextBox)field("_txtOut")).Text = Path.Combine(file, "子目录");
+                ((CheckBox)field("_chkAutoOpen")).Checked = true;
+                save();
+                Assert.Equal(new[] { "设置" }, run.Titles.ToArray());
+                Assert.False(Config.Load().AutoOpenOutput);
+
+                ((TextBox)field("_txtOut")).Text = dir;
+                save();
+                Assert.Equal(DialogResult.OK, f.DialogResult);
+                Assert.True(Directory.Exists(dir));
+                Config c = Config.Load();
+                Assert.Equal(dir, c.OutputDir);
+                Assert.True(c.AutoOpenOutput);
             }
         }
     }

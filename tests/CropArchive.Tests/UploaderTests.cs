@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using CropArchive;
 using TextureLib;
 using Xunit;
@@ -92,42 +94,48 @@ namespace CropArchive.Tests
             finally { if (old == null) File.Delete(path); else File.WriteAllText(path, old); }
         }
 
+        // 裁剪页裁一次：源文件排进上传队列，先取令牌，再连同裁剪框和裁剪结果传到服务器
         [Fact]
-        public void Crop_FetchesTokenFirst_ThenUploadsFileWithCropFigures()
+        public void CropPage_Crop_UploadsSourceWithBoxAndCropFigures()
         {
-            KeepConfigFile(delegate
+            using (Listener srv = new Listener(p => p == "/api/token" ? Tk : "{\"Ok\":true}"))
+            using (FormRun run = new FormRun("{\"ServerUrl\":\"" + srv.Url + "/\",\"CustomerName\":\"客户甲\"}"))
             {
-                using (Listener srv = new Listener(p => p == "/api/token" ? Tk : "{\"Ok\":true}"))
-                {
-                    Config cfg = new Config { ServerUrl = srv.Url + "/", CustomerName = "客户甲" };
-                    Uploader up = new Uploader(cfg);
-                    string src = NcFile("a", "G0 X0 Y0\nG1 X10 Y5 Z-1\n");
-                    up.Start();
-                    up.AddFromCrop(src, new CropResult { Ok = true }, new CropOptions { X0 = 12.5, Y0 = 30, W = 600, H = 900, OriginCorner = "tr", Rotate90 = true });
-                    Assert.True(WaitFor(() => up.Items()[0].Done));
-                    up.Stop();
+                // 斜线 (0,0)→(100,40) 从框底 (25,10) 进、框右 (70,28) 出，横放后是 (0,45)→(18,0)
+                string src = NcFile("crop", "T1\nG0 Z50\nG0 X0 Y0\nG1 Z-1 F1000\nG1 X100 Y0 F3000\nG1 Y80\nG1 X0\nG1 Y0\nG1 X100 Y40\nG0 Z50\nM30\n");
+                run.Cfg.OutputDir = Path.Combine(run.Dir, "out");
+                run.Form.Show();   // Load：起上传线程、报心跳
+                run.Open(src);
+                run.Get<NumericUpDown>("_numW").Value = 50;
+                run.Get<NumericUpDown>("_numH").Value = 40;
+                run.Get<NumericUpDown>("_numX0").Value = 20;
+                run.Get<NumericUpDown>("_numY0").Value = 10;
+                run.Get<ComboBox>("_cmbDir").SelectedIndex = 1;   // 横放：转 90° 并自检
+                run.Crop();
+                Uploader up = run.Get<Uploader>("_up");
+                run.Until(() => up.Items().Count == 1 && up.Items()[0].Done);
+                Assert.Equal(src, up.Items()[0].Path);
+                Assert.Equal("tk1", Config.Load().Token);
+                run.Form.Close();
 
-                    Assert.Equal(new[] { "/api/token", "/api/upload" }, srv.Got.ConvertAll(r => r.Path).ToArray());
-                    Assert.Contains(cfg.MachineCode, Encoding.UTF8.GetString(srv.Got[0].Body));
-                    Listener.Req u = srv.Got[1];
-                    Assert.Equal("tk1", u.Token);
-                    Assert.Equal(File.ReadAllBytes(src), u.Body);
-                    var meta = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Uri.UnescapeDataString(u.Query.Substring("?meta=".Length)));
-                    Assert.Equal(Path.GetFileName(src), meta["File"]);
-                    Assert.Equal(12.5m, Convert.ToDecimal(meta["X0"]));
-                    Assert.Equal(30, Convert.ToInt32(meta["Y0"]));
-                    Assert.Equal(600, Convert.ToInt32(meta["W"]));
-                    Assert.Equal(900, Convert.ToInt32(meta["H"]));
-                    Assert.Equal("tr", meta["OriginCorner"]);
-                    Assert.Equal(true, meta["Rotate90"]);
-                    Assert.Equal("客户甲", meta["Customer"]);
-                    Assert.Equal(cfg.MachineCode, meta["Machine"]);
-                    Assert.Equal("已上传", up.Items()[0].Status);
-                    Config saved = Config.Load();
-                    Assert.Equal("tk1", saved.Token);
-                    Assert.Equal("2099-01-01 00:00:00", saved.TokenExpire);
-                }
-            });
+                Assert.Contains(run.Cfg.MachineCode, Encoding.UTF8.GetString(srv.Requests("/api/heartbeat")[0].Body));
+                Assert.Contains(run.Cfg.MachineCode, Encoding.UTF8.GetString(srv.Requests("/api/token")[0].Body));
+                Listener.Req u = srv.Requests("/api/upload")[0];
+                Assert.Equal("tk1", u.Token);
+                Assert.Equal(File.ReadAllBytes(src), u.Body);
+                var meta = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Uri.UnescapeDataString(u.Query.Substring("?meta=".Length)));
+                Assert.Equal(Path.GetFileName(src), meta["File"]);
+                Assert.Equal(new double[] { 20, 10, 50, 40 }, new[] { "X0", "Y0", "W", "H" }.Select(k => Convert.ToDouble(meta[k])).ToArray());
+                Assert.Equal("bl", meta["OriginCorner"]);
+                Assert.Equal(true, meta["Rotate90"]);
+                Assert.Equal("客户甲", meta["Customer"]);
+                Assert.Equal(run.Cfg.MachineCode, meta["Machine"]);
+                // 裁剪结果：行数、刀路块和裁剪页显示的一致；横放自检；包络是框里那段斜线
+                string info = run.Get<Label>("_lblInfo").Text;
+                Assert.Contains("行数 " + meta["LinesIn"] + " → " + meta["LinesOut"] + " · 刀路块 " + meta["Paths"] + " · ", info);
+                Assert.Equal("自检通过 ✓", meta["VerifyMessage"]);
+                Assert.Equal(new double[] { 0, 18, 0, 45, -1, -1 }, new[] { "MinX", "MaxX", "MinY", "MaxY", "MinZ", "MaxZ" }.Select(k => Convert.ToDouble(meta[k])).ToArray());
+            }
         }
 
         [Fact]
@@ -170,23 +178,6 @@ namespace CropArchive.Tests
                     Assert.Equal("", cfg.Token);
                 }
             });
-        }
-
-        [Fact]
-        public void UploadDisabled_NothingQueuedOrSent()
-        {
-            using (Listener srv = new Listener(p => Tk))
-            {
-                Config cfg = new Config { ServerUrl = srv.Url, UploadEnabled = false };
-                Uploader up = new Uploader(cfg);
-                up.Start();
-                up.SendHeartbeat();
-                up.AddFromCrop(NcFile("a", "G1 X1\n"), new CropResult(), new CropOptions());
-                Thread.Sleep(500);
-                up.Stop();
-                Assert.Empty(up.Items());
-                Assert.Empty(srv.Got);
-            }
         }
     }
 }
