@@ -413,7 +413,7 @@ namespace CropArchive
             List<Pt> path = o.Climb ? cw : ccw;
             // An unrecognised or null corner gives index 0, which is the first point of the chosen
             // direction list (bl).
-            int start = CornerIndex(o.StartCorner);
+            int start = path.IndexOf(ccw[CornerIndex(o.StartCorner)]);   // CornerIndex 按逆时针表的顺序，到所走方向的表里找这个角
             var closed = new List<Pt>();
             for (int i = 0; i < 4; i++) closed.Add(path[(start + i) % 4]);
             // The first point is repeated at the end, so the list has 5 points for 4 edges.
@@ -488,10 +488,9 @@ namespace CropArchive
                 bool cutF = false;
                 for (int i = 1; i < down.Count; i++)
                 {
-                    bool isLast = i == down.Count - 1;
                     string line = "G1X" + N(down[i].X) + "Y" + N(down[i].Y);
-                    // Z appears only on the last ramp point.
-                    if (isLast) line += "Z" + N(cutZ);
+                    // 每点的 Z 按走过的长度下降，拐角的坡也保持 10°
+                    line += "Z" + N(prevCutZ + (cutZ - prevCutZ) * LoopLength(down.GetRange(0, i + 1)) / tabH);
                     // Feed is modal, so it is written only on the first cutting move of each pass.
                     // Plunge moves use PlungeF instead.
                     if (!cutF) { line += "F" + F(o.CutF); cutF = true; }

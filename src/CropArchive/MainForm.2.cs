@@ -89,13 +89,13 @@ namespace CropArchive
                 nc = File.ReadAllText(outPath, Encoding.GetEncoding(936));
                 // These counts come from the file as re-read after any origin or rotation rewrite,
                 // so they describe what is on disk. Splitting on '\n' leaves a trailing '\r', so a
-                // line holding only "\r" still counts as non-empty. Only lines starting exactly
-                // "G1Z" (ordinal, case-sensitive) count as plunges; "G1 Z" does not.
+                // line holding only "\r" still counts as non-empty. 每刀只有下坡第一行带切削进给 F，
+                // 数这种 G1X 行就是刀数。
                 int nonEmpty = 0, plunges = 0;
                 foreach (var l in nc.Split('\n'))
                 {
                     if (l.Length > 0) nonEmpty++;
-                    if (l.StartsWith("G1Z", StringComparison.Ordinal)) plunges++;
+                    if (l.StartsWith("G1X", StringComparison.Ordinal) && l.Contains("F")) plunges++;
                 }
 
                 // The shown cut depth is thickness plus 0.1, e.g. 18 mm prints "Z-18.100". The "Z
@@ -106,7 +106,7 @@ namespace CropArchive
                     "\r\n板厚 " + opt.Thick + " mm · 每刀 " + opt.StepDown + " mm · 共 " + plunges + " 刀 · 切到 Z-" + (opt.Thick + 0.1).ToString("0.000") +
                     "\r\n（Z 是负数：刀要对板材表面，或 Z 轴偏置 +" + opt.Thick.ToString("0.##") + "）" +
                     "\r\n刀号 T" + opt.ToolNo + " · " + (opt.Climb ? "顺铣" : "逆铣") +
-                    " · 下刀点 " + (_pwStart.SelectedIndex == 0 ? "左下" : _pwStart.SelectedIndex == 1 ? "右下" : _pwStart.SelectedIndex == 2 ? "左上" : "右上") +
+                    " · 下刀点 " + (_pwStart.SelectedIndex == 0 ? "左下" : _pwStart.SelectedIndex == 1 ? "右下" : _pwStart.SelectedIndex == 2 ? "左上" : _pwStart.SelectedIndex == 3 ? "右上" : "指定点") +
                     " · 行数 " + nonEmpty +
                     "\r\n\r\n文件位置：" + outPath +
                     "\r\n\r\n是否打开所在文件夹？";

@@ -79,7 +79,7 @@ namespace CropArchive
             if (_cfg.Device != null) _cfg.Device.ToolNo = tool;
         }
 
-        // 刀号 / 主轴变了 → 把程序头尾里对应的数字改过来（行顺序不用跟模板一样）
+        // 刀号 / 主轴 / 安全高度变了 → 把程序头尾里对应的数字改过来（行顺序不用跟模板一样）
         private void RefreshHeadTailBoxes()
         {
             if (_dvHead == null || _dvTail == null) return;
@@ -87,22 +87,24 @@ namespace CropArchive
             // "18000".
             string tool = _dvTool != null && _dvTool.Text.Trim().Length > 0 ? _dvTool.Text.Trim() : "1";
             string sp = _dvSpindle != null && _dvSpindle.Text.Trim().Length > 0 ? _dvSpindle.Text.Trim() : "18000";
-            // Setting Text fires TextChanged, which calls SyncToolFromProgram. The tool written
-            // here already equals _dvTool, so that call stops at the no-change check.
-            _dvHead.Text = RewriteProgramNumbers(_dvHead.Text, tool, sp);
-            _dvTail.Text = RewriteProgramNumbers(_dvTail.Text, tool, sp);
+            // 写头尾时举起 _dvToolSyncing：刀号框清空时头里写的是 T1，这个 1 不能再同步回刀号框
+            _dvToolSyncing = true;
+            _dvHead.Text = RewriteProgramNumbers(_dvHead.Text, tool, sp, _dvSafeZ.Value.ToString("F3"));
+            _dvTail.Text = RewriteProgramNumbers(_dvTail.Text, tool, sp, _dvSafeZ.Value.ToString("F3"));
+            _dvToolSyncing = false;
             // The rewritten texts become the new baselines.
             _dvHeadBase = _dvHead.Text;
             _dvTailBase = _dvTail.Text;
         }
 
         /// <summary>
-        /// Rewrites only numbers anchored at a line start: T&lt;n&gt;, M3/M03 S&lt;n&gt; and G43
-        /// H&lt;n&gt;. Matches are case-sensitive and mid-line occurrences are untouched. For
-        /// example, "  M03 S12000" with spindle "18000" becomes "  M03 S18000". Output lines are
-        /// always joined with CRLF, even if the input used bare LF.
+        /// Rewrites only numbers anchored at a line start: T&lt;n&gt;, M3/M03 S&lt;n&gt;, G43
+        /// H&lt;n&gt; and a whole "G0/G00 Z&lt;n&gt;" line (安全高度). Matches are case-sensitive
+        /// and mid-line occurrences are untouched. For example, "  M03 S12000" with spindle
+        /// "18000" becomes "  M03 S18000". Output lines are always joined with CRLF, even if the
+        /// input used bare LF.
         /// </summary>
-        private static string RewriteProgramNumbers(string text, string tool, string spindle)
+        private static string RewriteProgramNumbers(string text, string tool, string spindle, string safeZ)
         {
             if (string.IsNullOrEmpty(text)) return text;
             string[] lines = text.Replace("\r\n", "\n").Split('\n');
@@ -115,6 +117,7 @@ namespace CropArchive
                 t = Regex.Replace(t, @"^(\s*T)\d+", "${1}" + tool);
                 t = Regex.Replace(t, @"^(\s*M0?3\s*S)\d+", "${1}" + spindle);
                 t = Regex.Replace(t, @"^(\s*G43\s*H)\d+", "${1}" + tool);
+                t = Regex.Replace(t, @"^(\s*G00? Z)[\d.]+\s*$", "${1}" + safeZ);
                 lines[i] = t;
             }
             return string.Join("\r\n", lines);

@@ -615,6 +615,7 @@ namespace CropArchive
             _dvSafeZ = Ui.Num(60, 500, 1, 112);
             _dvSafeZ.Location = new Point(64, 30);
             _dvSafeZ.Minimum = 0; _dvSafeZ.Maximum = 400;
+            _dvSafeZ.ValueChanged += delegate { RefreshHeadTailBoxes(); };
             gH.Controls.Add(_dvSafeZ);
             gH.Controls.Add(Ui.CardLblAt("下刀高度", 186, 34, 56));
             _dvLocalZ = Ui.Num(10, 400, 1, 112);

@@ -225,9 +225,9 @@ namespace TextureLib
                     bool headerConsumed = false;
                     for (int i3 = 1; i3 < e1.Count; i3++)
                     {
-                        bool last = i3 == e1.Count - 1;
                         string line = "G1X" + Num(e1[i3].X) + "Y" + Num(e1[i3].Y);
-                        if (last) line += "Z" + Num(delta);
+                        // 每点的 Z 按走过的长度下降，拐角的坡也保持 10°
+                        line += "Z" + Num(prevCut + (delta - prevCut) * Perimeter(e1.GetRange(0, i3 + 1)) / step);
                         // Feed is modal, so F is written only on the first cutting move of each
                         // pass.
                         if (!headerConsumed) { line += "F" + Int(o.CutF); headerConsumed = true; }

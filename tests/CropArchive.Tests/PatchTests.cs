@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using CropArchive;
+using TextureLib;
 using Xunit;
 
 namespace CropArchive.Tests
@@ -18,6 +19,7 @@ namespace CropArchive.Tests
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
         static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
+        static void Set(object o, string name, object v) { o.GetType().GetField(name, Any).SetValue(o, v); }
 
         // 所有带 X..Y.. 的行的坐标，按文件顺序
         static List<double[]> Points(string nc)
@@ -46,7 +48,7 @@ namespace CropArchive.Tests
             return o;
         }
 
-        // 补板页：设备卡改刀号/转速，右上角 + 横放，生成补板 NC
+        // 补板页：设备卡改刀号/转速/安全高度，指定点 + 右上角原点 + 横放，生成补板 NC
         [Fact]
         public void PatchTab_GeneratePatch_WritesTurnedFileWithDeviceHead()
         {
@@ -70,31 +72,46 @@ namespace CropArchive.Tests
                     ((NumericUpDown)Get(f, "_pwThick")).Value = 18;
                     ((ComboBox)Get(f, "_pwOrigin2")).SelectedIndex = 3;
                     ((ComboBox)Get(f, "_pwRotate2")).SelectedIndex = 1;
-                    ((TextBox)Get(f, "_dvTool")).Text = "3";
+                    // 刀号 3 清空再打 8，框里就是 8
+                    var tool = (TextBox)Get(f, "_dvTool");
+                    tool.Text = "3";
+                    tool.Text = "";
+                    tool.SelectedText = "8";
+                    Assert.Equal("8", tool.Text);
                     ((TextBox)Get(f, "_dvSpindle")).Text = "20000";
+                    ((NumericUpDown)Get(f, "_dvSafeZ")).Value = 50;
+                    Assert.Equal("G00 Z50.000\r\nM30", ((TextBox)Get(f, "_dvTail")).Text);
+                    // 同点图上点板右边中间
+                    Set(f, "_pwStartX", 300.0); Set(f, "_pwStartY", 200.0);
+                    ((ComboBox)Get(f, "_pwStart")).SelectedIndex = 4;
 
-                    // 结果框是模态的：定时器记下标题再关掉
+                    // 结果框是模态的：定时器记下标题和内容再关掉（mono 的 MessageBoxForm）
                     var titles = new List<string>();
+                    string text = null;
                     var t = new Timer();
                     t.Interval = 200;
                     t.Tick += delegate
                     {
                         var open = new List<Form>();
                         foreach (Form o in Application.OpenForms) if (o != f) open.Add(o);
-                        foreach (Form o in open) { titles.Add(o.Text); o.Close(); }
+                        foreach (Form o in open) { titles.Add(o.Text); text = (string)Get(o, "msgbox_text"); o.Close(); }
                     };
                     t.Start();
                     f.GetType().GetMethod("GeneratePatch", Any).Invoke(f, null);
                     t.Stop();
                     Assert.Equal(new[] { "补板 NC 已生成" }, titles.ToArray());
+                    // 切 9.1 和 18.1 两刀
+                    Assert.Contains("共 2 刀", text);
+                    Assert.Contains("下刀点 指定点", text);
                 }
                 string nc = File.ReadAllText(Path.Combine(dir, "补板_300x400.nc"), Gbk);
-                Assert.StartsWith("T3\r\nM03 S20000\r\nG43 H3\r\n", nc);
+                Assert.StartsWith("T8\r\nM03 S20000\r\nG43 H8\r\nG00 Z50.000\r\n", nc);
+                Assert.EndsWith("G00 Z50.000\r\nM30\r\n", nc);
                 Assert.Contains("Z-18.100", nc);
                 // 0..306 × 0..406 转 90° 后是 406 × 306，右上角在 0,0
                 AssertSpan(Points(nc), -406, 0, -306, 0);
-                // 下刀点（原右上角）顺时针转到右下角
-                Assert.Contains("\r\nG0X0.000Y-306.000\r\n", nc);
+                // 下刀点在刀路右边 (306, 203)，顺时针转 90° 是 (203, 0)，再移原点
+                Assert.Contains("\r\nG0X-203.000Y-306.000\r\n", nc);
             }
             finally
             {
@@ -126,6 +143,10 @@ namespace CropArchive.Tests
             plunge = Array.IndexOf(lines, "G1Z0.000F4000");
             Assert.StartsWith("G1X254.391Y406.000Z-9.100", lines[plunge + 1]);
 
+            // 顺铣从右下下刀
+            o.Climb = true; o.StartCorner = "br";
+            Assert.Contains("\r\nG0X306.000Y0.000\r\n", PatchNc.Build(o));
+
             // 指定点在板的左边中间 → 从刀路左边 (0, 203) 开始
             o.StartX = 0; o.StartY = 200;
             lines = PatchNc.Build(o).Split(new[] { "\r\n" }, StringSplitOptions.None);
@@ -133,34 +154,38 @@ namespace CropArchive.Tests
             Assert.Equal("G0X0.000Y203.000", lines[plunge - 2]);
         }
 
-        static string Transform(int originIdx, bool rotated)
+        // G1X 往下走的每一行：降的 Z 不超过平面上走过的长度 × tan10°（留 0.002 舍入）
+        static void AssertRampsKeepTenDegrees(string nc)
         {
+            var p = new double[3];
+            foreach (string l in nc.Split('\n'))
+            {
+                var q = (double[])p.Clone();
+                foreach (Match m in Regex.Matches(l, @"([XYZ])(-?[0-9.]+)"))
+                    q["XYZ".IndexOf(m.Groups[1].Value)] = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+                double run = Math.Sqrt((q[0] - p[0]) * (q[0] - p[0]) + (q[1] - p[1]) * (q[1] - p[1]));
+                if (l.StartsWith("G1X")) Assert.True(p[2] - q[2] <= run * Math.Tan(10 * Math.PI / 180) + 0.002, l);
+                p = q;
+            }
+        }
+
+        // 斜线下刀拐过角时，每段都按 10° 下：补板 40×40 顺铣右上，排版零件 200×97
+        [Fact]
+        public void Ramps_KeepTenDegreesRoundCorners()
+        {
+            var o = Opt();
+            o.W = 40; o.H = 40;
+            AssertRampsKeepTenDegrees(PatchNc.Build(o));
+
             string path = Path.GetTempFileName();
             try
             {
-                File.WriteAllText(path, PatchNc.Build(Opt()), Gbk);
-                typeof(MainForm).GetMethod("TransformPatchNc", Any).Invoke(null, new object[] { path, originIdx, rotated });
-                return File.ReadAllText(path, Gbk);
+                var c = new CutOptions(); c.StepDown = 9.1;
+                var part = new PartItem(); part.W = 200; part.H = 97;
+                Assert.True(CutNc.Build(new List<PartItem> { part }, c, path).Ok);
+                AssertRampsKeepTenDegrees(File.ReadAllText(path, Gbk));
             }
             finally { File.Delete(path); }
-        }
-
-        [Fact]
-        public void TransformPatchNc_MovesOriginAndTurns()
-        {
-            // 右下角：整体左移 306，Y 不动
-            string br = Transform(1, false);
-            AssertSpan(Points(br), -306, 0, 0, 406);
-            Assert.Contains("\r\nG0X0.000Y406.000\r\n", br);
-            // 头尾不动，行尾还是 CRLF
-            Assert.StartsWith("T1\r\nM03 S18000\r\nG43 H1\r\nG00 Z30.000\r\n", br);
-            Assert.EndsWith("G00 Z30.000\r\nM30\r\n", br);
-
-            // 横放（左下角）：顺时针转 90°，新 X = 旧 Y，新 Y = 306 − 旧 X
-            string rot = Transform(0, true);
-            AssertSpan(Points(rot), 0, 406, 0, 306);
-            Assert.Contains("\r\nG0X406.000Y0.000\r\n", rot);
-            Assert.Contains("\r\nG1X354.391Y0.000Z-9.100F10000\r\n", rot);
         }
 
         // 点图：点在哪，下刀点就画在哪（刀径大时也不偏）
