@@ -184,7 +184,7 @@ namespace CropArchive.Tests
                 run.Open(Path.Combine(_dir, "没有.nc"));
                 run.Open(empty);
                 Assert.Equal(new[] { "肌理裁剪", "不支持的格式", "肌理裁剪", "肌理裁剪" }, run.Titles.ToArray());
-                Assert.Equal("读取失败：", run.Get<Label>("_lblFile").Text);
+                Assert.Contains("没有识别到切削指令", run.Texts[3]);
                 Assert.True(crop.Enabled);
                 AssertInside(CropAt(run, "bl", false), 0, W, 0, H);
             }

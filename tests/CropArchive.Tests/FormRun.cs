@@ -10,7 +10,7 @@ using CropArchive;
 namespace CropArchive.Tests
 {
     // 像程序那样驱动主窗体：exe 旁边的 config.json（测完还原）、界面线程的同步上下文，
-    // 后台任务的续体靠 DoEvents 跑完；弹出的消息框记下标题再关掉
+    // 后台任务的续体靠 DoEvents 跑完；弹出的消息框记下标题和正文再关掉
     sealed class FormRun : IDisposable
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
@@ -18,7 +18,7 @@ namespace CropArchive.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "formrun_" + Guid.NewGuid().ToString("N"));
         public readonly Config Cfg;
         public readonly MainForm Form;
-        public readonly List<string> Titles = new List<string>();
+        public readonly List<string> Titles = new List<string>(), Texts = new List<string>();
         // 下一个打开文件的对话框：文件名框填这个再点「打开」（null 就关掉，等于取消）
         public string Pick;
         readonly string _cfgPath = Path.Combine(Config.BaseDir, "config.json"), _oldCfg;
@@ -45,6 +45,8 @@ namespace CropArchive.Tests
                     ComboBox name = o.Controls.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
                     if (Pick != null && name != null) { name.Text = Pick; Pick = null; ((Button)o.AcceptButton).PerformClick(); continue; }
                     Titles.Add(o.Text);
+                    FieldInfo text = o.GetType().GetField("msgbox_text", Any);   // mono 的 MessageBoxForm 把正文放在这里
+                    Texts.Add(text == null ? "" : (string)text.GetValue(o));
                     o.Close();
                 }
             };

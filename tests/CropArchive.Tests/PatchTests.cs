@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -18,7 +19,6 @@ namespace CropArchive.Tests
         static readonly Encoding Gbk = Encoding.GetEncoding(936);
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
-        static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
         static void Set(object o, string name, object v) { o.GetType().GetField(name, Any).SetValue(o, v); }
 
         // 所有带 X..Y.. 的行的坐标，按文件顺序
@@ -52,72 +52,47 @@ namespace CropArchive.Tests
         [Fact]
         public void PatchTab_GeneratePatch_WritesTurnedFileWithDeviceHead()
         {
-            string cfgPath = Path.Combine(Config.BaseDir, "config.json");
-            string oldCfg = File.Exists(cfgPath) ? File.ReadAllText(cfgPath) : null;
-            string dir = Path.Combine(Path.GetTempPath(), "patch-test-" + Guid.NewGuid().ToString("N"));
-            var cfg = new Config();
-            cfg.OutputDir = dir;
-            try
+            string nc;
+            using (FormRun run = new FormRun())
             {
-                using (var f = new MainForm(cfg))
-                {
-                    // 窗体没显示，PerformClick 不触发：直接走按钮的 OnClick
-                    typeof(Control).GetMethod("OnClick", Any).Invoke(Get(f, "_tabPatch"), new object[] { EventArgs.Empty });
-                    Assert.True((bool)Get(f, "_patchMode"));
-                    Assert.Same(Get(f, "_patchScroll"), ((Control)Get(f, "_devCard")).Parent);
-                    Assert.Contains(dir, ((Label)Get(f, "_lblFile")).Text);
+                // 窗体没显示，PerformClick 不触发：直接走按钮的 OnClick
+                typeof(Control).GetMethod("OnClick", Any).Invoke(run.Get("_tabPatch"), new object[] { EventArgs.Empty });
+                Assert.True(run.Get<bool>("_patchMode"));
+                Assert.Same(run.Get("_patchScroll"), run.Get<Control>("_devCard").Parent);
+                Assert.Contains(run.Cfg.ResolvedOutputDir, run.Get<Label>("_lblFile").Text);
 
-                    ((NumericUpDown)Get(f, "_pwW")).Value = 300;
-                    ((NumericUpDown)Get(f, "_pwH")).Value = 400;
-                    ((NumericUpDown)Get(f, "_pwThick")).Value = 18;
-                    ((ComboBox)Get(f, "_pwOrigin2")).SelectedIndex = 3;
-                    ((ComboBox)Get(f, "_pwRotate2")).SelectedIndex = 1;
-                    // 刀号 3 清空再打 8，框里就是 8
-                    var tool = (TextBox)Get(f, "_dvTool");
-                    tool.Text = "3";
-                    tool.Text = "";
-                    tool.SelectedText = "8";
-                    Assert.Equal("8", tool.Text);
-                    ((TextBox)Get(f, "_dvSpindle")).Text = "20000";
-                    ((NumericUpDown)Get(f, "_dvSafeZ")).Value = 50;
-                    Assert.Equal("G00 Z50.000\r\nM30", ((TextBox)Get(f, "_dvTail")).Text);
-                    // 同点图上点板右边中间
-                    Set(f, "_pwStartX", 300.0); Set(f, "_pwStartY", 200.0);
-                    ((ComboBox)Get(f, "_pwStart")).SelectedIndex = 4;
+                run.Get<NumericUpDown>("_pwW").Value = 300;
+                run.Get<NumericUpDown>("_pwH").Value = 400;
+                run.Get<NumericUpDown>("_pwThick").Value = 18;
+                run.Get<ComboBox>("_pwOrigin2").SelectedIndex = 3;
+                run.Get<ComboBox>("_pwRotate2").SelectedIndex = 1;
+                // 刀号 3 清空再打 8，框里就是 8
+                TextBox tool = run.Get<TextBox>("_dvTool");
+                tool.Text = "3";
+                tool.Text = "";
+                tool.SelectedText = "8";
+                Assert.Equal("8", tool.Text);
+                run.Get<TextBox>("_dvSpindle").Text = "20000";
+                run.Get<NumericUpDown>("_dvSafeZ").Value = 50;
+                Assert.Equal("G00 Z50.000\r\nM30", run.Get<TextBox>("_dvTail").Text);
+                // 同点图上点板右边中间
+                Set(run.Form, "_pwStartX", 300.0); Set(run.Form, "_pwStartY", 200.0);
+                run.Get<ComboBox>("_pwStart").SelectedIndex = 4;
 
-                    // 结果框是模态的：定时器记下标题和内容再关掉（mono 的 MessageBoxForm）
-                    var titles = new List<string>();
-                    string text = null;
-                    var t = new Timer();
-                    t.Interval = 200;
-                    t.Tick += delegate
-                    {
-                        var open = new List<Form>();
-                        foreach (Form o in Application.OpenForms) if (o != f) open.Add(o);
-                        foreach (Form o in open) { titles.Add(o.Text); text = (string)Get(o, "msgbox_text"); o.Close(); }
-                    };
-                    t.Start();
-                    f.GetType().GetMethod("GeneratePatch", Any).Invoke(f, null);
-                    t.Stop();
-                    Assert.Equal(new[] { "补板 NC 已生成" }, titles.ToArray());
-                    // 切 9.1 和 18.1 两刀
-                    Assert.Contains("共 2 刀", text);
-                    Assert.Contains("下刀点 指定点", text);
-                }
-                string nc = File.ReadAllText(Path.Combine(dir, "补板_300x400.nc"), Gbk);
-                Assert.StartsWith("T8\r\nM03 S20000\r\nG43 H8\r\nG00 Z50.000\r\n", nc);
-                Assert.EndsWith("G00 Z50.000\r\nM30\r\n", nc);
-                Assert.Contains("Z-18.100", nc);
-                // 0..306 × 0..406 转 90° 后是 406 × 306，右上角在 0,0
-                AssertSpan(Points(nc), -406, 0, -306, 0);
-                // 下刀点在刀路右边 (306, 203)，顺时针转 90° 是 (203, 0)，再移原点
-                Assert.Contains("\r\nG0X-203.000Y-306.000\r\n", nc);
+                run.Call("GeneratePatch");
+                Assert.Equal(new[] { "补板 NC 已生成" }, run.Titles.ToArray());
+                // 切 9.1 和 18.1 两刀
+                Assert.Contains("共 2 刀", run.Texts[0]);
+                Assert.Contains("下刀点 指定点", run.Texts[0]);
+                nc = File.ReadAllText(Path.Combine(run.Cfg.ResolvedOutputDir, "补板_300x400.nc"), Gbk);
             }
-            finally
-            {
-                if (oldCfg == null) File.Delete(cfgPath); else File.WriteAllText(cfgPath, oldCfg);
-                if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            }
+            Assert.StartsWith("T8\r\nM03 S20000\r\nG43 H8\r\nG00 Z50.000\r\n", nc);
+            Assert.EndsWith("G00 Z50.000\r\nM30\r\n", nc);
+            Assert.Contains("Z-18.100", nc);
+            // 0..306 × 0..406 转 90° 后是 406 × 306，右上角在 0,0
+            AssertSpan(Points(nc), -406, 0, -306, 0);
+            // 下刀点在刀路右边 (306, 203)，顺时针转 90° 是 (203, 0)，再移原点
+            Assert.Contains("\r\nG0X-203.000Y-306.000\r\n", nc);
         }
 
         [Fact]
