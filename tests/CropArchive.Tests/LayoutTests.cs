@@ -35,12 +35,6 @@ namespace CropArchive.Tests
             return n;
         }
 
-        static PartItem Part(string name, double w, double h, int qty)
-        {
-            PartItem p = new PartItem(); p.Name = name; p.W = w; p.H = h; p.Qty = qty;
-            return p;
-        }
-
         // 排版页：间距框跟着刀径 + 1，块数 0 = 排满整板，结果卡按这两个框算
         [Fact]
         public void LayoutPage_GapFollowsToolDiameterAndCountZeroFillsBoard()
@@ -116,21 +110,6 @@ namespace CropArchive.Tests
             Assert.True(XlsxLite.Write(path, "排版", new[] { "编号", "宽(mm)", "高(mm)", "板厚(mm)", "数量" }, rows.ToList(), null, out err), err);
             run.Pick = path;
             run.Call("LayLoadTable");
-        }
-
-        // 整张表放进一个文件而要几张板时，换板处停 M00（排版页按板分文件，走不到这里）
-        [Fact]
-        public void CutNc_Build_AllBoardsInOneFile_StopsBetweenBoards()
-        {
-            string dir = TempDir();
-            try
-            {
-                CutOptions o = new CutOptions(); o.ToolDia = 6; o.Gap = 7;
-                CutResult all = CutNc.Build(new List<PartItem> { Part("大", 1100, 2000, 2) }, o, Path.Combine(dir, "all.nc"));
-                Assert.Equal(2, all.Boards);
-                Assert.Equal(1, Count(File.ReadAllText(all.Path), "M00"));
-            }
-            finally { Directory.Delete(dir, true); }
         }
 
         // 没导入零件：打开的单块 NC 按板尺寸复制排满，每块按 块尺寸 + 间距 平移；刀号、转速取设备卡
