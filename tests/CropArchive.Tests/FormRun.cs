@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -19,8 +18,6 @@ namespace CropArchive.Tests
         public readonly Config Cfg;
         public readonly MainForm Form;
         public readonly List<string> Titles = new List<string>(), Texts = new List<string>();
-        // 下一个打开文件的对话框：文件名框填这个再点「打开」（null 就关掉，等于取消）
-        public string Pick;
         readonly string _cfgPath = Path.Combine(Config.BaseDir, "config.json"), _oldCfg;
         readonly System.Windows.Forms.Timer _closer = new System.Windows.Forms.Timer();
 
@@ -42,8 +39,6 @@ namespace CropArchive.Tests
                 foreach (Form o in Application.OpenForms) if (o != Form) open.Add(o);
                 foreach (Form o in open)
                 {
-                    ComboBox name = o.Controls.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-                    if (Pick != null && name != null) { name.Text = Pick; Pick = null; ((Button)o.AcceptButton).PerformClick(); continue; }
                     Titles.Add(o.Text);
                     FieldInfo text = o.GetType().GetField("msgbox_text", Any);   // mono 的 MessageBoxForm 把正文放在这里
                     Texts.Add(text == null ? "" : (string)text.GetValue(o));

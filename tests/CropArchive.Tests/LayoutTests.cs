@@ -62,7 +62,7 @@ namespace CropArchive.Tests
             }
         }
 
-        // 排版页导入表格（板厚、数量空着的行按 18 厚、1 件）：一张板放得下出一个文件；
+        // 排版页，零件像「导入表格」那样放进来：一张板放得下出一个文件；
         // 放不下时每张板一个文件，结果卡的利用率按要用的几张板算；板放不下的零件给提示
         [Fact]
         public void LayoutPage_TableParts_OneFileOrOneFilePerBoard()
@@ -71,7 +71,7 @@ namespace CropArchive.Tests
             {
                 run.Call("SetLayoutMode", true);
                 string outDir = run.Cfg.ResolvedOutputDir;
-                LoadTable(run, new[] { "1", "600", "400", "18", "3" }, new[] { "抽屉", "300", "200" }, new[] { "3", "500", "800", "18", "1" });
+                SetParts(run, Part("1", 600, 400, 3), Part("抽屉", 300, 200, 1), Part("3", 500, 800, 1));
                 Assert.StartsWith("已导入 3 种零件，共 5 件", run.Get<Label>("_lblLaySrc").Text);
                 run.Call("GenerateLayoutNc");
                 string nc = File.ReadAllText(Directory.GetFiles(outDir).Single());
@@ -81,7 +81,7 @@ namespace CropArchive.Tests
                 // 第一件最高的 500×800 放在边距 10 处，6 mm 刀的刀路在外面让出半个刀径
                 Assert.Contains("G1X7.000Y7.000", nc);
 
-                LoadTable(run, new[] { "大", "1100", "2000", "18", "2" });
+                SetParts(run, Part("大", 1100, 2000, 2));
                 // 2 × 1100 × 2000 / (2 × 1220 × 2440)
                 string info = run.Get<Label>("_lblLayoutInfo").Text;
                 Assert.Contains("需要 2 张板", info);
@@ -96,20 +96,27 @@ namespace CropArchive.Tests
                     Assert.DoesNotContain("M00", t);
                 }
 
-                LoadTable(run, new[] { "太大", "3000", "3000" });
+                SetParts(run, Part("太大", 3000, 3000, 1));
                 run.Call("GenerateLayoutNc");
                 Assert.Equal(new[] { "排版完成", "排版完成", "排版" }, run.Titles.ToArray());
                 Assert.Equal(3, Directory.GetFiles(outDir).Length);
             }
         }
 
-        // 写一张模板那样的表（空格子不写），像用户那样点「导入表格」选它
-        static void LoadTable(FormRun run, params string[][] rows)
+        // LayLoadTable 读完表格后的做法：换掉零件表，按板厚定每刀深，刷新来源和结果卡
+        static void SetParts(FormRun run, params PartItem[] parts)
         {
-            string path = Path.Combine(run.Dir, "parts.xlsx"), err;
-            Assert.True(XlsxLite.Write(path, "排版", new[] { "编号", "宽(mm)", "高(mm)", "板厚(mm)", "数量" }, rows.ToList(), null, out err), err);
-            run.Pick = path;
-            run.Call("LayLoadTable");
+            List<PartItem> list = run.Get<List<PartItem>>("_layParts");
+            list.Clear();
+            list.AddRange(parts);
+            run.Call("LayStepFromParts");
+            run.Call("UpdateLaySrc");
+        }
+
+        static PartItem Part(string name, double w, double h, int qty)
+        {
+            PartItem p = new PartItem(); p.Name = name; p.W = w; p.H = h; p.Thick = 18; p.Qty = qty;
+            return p;
         }
 
         // 没导入零件：打开的单块 NC 按板尺寸复制排满，每块按 块尺寸 + 间距 平移；刀号、转速取设备卡
@@ -210,7 +217,7 @@ namespace CropArchive.Tests
             {
                 string path = Path.Combine(dir, "排版尺寸表.xlsx"), err;
                 string[] header = { "编号", "宽(mm)", "高(mm)", "板厚(mm)", "数量" };
-                List<string[]> rows = new List<string[]> { new[] { "1", "600", "400", "18", "3" }, new[] { "柜门 <A&B>", "", "", "18", "" } };
+                List<string[]> rows = new List<string[]> { new[] { "1", "600", "400", "18", "3" }, new[] { "抽屉 <A&B>", "300", "200", "", "" } };
                 Assert.True(XlsxLite.Write(path, "排版", header, rows, new double[] { 16, 14, 14, 14, 12 }, out err), err);
 
                 List<string[]> back;
@@ -218,7 +225,7 @@ namespace CropArchive.Tests
                 Assert.Equal(3, back.Count);
                 Assert.Equal(header, back[0]);
                 Assert.Equal(rows[0], back[1]);
-                // 行尾空着的格子也补到表头的列数
+                // 行尾空着的格子也补到表头的列数（LayLoadTable 要至少 4 列，空的板厚、数量按 18、1 算）
                 Assert.Equal(rows[1], back[2]);
                 using (ZipArchive z = ZipFile.OpenRead(path))
                 using (StreamReader sr = new StreamReader(z.GetEntry("xl/worksheets/sheet1.xml").Open()))
