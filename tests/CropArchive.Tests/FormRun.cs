@@ -8,8 +8,9 @@ using CropArchive;
 
 namespace CropArchive.Tests
 {
-    // 像程序那样驱动主窗体：exe 旁边的 config.json（测完还原）、界面线程的同步上下文，
-    // 后台任务的续体靠 DoEvents 跑完；弹出的消息框记下标题和正文再关掉
+    // 像程序那样驱动主窗体：exe 旁边的 config.json（测完还原）；后台任务的续体排进本线程的队列，
+    // 由 Until 在测试线程上跑完（mono 的 WindowsFormsSynchronizationContext 只投给第一个用它的线程，
+    // xunit 的测试却不总在同一线程）；弹出的消息框记下标题和正文再关掉
     sealed class FormRun : IDisposable
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
@@ -20,6 +21,7 @@ namespace CropArchive.Tests
         public readonly List<string> Titles = new List<string>(), Texts = new List<string>();
         readonly string _cfgPath = Path.Combine(Config.BaseDir, "config.json"), _oldCfg;
         readonly System.Windows.Forms.Timer _closer = new System.Windows.Forms.Timer();
+        readonly Posted _posted = new Posted();
 
         // cfgJson：先写进 config.json 再像 Program.Main 那样 Config.Load()；null 就是空配置加测试输出目录
         public FormRun(string cfgJson = null)
@@ -30,8 +32,8 @@ namespace CropArchive.Tests
             else if (File.Exists(_cfgPath)) File.Delete(_cfgPath);
             Cfg = Config.Load();
             if (cfgJson == null) Cfg.OutputDir = Path.Combine(Dir, "out");
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Form = new MainForm(Cfg);
+            SynchronizationContext.SetSynchronizationContext(_posted);
             _closer.Interval = 100;
             _closer.Tick += delegate
             {
@@ -60,6 +62,7 @@ namespace CropArchive.Tests
             {
                 if (DateTime.Now > end) throw new TimeoutException();
                 Application.DoEvents();
+                _posted.Run();
                 Thread.Sleep(10);
             }
         }
@@ -85,6 +88,21 @@ namespace CropArchive.Tests
             Form.Dispose();
             if (_oldCfg == null) File.Delete(_cfgPath); else File.WriteAllText(_cfgPath, _oldCfg);
             try { Directory.Delete(Dir, true); } catch { }
+        }
+    }
+
+    // 续体的队列：Post 只排队，Run 在调用它的线程上依次执行
+    sealed class Posted : SynchronizationContext
+    {
+        readonly List<KeyValuePair<SendOrPostCallback, object>> _q = new List<KeyValuePair<SendOrPostCallback, object>>();
+
+        public override void Post(SendOrPostCallback d, object state) { lock (_q) _q.Add(new KeyValuePair<SendOrPostCallback, object>(d, state)); }
+
+        public void Run()
+        {
+            KeyValuePair<SendOrPostCallback, object>[] a;
+            lock (_q) { a = _q.ToArray(); _q.Clear(); }
+            foreach (var p in a) p.Key(p.Value);
         }
     }
 }
