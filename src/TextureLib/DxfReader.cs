@@ -219,7 +219,7 @@ namespace TextureLib
         {
             frameMinX = double.NaN; frameMinY = double.NaN;
             int n = src.Count;
-            if (n <= 1) return src;
+            if (n == 0) return src;
             var inside = new bool[n, n];
             for (int i = 0; i < n; i++)
             {
@@ -345,8 +345,8 @@ namespace TextureLib
                         // The endpoint shared with the other chain is not repeated when joining.
                         if (Near(tail, oh, 0.5)) { for (int k = 1; k < other.Count; k++) cur.Add(other[k]); pool.RemoveAt(i); grow = true; break; }
                         if (Near(tail, ot, 0.5)) { for (int k = other.Count - 2; k >= 0; k--) cur.Add(other[k]); pool.RemoveAt(i); grow = true; break; }
-                        if (Near(head, ot, 0.5)) { for (int k = 1; k < other.Count; k++) cur.Insert(0, other[k]); pool.RemoveAt(i); grow = true; break; }
-                        if (Near(head, oh, 0.5)) { for (int k = other.Count - 2; k >= 0; k--) cur.Insert(0, other[k]); pool.RemoveAt(i); grow = true; break; }
+                        if (Near(head, ot, 0.5)) { for (int k = other.Count - 2; k >= 0; k--) cur.Insert(0, other[k]); pool.RemoveAt(i); grow = true; break; }
+                        if (Near(head, oh, 0.5)) { for (int k = 1; k < other.Count; k++) cur.Insert(0, other[k]); pool.RemoveAt(i); grow = true; break; }
                     }
                 }
                 // Chains still open are closed by repeating their first point, so an open

@@ -475,9 +475,10 @@ namespace TextureLib
             {
                 bool isArcSeg = (s.Length >= 8);
                 double x0 = s[0] - tx, y0 = s[1] - ty, z0 = s[2], x1 = s[3] - tx, y1 = s[4] - ty, z1 = s[5];
-                // A segment with unchanged XY is a pure Z move. It is written as a feed move at
-                // the plunge feed, whether it goes down or up.
-                bool isRetract = (Math.Abs(s[0] - s[3]) < 0.0005 && Math.Abs(s[1] - s[4]) < 0.0005);
+                // A line segment with unchanged XY is a pure Z move. It is written as a feed move
+                // at the plunge feed, whether it goes down or up. A full circle also ends where it
+                // starts, but it is an arc and gets its plunge.
+                bool isRetract = !isArcSeg && (Math.Abs(s[0] - s[3]) < 0.0005 && Math.Abs(s[1] - s[4]) < 0.0005);
                 // lastX/lastY are stored in output coordinates, so tx/ty are added back before
                 // comparing with the source-coordinate segment. The 0.0005 tolerance absorbs
                 // clipping round-off.
@@ -690,11 +691,17 @@ namespace TextureLib
 
                         if (m.Drill > 0)
                         {
-                            // 钻孔循环：带孔位的行按原点平移后输出，其余原样保留
+                            // 钻孔循环：框内（容差 0.05，同 Crop）带孔位的行按原点平移后输出，带上深度/R 面/进给；
+                            // 框外的孔不写；其余原样保留
                             if (movesXY)
                             {
-                                ws.WriteLine("G" + m.Drill + "X" + Num(nx - tx) + "Y" + Num(ny - ty));
-                                linesOut++; paths++;
+                                if (nx >= X0 - 0.05 && nx <= X1 + 0.05 && ny >= Y0 - 0.05 && ny <= Y1 + 0.05)
+                                {
+                                    // 缓存的抬刀先写出，否则带刀在切深处快移到孔位
+                                    FlushPendingZ(ws, pendingZ, o, ref linesOut, ref cz);
+                                    ws.WriteLine("G" + m.Drill + "X" + Num(nx - tx) + "Y" + Num(ny - ty) + (m.HasZ ? "Z" + Num(nz) : "") + (m.HasR ? "R" + Num(m.R) : "") + (m.HasF ? "F" + Int(m.F) : ""));
+                                    linesOut++; paths++;
+                                }
                             }
                             else
                             {
@@ -948,7 +955,8 @@ namespace TextureLib
             double sign = (g == 3) ? 1 : -1;
             if (negR) sign = -sign;
             // Example: (0,0) to (10,0), G3, R 13. Chord is 10, h = √(169 − 25) = 12, normal (0,1),
-            // centre (5,12), sweep about +0.79 rad.
+            // centre (5,12), sweep about +0.79 rad. With R −13 the centre is (5,−12), and the
+            // sweep normalised below is already the long way round, about +5.49 rad.
             cx = mx + sign * h * nx;
             cy = my + sign * h * ny;
             a0 = Math.Atan2(y0 - cy, x0 - cx);
@@ -961,7 +969,6 @@ namespace TextureLib
             {
                 sweep = a0 - a1b; if (sweep <= 0) sweep += 2 * Math.PI; sweep = -sweep;
             }
-            if (negR) sweep = (g == 3) ? sweep - 2 * Math.PI : sweep + 2 * Math.PI;
             // A zero sweep from coincident angles becomes a full circle in the G word's direction.
             if (Math.Abs(sweep) < 1e-9) sweep = (g == 3 ? 1 : -1) * 2 * Math.PI;
         }
@@ -1084,7 +1091,7 @@ namespace TextureLib
         {
             VerifyResult vr = new VerifyResult();
             if (!File.Exists(path)) { vr.Errors.Add("文件不存在"); return vr; }
-            int mg = -1, md = 0; double x = 0, y = 0, z = 0;
+            int mg = -1, md = 0, lineNo = 0; double x = 0, y = 0, z = 0;
             bool seenT = false, seenM3 = false, seenM30 = false, seenG17 = false;
             long cuts = 0, paths = 0, travelZ = 0, travelXY = 0;
             double minX = double.MaxValue, maxX = double.MinValue, minY = double.MaxValue, maxY = double.MinValue, minZ = double.MaxValue, maxZ = double.MinValue;
@@ -1094,7 +1101,7 @@ namespace TextureLib
                 using (FileStream fi = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20))
                 using (StreamReader sr = new StreamReader(fi, Gbk, false, 1 << 20))
                 {
-                    string line; int lineNo = 0;
+                    string line;
                     while ((line = sr.ReadLine()) != null)
                     {
                         lineNo++;
@@ -1141,7 +1148,7 @@ namespace TextureLib
                 }
             }
             catch (Exception ex) { vr.Errors.Add("读取失败: " + ex.Message); return vr; }
-            vr.Lines = 0; vr.Cuts = cuts; vr.Paths = paths;
+            vr.Lines = lineNo; vr.Cuts = cuts; vr.Paths = paths;
             vr.MinX = minX == double.MaxValue ? 0 : minX; vr.MaxX = maxX == double.MinValue ? 0 : maxX;
             vr.MinY = minY == double.MaxValue ? 0 : minY; vr.MaxY = maxY == double.MinValue ? 0 : maxY;
             vr.MinZ = minZ == double.MaxValue ? 0 : minZ; vr.MaxZ = maxZ == double.MinValue ? 0 : maxZ;
@@ -1186,8 +1193,10 @@ namespace TextureLib
                 else if (up.StartsWith("G3")) pg = 3;
                 if (pg >= 0) lastG = pg;
                 bool isCut = (pg == 1) || (pg < 0 && lastG == 1);
+                // 只有单纯的 Z 行（不带 X/Y/F）在中间高度之后、板面以上时才省掉；带走刀或进给的行照写
+                bool zOnly = up.IndexOfAny(new char[] { 'X', 'Y', 'F' }) < 0;
 
-                if (genDone && isCut && hasZ && curZ > -0.001) { prevDepthZ = curZ; noted = true; continue; }
+                if (genDone && isCut && hasZ && zOnly && curZ > -0.001) { prevDepthZ = curZ; noted = true; continue; }
                 // A feed move down past midZ gets a G1 to midZ first, unless the previous Z was
                 // already at or below midZ. The inserted line carries no F, so it runs at the
                 // modal feed.
@@ -1195,7 +1204,7 @@ namespace TextureLib
                 {
                     outList.Add("G1Z" + Num(midZ));
                     genDone = true;
-                    if (curZ > -0.001) { prevDepthZ = curZ; noted = true; continue; }
+                    if (zOnly && curZ > -0.001) { prevDepthZ = curZ; noted = true; continue; }
                 }
                 else if (hasZ)
                 {
@@ -1223,7 +1232,7 @@ namespace TextureLib
                 string up = line.ToUpperInvariant();
                 double zv = 0; int p = up.IndexOf('Z');
                 bool zOk = p >= 0 && double.TryParse(up.Substring(p + 1).Trim('F', 'f', ' '), NumberStyles.Float, CultureInfo.InvariantCulture, out zv);
-                bool isG = (up.StartsWith("G0") || up.StartsWith("G00")) || (!up.StartsWith("G1") && !up.StartsWith("G01"));
+                bool isG = !up.StartsWith("G1") && !up.StartsWith("G01");
                 if (zOk && isG && zv > -0.001 && zv < safe - 0.001)
                 {
                     ws.WriteLine("G0Z" + Num(safe)); linesOut++;

@@ -104,7 +104,8 @@ namespace TextureLib
                     double pw = p.W + inflate * 2, ph = p.H + inflate * 2;
                     if (curX + pw > o.BoardW - o.Margin + 1e-6)
                     { curX = o.Margin; curY += rowH + o.Gap; rowH = 0; }
-                    if (curY + ph > o.BoardH - o.Margin + 1e-6) break;
+                    // A part wider than the board still does not fit after wrapping.
+                    if (curY + ph > o.BoardH - o.Margin + 1e-6 || curX + pw > o.BoardW - o.Margin + 1e-6) break;
                     Placement pl = new Placement();
                     pl.Part = p; pl.X = curX; pl.Y = curY; pl.W = p.W; pl.H = p.H; pl.Board = board;
                     outP.Add(pl); placedAny = true;
@@ -253,7 +254,8 @@ namespace TextureLib
             catch (Exception ex) { res.Error = ex.Message; return res; }
             res.Path = dstPath;
             res.Passes = passTotal;
-            res.Lines = sb.ToString().Split(new char[] { '\n' }).Length;
+            // Every line ends with a newline, so the piece after the last one is not a line.
+            res.Lines = sb.ToString().Split(new char[] { '\n' }).Length - 1;
             res.Ok = true;
             return res;
         }

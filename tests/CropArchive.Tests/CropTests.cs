@@ -168,6 +168,33 @@ namespace CropArchive.Tests
             Assert.Contains(b, l => l.StartsWith("G2X90.000Y60.000Z-2.000"));
         }
 
+        // 负 R 圆弧取大弧；竖放：抬刀后才到框里的孔，孔带深度/R 面/进给，框外的孔不写，浅下刀行带 XY 照写；
+        // 横放：螺旋下刀的整圆先下到起点高度
+        [Fact]
+        public void CropPage_NegativeRArcHolesShallowEntryAndHelix()
+        {
+            string src = Path.Combine(_dir, "孔.nc");
+            File.WriteAllLines(src, new[] {
+                "T1", "M03 S18000", "G17", "G0 Z50", "G0 X10 Y10", "G1 Z-1 F3000", "G1 X300 Y10 F9000", "G1 X300 Y300",
+                "G1 X200 Y290", "G2 X220 Y290 R-13", "G0 Z10", "G0 X100 Y100", "G1 X120 Y100 Z2 F9000", "G1 X140 Y100 Z-1",
+                "G0 Z10", "G81 X100 Y150 Z-5 R2 F1500", "X280 Y150", "X200 Y150", "G80",
+                "G0 Z10", "G0 X150 Y180", "G0 Z0.5", "G2 X150 Y180 Z-1 I20 J0 F9000", "G0 Z50", "M05", "M30" }, Gbk);
+            using (FormRun run = new FormRun())
+            {
+                run.Open(src);
+                // 圆心 (210,298.3) 的大弧顶到 Y311.3
+                Assert.True(run.Get<NcInfo>("_info").MaxY > 311);
+                string[] up = CropAt(run, "bl", false), turned = CropAt(run, "bl", true);
+                Assert.Contains("G81X40.000Y90.000Z-5.000R2.000F1500", up);
+                Assert.Contains("G81X140.000Y90.000", up);
+                Assert.Equal(2, up.Count(l => l.StartsWith("G81")));
+                Assert.Equal("G0 Z10", up[Array.FindIndex(up, l => l.StartsWith("G81")) - 1]);
+                Assert.Contains("G1 X60.000 Y40.000 Z2 F9000", up);
+                int helix = Array.FindIndex(turned, l => l.StartsWith("G2"));
+                Assert.StartsWith("G1Z0.500F3000", turned[helix - 1]);
+            }
+        }
+
         // 打开失败（格式不对、文件不存在、没有切削）各有提示；已打开的文件照样能裁
         [Fact]
         public void CropPage_FailedOpen_KeepsTheLoadedFileCroppable()

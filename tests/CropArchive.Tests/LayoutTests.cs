@@ -98,7 +98,10 @@ namespace CropArchive.Tests
 
                 SetParts(run, Part("太大", 3000, 3000, 1));
                 run.Call("GenerateLayoutNc");
-                Assert.Equal(new[] { "排版完成", "排版完成", "排版" }, run.Titles.ToArray());
+                // 比板宽的零件换行后也放不下，不伸出板外
+                SetParts(run, Part("太宽", 1300, 500, 1));
+                run.Call("GenerateLayoutNc");
+                Assert.Equal(new[] { "排版完成", "排版完成", "排版", "排版" }, run.Titles.ToArray());
                 Assert.Equal(3, Directory.GetFiles(outDir).Length);
             }
         }
@@ -204,6 +207,14 @@ namespace CropArchive.Tests
                 parts = ReadDxf(dir, sb);
                 Assert.Single(parts);
                 Assert.Equal(400, parts[0].W, 3);
+
+                // 分开画的边：折线的终点接在直线的起点上，接成的外形四个角都在；只有一个外形时摆在 0,0
+                sb = new StringBuilder("0\nLINE\n8\n0\n10\n0\n20\n0\n11\n400\n21\n0\n");
+                Poly(sb, 400, 300, 0, 300, 0, 0);
+                parts = ReadDxf(dir, sb);
+                Assert.Single(parts);
+                Assert.Contains(new PtD(400, 300), parts[0].Poly);
+                Assert.Equal(new[] { 0.0, 0.0 }, new[] { parts[0].PosX, parts[0].PosY });
             }
             finally { Directory.Delete(dir, true); }
         }
