@@ -508,7 +508,7 @@ namespace CropArchive
             wrap.BackColor = Ui.Card;
             wrap.Paint += delegate(object s, PaintEventArgs e)
             {
-                e.Graphics.DrawLine(new Pen(Ui.Stroke), 0, 0, wrap.Width, 0);
+                using (Pen pen = new Pen(Ui.Stroke)) e.Graphics.DrawLine(pen, 0, 0, wrap.Width, 0);
             };
 
             _lblUpStats = Ui.Lbl("", Ui.F9, Ui.Ink);

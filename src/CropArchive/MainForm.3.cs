@@ -48,8 +48,8 @@ namespace CropArchive {
                     MessageBox.Show("这个 NC 读不了：\r\n" + why, "肌理裁剪", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                if (_preview != null) { try { _preview.Dispose(); } catch { } }
-                if (_previewRot != null) { try { _previewRot.Dispose(); } catch { } }
+                if (_preview != null) { try { _preview.Dispose(); } catch { } _preview = null; }
+                if (_previewRot != null) { try { _previewRot.Dispose(); } catch { } _previewRot = null; }
                 // A new file always resets zoom to 1 and centers the pivot on the control.
                 _drawData = res.Data; _drawDataRot = res.DataRot; _zoom = 1; _zoomCenterX = _pic.Width / 2.0; _zoomCenterY = _pic.Height / 2.0;
                 _info = info; _ncPath = res.Path;

@@ -165,7 +165,8 @@ namespace CropArchive
             if (_dvDia != null) dv.ToolDia = (double)_dvDia.Value;
             if (_dvHead != null && _dvHead.Text.Trim().Length > 0) dv.HeadTemplate = TemplateBack(_dvHead.Text.Trim(), dv);
             if (_dvTail != null && _dvTail.Text.Trim().Length > 0) dv.TailTemplate = TemplateBack(_dvTail.Text.Trim(), dv);
-            try { _cfg.Save(); } catch { }
+            try { _cfg.Save(); }
+            catch (Exception ex) { MessageBox.Show("设备参数没能存进 config.json，重启后会丢：\r\n" + ex.Message, "肌理裁剪", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
 
             // 同步到另两个面板
             if (_txtTool != null) _txtTool.Text = dv.ToolNo;
@@ -225,7 +226,7 @@ namespace CropArchive
                 int loaded = 0;
                 foreach (string[] r in rows)
                 {
-                    if (r == null || r.Length < 4) continue;
+                    if (r == null || r.Length < 3) continue;
                     double w, h;
                     // Header rows drop out here: "宽(mm)" cleans to an empty string and fails to
                     // parse.

@@ -634,6 +634,7 @@ namespace CropArchive
             f.Controls.Add(ok);
 
             f.ShowDialog(this);
+            f.Dispose();
         }
         // ---------- 小工具 ----------
         static readonly string[] NcExts = new string[] { ".nc", ".txt", ".tap", ".prg" };
