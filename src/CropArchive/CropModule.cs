@@ -16,52 +16,46 @@ namespace CropArchive
     /// </summary>
     public partial class MainForm : Form
     {
-            private sealed class ae {
-                public Form f;
-                public PictureBox pb;
-                public ae() {
-                }
-                public void ev(Object s, KeyEventArgs e) {
-                    if (e.KeyCode == Keys.Escape) f.Close();
+            private sealed class ImageViewer {
+                public Form form;
+                public PictureBox picture;
+                public void CloseOnEscape(Object s, KeyEventArgs e) {
+                    if (e.KeyCode == Keys.Escape) form.Close();
                 }
 
-                public void ew(Object s, EventArgs e) {
-                    f.Close();
+                public void CloseButtonClick(Object s, EventArgs e) {
+                    form.Close();
                 }
 
-                public void ey(Object s, FormClosedEventArgs e) {
+                public void DisposeImageOnClose(Object s, FormClosedEventArgs e) {
                     try {
                         // The viewer owns its image and disposes it when the form closes. Errors
                         // are swallowed so closing never throws.
-                        if (pb.Image != null) pb.Image.Dispose();
+                        if (picture.Image != null) picture.Image.Dispose();
                     } catch { }
                 }
 
-                public void ez(Object s, EventArgs e) {
-                    f.Close();
+                public void PictureClick(Object s, EventArgs e) {
+                    form.Close();
                 }
             }
 
-            private sealed class af {
+            private sealed class LayoutScrollFit {
                 public Panel scroll;
-                public MainForm fa;
-                public af() {
-                }
-                public void fb(Object s, EventArgs e) {
+                public MainForm form;
+                public void OnClientSizeChanged(Object s, EventArgs e) {
                     MainForm.FitCardWidths(scroll);
                 }
             }
 
-            private sealed class ag {
-                public Panel p;
-                public ag() {
-                }
-                public void fc(Object s, PaintEventArgs e) {
+            private sealed class RoundBorderPainter {
+                public Panel panel;
+                public void OnPaint(Object s, PaintEventArgs e) {
                     using (Pen pen = new Pen(Color.FromArgb(214, 222, 234))) {
                         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                         // Width - 1 and Height - 1 keep the right and bottom border inside the
                         // panel.
-                        Rectangle r = new Rectangle(0, 0, p.Width - 1, p.Height - 1);
+                        Rectangle r = new Rectangle(0, 0, panel.Width - 1, panel.Height - 1);
                         using (GraphicsPath gp = new GraphicsPath()) {
                             int d = 8;
                             // Each arc's bounding square is twice the corner radius of 8, i.e. 16
@@ -78,83 +72,73 @@ namespace CropArchive
                 }
             }
 
-            private sealed class aj {
+            private sealed class PatchScrollFit {
                 public Panel scroll;
-                public MainForm fe;
-                public aj() {
-                }
-                public void ff(Object s, EventArgs e) {
+                public MainForm form;
+                public void OnClientSizeChanged(Object s, EventArgs e) {
                     MainForm.FitCardWidths(scroll);
                 }
             }
 
-            private sealed class ak {
+            private sealed class BottomBarHandlers {
                 public Panel wrap;
-                public MainForm fg;
-                public ak() {
-                }
-                public void fh(Object s, PaintEventArgs e) {
+                public MainForm form;
+                public void OnPaint(Object s, PaintEventArgs e) {
                     using (Pen pp = new Pen(Ui.Line)) {
                         e.Graphics.DrawLine(pp, 0, 0, wrap.Width, 0);
                     }
                 }
 
-                public void fi(Object s, EventArgs e) {
+                public void OnResize(Object s, EventArgs e) {
                     // The info label keeps a width of at least 80 px however narrow the strip
                     // gets.
-                    fg._lblInfo.Bounds = new Rectangle(126, 7, Math.Max(80, wrap.Width - 138), 30);
+                    form._lblInfo.Bounds = new Rectangle(126, 7, Math.Max(80, wrap.Width - 138), 30);
                 }
             }
 
-            private sealed class al {
-                public MainForm fj;
+            private sealed class LayBoardPresetClick {
+                public MainForm form;
                 public string text;
-                public al() {
-                }
-                public void fk(Object s, EventArgs e) {
+                public void OnClick(Object s, EventArgs e) {
                     // Accepts "W×H" or "WxH". Anything that does not parse to exactly two numbers
                     // is ignored and leaves the board size unchanged.
                     string[] wh = text.Replace("×", "x").Split('x');
                     double bw, bh;
                     if (wh.Length == 2 && double.TryParse(wh[0], out bw) && double.TryParse(wh[1], out bh)) {
-                        fj._layBoardW = bw;
-                        fj._layBoardH = bh;
-                        fj.UpdateLayBoardButtons();
-                        fj.UpdateLayoutInfo();
-                        if (fj._layoutPic != null) fj._layoutPic.Invalidate();
+                        form._layBoardW = bw;
+                        form._layBoardH = bh;
+                        form.UpdateLayBoardButtons();
+                        form.UpdateLayoutInfo();
+                        if (form._layoutPic != null) form._layoutPic.Invalidate();
                     }
                 }
             }
 
-            private sealed class am {
-                public MainForm fl;
+            private sealed class CropPresetClick {
+                public MainForm form;
                 public string text;
-                public am() {
-                }
-                public void fm(Object s, EventArgs e) {
+                public void OnClick(Object s, EventArgs e) {
                     string cleanTile = text.Replace("×", "x");
                     string[] wh = cleanTile.Split('x');
                     double w, h;
                     if (wh.Length == 2 && double.TryParse(wh[0], out w) && double.TryParse(wh[1], out h)) {
                         // NumericUpDown.Value throws ArgumentOutOfRangeException for values
                         // outside the control's Minimum–Maximum range.
-                        fl._numW.Value = (decimal)w;
-                        fl._numH.Value = (decimal)h;
+                        form._numW.Value = (decimal)w;
+                        form._numH.Value = (decimal)h;
                     }
                 }
             }
 
-            private sealed class an {
-                public string p;
-                public MainForm fn;
-                public an() {
-                }
-                public LoadResult fo() {
+            private sealed class NcLoader {
+                public string path;
+                public MainForm form;
+                public LoadResult Read() {
                     LoadResult lr = new LoadResult();
-                    lr.Path = p;
+                    lr.Path = path;
                     // 超大文件失速保护：>300MB 不再尝试完整解析/预览（会卡死几十秒），给出提示
                     try {
-                        FileInfo fi = new FileInfo(p);
+                        FileInfo fi = new FileInfo(path);
                         // 300 × 1024 × 1024 = 314,572,800 bytes. Integer division in the message
                         // truncates, so 350.9 MB is shown as 350.
                         if (fi.Length > 300L * 1024 * 1024) {
@@ -164,31 +148,29 @@ namespace CropArchive
                             return lr;
                         }
                     } catch { }
-                    try { lr.Info = NcEngine.Analyze(p); }
+                    try { lr.Info = NcEngine.Analyze(path); }
                     catch (Exception ex) { lr.Info = new NcInfo(); lr.Info.Ok = false; lr.Info.Error = "解析失败：" + ex.Message; return lr; }
                     // 只有分析成功时才预览：失败/误判会让预览超时卡几十秒
                     if (lr.Info != null && lr.Info.Ok) {
                         // Failures here leave the preview null without failing the load. The
                         // analysis result is kept.
-                        try { lr.Data = NcPreview.Prepare(p, false, 30000); } catch { lr.Data = null; }
-                        try { lr.DataRot = NcPreview.Prepare(p, true, 30000); } catch { lr.DataRot = null; }
+                        try { lr.Data = NcPreview.Prepare(path, false, 30000); } catch { lr.Data = null; }
+                        try { lr.DataRot = NcPreview.Prepare(path, true, 30000); } catch { lr.DataRot = null; }
                     }
                     return lr;
                 }
             }
 
-            private sealed class ao {
+            private sealed class CropJob {
                 public bool rotate;
                 public string dst;
                 public CropOptions o;
                 public string src;
-                public MainForm fp;
-                public ao() {
-                }
-                public void fq(Task<CropResult> task) {
+                public MainForm form;
+                public void Finish(Task<CropResult> task) {
                     // The button is restored before any early return, so a failed crop does not
                     // leave it disabled.
-                    fp._btnCrop.Enabled = true; fp._btnCrop.Text = "✂  裁剪并生成 NC";
+                    form._btnCrop.Enabled = true; form._btnCrop.Text = "✂  裁剪并生成 NC";
                     if (task.IsFaulted) {
                         // A faulted task wraps the error in an AggregateException; the first inner
                         // exception carries the message.
@@ -199,12 +181,12 @@ namespace CropArchive
                     CropResult r = task.Result;
                     if (!r.Ok) { MessageBox.Show("裁剪失败：\r\n" + r.Error, "肌理裁剪", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                     // The flag is set only around this programmatic write of the name.
-                    fp._updatingName = true;
-                    fp._txtName.Text = Path.GetFileName(dst);
-                    fp._updatingName = false;
-                    fp._lblInfo.Text = "已生成 " + Path.GetFileName(dst) + "　行数 " + r.LinesIn + " → " + r.LinesOut + " · 刀路块 " + r.Paths + (r.ToolSections > 1 ? " · 刀段 " + r.ToolSections : "") + " · " + r.SecondsUsed.ToString("0.0") + " 秒 · " + r.VerifyMessage;
-                    fp._up.AddFromCrop(src, r, o);
-                    fp.RefreshUploads();
+                    form._updatingName = true;
+                    form._txtName.Text = Path.GetFileName(dst);
+                    form._updatingName = false;
+                    form._lblInfo.Text = "已生成 " + Path.GetFileName(dst) + "　行数 " + r.LinesIn + " → " + r.LinesOut + " · 刀路块 " + r.Paths + (r.ToolSections > 1 ? " · 刀段 " + r.ToolSections : "") + " · " + r.SecondsUsed.ToString("0.0") + " 秒 · " + r.VerifyMessage;
+                    form._up.AddFromCrop(src, r, o);
+                    form.RefreshUploads();
                     string msg = "已生成：\r\n" + dst
                         + "\r\n\r\n包络 X " + Math.Round(r.MinX, 1) + "~" + Math.Round(r.MaxX, 1)
                         + "  Y " + Math.Round(r.MinY, 1) + "~" + Math.Round(r.MaxY, 1)
@@ -213,9 +195,9 @@ namespace CropArchive
                         + "行数 " + r.LinesIn + " → " + r.LinesOut + "，刀路块 " + r.Paths + (r.ToolSections > 1 ? "，刀段 " + r.ToolSections + "（已保留换刀）" : "") + "\r\n"
                         + r.VerifyMessage;
                     MessageBox.Show(msg, "裁剪完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    if (fp._cfg.AutoOpenOutput) fp.OpenOutputDir();
+                    if (form._cfg.AutoOpenOutput) form.OpenOutputDir();
                 }
-                public CropResult fr() {
+                public CropResult Run() {
                     // Rotate selects Crop and otherwise CropOnly, which matches the orientation
                     // line in the completion message.
                     return rotate

@@ -552,9 +552,9 @@ namespace CropArchive
             // The chip text doubles as its value. "1220×2440" is split on the multiplication sign
             // into 1220 and 2440.
             b.Tag = text;
-            // al.fk 换板材尺寸，同时刷新按钮颜色、排版结果和预览
-            al h = new al(); h.fj = this; h.text = text;
-            b.Click += h.fk;
+            // LayBoardPresetClick.OnClick 换板材尺寸，同时刷新按钮颜色、排版结果和预览
+            LayBoardPresetClick h = new LayBoardPresetClick(); h.form = this; h.text = text;
+            b.Click += h.OnClick;
             g.Controls.Add(b);
             _layBoardBtns.Add(b);
             // Each new chip is coloured at once, so a preset matching the current board shows as
@@ -672,9 +672,9 @@ namespace CropArchive
             scroll.AutoScroll = true;
             scroll.BackColor = Ui.Bg;
             _patchScroll = scroll;
-            aj fit = new aj();
-            fit.scroll = scroll; fit.fe = this;
-            scroll.ClientSizeChanged += fit.ff;
+            PatchScrollFit fit = new PatchScrollFit();
+            fit.scroll = scroll; fit.form = this;
+            scroll.ClientSizeChanged += fit.OnClientSizeChanged;
 
             // 补板尺寸
             CardPanel sizeCard = Ui.CardBox("补板尺寸（成品）", 2, 0, 416, 130);

@@ -24,16 +24,16 @@ namespace CropArchive {
             _busy = true;
             _btnCrop.Enabled = false;
             _lblFile.Text = "正在读取：" + Path.GetFileName(path);
-            // 后台读取：an.fo 做分析和两种方向的矢量预览
-            var loader = new an();
-            loader.p = path; loader.fn = this;
-            Task.Factory.StartNew<LoadResult>(loader.fo).ContinueWith(delegate(Task<LoadResult> task) {
+            // 后台读取：NcLoader.Read 做分析和两种方向的矢量预览
+            var loader = new NcLoader();
+            loader.path = path; loader.form = this;
+            Task.Factory.StartNew<LoadResult>(loader.Read).ContinueWith(delegate(Task<LoadResult> task) {
                 // Runs on the UI thread through the captured synchronization context. It clears
                 // _busy before any return, and a failed load leaves the button as the file still
                 // loaded allows.
                 _busy = false;
                 _btnCrop.Enabled = _info != null && _info.Ok;
-                // an.fo reports its own failures through Info, so a fault here is unexpected.
+                // NcLoader.Read reports its own failures through Info, so a fault here is unexpected.
                 if (task.IsFaulted) {
                     var ex = task.Exception == null ? null : task.Exception.InnerException;
                     _lblFile.Text = "读取失败：" + (ex == null ? "未知错误" : ex.Message);
@@ -619,8 +619,8 @@ namespace CropArchive {
             // Z 高度和进给按源文件来，不用设备默认值
             DeviceCfg dev = _cfg.Device.Clone();
             dev.LocalSafeZ = _info.LocalSafeZ; dev.PlungeF = _info.PlungeF; dev.CutF = _info.CutF;
-            var w = new ao();
-            w.fp = this;
+            var w = new CropJob();
+            w.form = this;
             w.rotate = RotateView;
             w.src = _ncPath;
             w.dst = UniquePath(Path.Combine(dir, name));
@@ -639,8 +639,8 @@ namespace CropArchive {
                     NcEngine.SplitHeadTail(w.src, out head, out tail);
                     w.o.HeadLines = head; w.o.TailLines = tail;
                 }
-                return w.fr();
-            }).ContinueWith(w.fq, TaskScheduler.FromCurrentSynchronizationContext());
+                return w.Run();
+            }).ContinueWith(w.Finish, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         // 自动文件名：源文件名_宽x高（横放再加 _横放）；手动改过文件名就不再动
