@@ -59,7 +59,7 @@ namespace CropArchive {
                 RestoreFileLabel();
                 if (_tip != null) _tip.SetToolTip(_lblFile, _ncPath);
                 // Zero for empty or inverted bounds.
-                double w = Math.Max(0, info.MaxX - info.MinX), hh = Math.Max(0, info.MaxY - info.MinY);
+                double w = Math.Max(0, info.MaxX - info.MinX), h = Math.Max(0, info.MaxY - info.MinY);
                 string cmt = string.IsNullOrEmpty(info.CutterComment) ? "" : " · " + info.CutterComment;
                 string toolDesc = "刀号 T" + info.Tool;
                 if (info.Tools != null && info.Tools.Count > 1) {
@@ -67,7 +67,7 @@ namespace CropArchive {
                     foreach (int tn in info.Tools) toolParts.Add("T" + tn);
                     toolDesc = "换刀文件 " + string.Join("+", toolParts.ToArray()) + "（裁剪时自动保留换刀）";
                 }
-                _lblInfo.Text = "源尺寸 " + Math.Round(w, 1) + " × " + Math.Round(hh, 1) + " mm　" + toolDesc +
+                _lblInfo.Text = "源尺寸 " + Math.Round(w, 1) + " × " + Math.Round(h, 1) + " mm　" + toolDesc +
                                 " · 深度 " + Math.Round(info.MinZ, 2) + " ~ " + Math.Round(info.MaxZ, 2) + " mm · 行数 " + info.Lines + cmt;
                 double defW=900, defH=2000;
                 // Uses the last crop size when it parses as positive, otherwise 900×2000. Either
@@ -76,7 +76,7 @@ namespace CropArchive {
                 if (!double.TryParse(_cfg.LastCropW, out defW) || defW <= 0) defW = 900;
                 if (!double.TryParse(_cfg.LastCropH, out defH) || defH <= 0) defH = 2000;
                 if (defW > w) defW = Math.Floor(w);
-                if (defH > hh) defH = Math.Floor(hh);
+                if (defH > h) defH = Math.Floor(h);
                 _syncBusy = true;
                 // At least 1 even when flooring a source under 1 mm gives 0.
                 _rectW = Math.Max(1, Math.Round(defW, 1));
@@ -239,8 +239,6 @@ namespace CropArchive {
 
         private void ReRenderPreview() {
             if (_info == null || !_info.Ok || _ncPath.Length == 0) return;
-            int rw = Math.Max(200, _pic.Width), rh = Math.Max(160, _pic.Height);
-            string path = _ncPath;
             _pic.Invalidate();
         }
 
@@ -342,7 +340,7 @@ namespace CropArchive {
             using (var pen = new Pen(c, 2f / z))
             using (var fill = new SolidBrush(Color.FromArgb(235, 255, 255, 255)))
             using (var br = new SolidBrush(c))
-            using (var label_bg = new SolidBrush(Color.FromArgb(225, 255, 255, 255)))
+            using (var labelBg = new SolidBrush(Color.FromArgb(225, 255, 255, 255)))
             using (var font = new Font("Microsoft YaHei UI", Math.Max(5f, 8.5f / z), FontStyle.Bold)) {
                 g.FillEllipse(fill, x - r, y - r, r * 2, r * 2);
                 g.DrawEllipse(pen, x - r, y - r, r * 2, r * 2);
@@ -355,7 +353,7 @@ namespace CropArchive {
                 float lx = x + 12f / z, ly = y - 24f / z;
                 if (lx + sz.Width > _pic.Width - 2) lx = x - 12f / z - sz.Width;
                 if (ly < 2) ly = y + 12f / z;
-                g.FillRectangle(label_bg, lx - 2, ly - 1, sz.Width + 4, sz.Height);
+                g.FillRectangle(labelBg, lx - 2, ly - 1, sz.Width + 4, sz.Height);
                 g.DrawString(label, font, br, lx, ly);
             }
         }
@@ -427,11 +425,11 @@ namespace CropArchive {
         private int HitTestCrop(Point p) {
             float l, t, r, b;
             if (!TryGetCropScreenRect(out l, out t, out r, out b)) return 0;
-            // 9-unit tolerance in fit space. Corners are tested before edges so they win where
+            // EdgePx tolerance in fit space. Corners are tested before edges so they win where
             // both match.
-            bool nearL = Math.Abs(p.X - l) <= 9, nearR = Math.Abs(p.X - r) <= 9;
-            bool nearT = Math.Abs(p.Y - t) <= 9, nearB = Math.Abs(p.Y - b) <= 9;
-            bool withinX = p.X >= l - 9 && p.X <= r + 9, withinY = p.Y >= t - 9 && p.Y <= b + 9;
+            bool nearL = Math.Abs(p.X - l) <= EdgePx, nearR = Math.Abs(p.X - r) <= EdgePx;
+            bool nearT = Math.Abs(p.Y - t) <= EdgePx, nearB = Math.Abs(p.Y - b) <= EdgePx;
+            bool withinX = p.X >= l - EdgePx && p.X <= r + EdgePx, withinY = p.Y >= t - EdgePx && p.Y <= b + EdgePx;
             if (nearL && nearT && withinX && withinY) return 6;
             if (nearR && nearT && withinX && withinY) return 7;
             if (nearL && nearB && withinX && withinY) return 8;
@@ -543,12 +541,12 @@ namespace CropArchive {
                 return;
             }
             if (!_dragCrop) { _pic.Cursor = CursorForHit(HitTestCrop(p)); return; }
-            double m, n;
-            ScreenToSource(p, out m, out n);
+            double sx, sy;
+            ScreenToSource(p, out sx, out sy);
             // Deltas are measured from the drag start and applied to the rectangle captured on
             // mouse down, so small moves do not accumulate rounding.
-            double dx2 = m - _dragStartSrcX;
-            double dy2 = n - _dragStartSrcY;
+            double dx2 = sx - _dragStartSrcX;
+            double dy2 = sy - _dragStartSrcY;
             double nx0, ny0, nx1, ny1;
             if (_dragMode == 1) {
                 double ax = _dragX0 + dx2, ay = _dragY0 + dy2;
@@ -578,7 +576,7 @@ namespace CropArchive {
                 // Minimum resize size is 20 mm, or the source size if that is smaller. The edge
                 // being dragged is pushed back. For example, dragging the left edge to 520 with
                 // the right at 500 gives a left edge of 480.
-                double mw = Math.Min(20, vw), mh = Math.Min(20, vh);
+                double mw = Math.Min(MinCropW, vw), mh = Math.Min(MinCropH, vh);
                 if (nx1 - nx0 < mw) { if (_dragMode == 2 || _dragMode == 6 || _dragMode == 8) nx0 = nx1 - mw; else nx1 = nx0 + mw; }
                 if (ny1 - ny0 < mh) { if (_dragMode == 5 || _dragMode == 8 || _dragMode == 9) ny0 = ny1 - mh; else ny1 = ny0 + mh; }
                 // Clamp again because pushing the edge back can cross the bounds.
@@ -619,28 +617,28 @@ namespace CropArchive {
             // Z 高度和进给按源文件来，不用设备默认值
             DeviceCfg dev = _cfg.Device.Clone();
             dev.LocalSafeZ = _info.LocalSafeZ; dev.PlungeF = _info.PlungeF; dev.CutF = _info.CutF;
-            var w = new CropJob();
-            w.form = this;
-            w.rotate = RotateView;
-            w.src = _ncPath;
-            w.dst = UniquePath(Path.Combine(dir, name));
-            w.o = new CropOptions();
-            w.o.X0 = _rectX0; w.o.Y0 = _rectY0; w.o.W = _rectW; w.o.H = _rectH;
-            w.o.OriginCorner = OriginValue(_cmbOrigin.SelectedIndex);
-            w.o.Rotate90 = w.rotate;
-            w.o.Device = dev;
+            var job = new CropJob();
+            job.form = this;
+            job.rotate = RotateView;
+            job.src = _ncPath;
+            job.dst = UniquePath(Path.Combine(dir, name));
+            job.o = new CropOptions();
+            job.o.X0 = _rectX0; job.o.Y0 = _rectY0; job.o.W = _rectW; job.o.H = _rectH;
+            job.o.OriginCorner = OriginValue(_cmbOrigin.SelectedIndex);
+            job.o.Rotate90 = job.rotate;
+            job.o.Device = dev;
             _cfg.LastCropW = Math.Round(_rectW, 1).ToString(); _cfg.LastCropH = Math.Round(_rectH, 1).ToString();
             _cfg.Save();
             _btnCrop.Enabled = false; _btnCrop.Text = "正在裁剪…";
             Task.Factory.StartNew<CropResult>(delegate {
                 // 横放：程序头尾取源文件自己的（整文件读一遍，放后台）
-                if (w.rotate) {
+                if (job.rotate) {
                     List<string> head, tail;
-                    NcEngine.SplitHeadTail(w.src, out head, out tail);
-                    w.o.HeadLines = head; w.o.TailLines = tail;
+                    NcEngine.SplitHeadTail(job.src, out head, out tail);
+                    job.o.HeadLines = head; job.o.TailLines = tail;
                 }
-                return w.Run();
-            }).ContinueWith(w.Finish, TaskScheduler.FromCurrentSynchronizationContext());
+                return job.Run();
+            }).ContinueWith(job.Finish, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         // 自动文件名：源文件名_宽x高（横放再加 _横放）；手动改过文件名就不再动

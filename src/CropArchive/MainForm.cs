@@ -1,13 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Printing;
 using System.IO;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Reflection;
 using TextureLib;
-using CropArchive;
 
 namespace CropArchive
 {
@@ -40,7 +38,7 @@ namespace CropArchive
         NumericUpDown _numW, _numH, _numX0, _numY0, _numSafeZ, _numLiftZ, _numPlunge, _numCut;
         TextBox _txtTool, _txtSpindle, _txtName, _txtHead, _txtTail;
         bool _autoName = true, _updatingName;
-        bool _tailEdited, _headEdited;    // P1.2：用户一旦改过开头/结尾，双轴互算不再覆盖
+        bool _tailEdited, _headEdited;    // 用户一旦改过开头/结尾，双轴互算不再覆盖
         bool _settingHead, _settingTail;
         CheckBox _chkCenter;
         ComboBox _cmbOrigin, _cmbDir;
@@ -72,7 +70,7 @@ namespace CropArchive
         Label _lblLayoutInfo;
         PictureBox _layoutPic;
 
-        // P1.1：工艺参数并入代码段的备用区，补板/排版共用这一份
+        // 工艺参数并入代码段的备用区，补板/排版共用这一份
         TextBox _dvTool, _dvSpindle, _dvHead, _dvTail;
         string _dvHeadBase = "", _dvTailBase = "";   // 原始备用区，给“恢复”用
         double _pwStartX = double.NaN, _pwStartY = double.NaN;   // 补板当前的 X/Y 起点
@@ -111,7 +109,7 @@ namespace CropArchive
                 // 先按屏幕尺寸收一次窗口；再启动上传、恢复上次文件
                 AdaptToScreen();
                 _up.Start();
-                _up.SendHeartbeat();        // P1.5：开机先报一次在线
+                _up.SendHeartbeat();        // 开机先报一次在线
                 _uiTimer.Start();
                 // 上次打开文件时留下的标记还在（可能打开时崩溃）：清掉不再重开，免得启动就卡死；
                 // 否则核对扩展名、文件确实存在后再打开。
@@ -125,8 +123,8 @@ namespace CropArchive
                 }
                 else if (!string.IsNullOrEmpty(_cfg.LastOpenFile) && File.Exists(_cfg.LastOpenFile))
                 {
-                    string heMsg;
-                    if (ExtAllowed(_cfg.LastOpenFile, NcExts, "", out heMsg))
+                    string extMsg;
+                    if (ExtAllowed(_cfg.LastOpenFile, NcExts, "", out extMsg))
                     {
                         // The flag is written to disk before LoadNc runs, so a crash partway
                         // through the load still leaves it set. The next start then takes the
@@ -144,7 +142,7 @@ namespace CropArchive
                     }
                 }
                 RefreshUploads();
-                // P0：后台查更新（不影响当前正在裁剪的 NC）
+                // 后台查更新（不影响当前正在裁剪的 NC）
                 StartUpdateCheck();
             };
             FormClosing += delegate
@@ -477,8 +475,7 @@ namespace CropArchive
         {
             try
             {
-                string u = "https://gallery.example/gallery";
-                Process.Start(u);
+                Process.Start("https://gallery.example/gallery");
             }
             catch (Exception e)
             {
