@@ -33,7 +33,7 @@ namespace TextureLib
                 double safeZraw = double.NaN, localSafeZraw = double.NaN;
                 double minX = double.MaxValue, maxX = double.MinValue, minY = double.MaxValue, maxY = double.MinValue, minZ = double.MaxValue, maxZ = double.MinValue;
                 string cutter = "";
-                Dictionary<double, int> fHist = new Dictionary<double, int>();
+                Dictionary<double, int> plungeHist = new Dictionary<double, int>();
                 Dictionary<double, int> cutHist = new Dictionary<double, int>();
                 int curTool = 1;
                 List<int> toolsFound = new List<int>();
@@ -98,8 +98,8 @@ namespace TextureLib
                             // A feed move along Z only that ends below −0.01 counts as a plunge;
                             // every other feed move counts as cutting. Feeds are rounded to whole
                             // units before counting.
-                            if (!double.IsNaN(curFeed) && m.HasZ && !m.HasX && !m.HasY && nz < -0.01) { double sz = Math.Round(curFeed); if (!fHist.ContainsKey(sz)) fHist[sz] = 0; fHist[sz]++; }
-                            else if (!double.IsNaN(curFeed)) { double cz = Math.Round(curFeed); if (!cutHist.ContainsKey(cz)) cutHist[cz] = 0; cutHist[cz]++; }
+                            if (!double.IsNaN(curFeed) && m.HasZ && !m.HasX && !m.HasY && nz < -0.01) { double roundedF = Math.Round(curFeed); if (!plungeHist.ContainsKey(roundedF)) plungeHist[roundedF] = 0; plungeHist[roundedF]++; }
+                            else if (!double.IsNaN(curFeed)) { double roundedF = Math.Round(curFeed); if (!cutHist.ContainsKey(roundedF)) cutHist[roundedF] = 0; cutHist[roundedF]++; }
                         }
                         // The position follows every parsed line, rapids included.
                         x = nx; y = ny; z = nz;
@@ -127,7 +127,7 @@ namespace TextureLib
                 info.MinZ = minZ == double.MaxValue ? 0 : minZ; info.MaxZ = maxZ == double.MinValue ? 0 : maxZ;
                 info.SafeZ = double.IsNaN(safeZraw) ? 30.0 : safeZraw;
                 info.LocalSafeZ = double.IsNaN(localSafeZraw) ? 10.0 : localSafeZraw;
-                info.PlungeF = BestF(fHist, 4000);
+                info.PlungeF = BestF(plungeHist, 4000);
                 info.CutF = BestF(cutHist, 10000);
                 info.Tool = tool;
                 // Tools is never empty.
@@ -448,9 +448,9 @@ namespace TextureLib
                     res.VerifyMessage = "自检通过 ✓";
                 res.Ok = true;
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
-                res.Ok = false; res.Error = exx.Message;
+                res.Ok = false; res.Error = ex.Message;
                 // A partly written output is removed on any failure.
                 try { if (File.Exists(dstPath)) File.Delete(dstPath); } catch { }
                 return res;
@@ -527,12 +527,12 @@ namespace TextureLib
                 Track(ref minX, ref maxX, ref minY, ref maxY, ref minZ, ref maxZ, x1, y1, z1);
                 if (isArcSeg)
                 {
-                    bool isGSI = (s.Length >= 11 && s[8] > 0.5);
+                    bool hasIJ = (s.Length >= 11 && s[8] > 0.5);
                     TrackArcBounds(ref minX, ref maxX, ref minY, ref maxY,
                                    x0, y0, x1, y1, (int)s[6],
-                                   isGSI ? double.NaN : s[7],
-                                   isGSI, isGSI ? s[9] : 0.0,
-                                   isGSI, isGSI ? s[10] : 0.0);
+                                   hasIJ ? double.NaN : s[7],
+                                   hasIJ, hasIJ ? s[9] : 0.0,
+                                   hasIJ, hasIJ ? s[10] : 0.0);
                 }
                 // Kept in output coordinates; see the connection test above.
                 lastX = s[3] - tx; lastY = s[4] - ty; lastZ = s[5];
@@ -594,7 +594,7 @@ namespace TextureLib
             // Head is every line before the first X/Y motion line, and tail is every line after
             // the last X/Y feed move. Drill lines never count as a feed move here. With no X/Y
             // line the whole file is head; a read failure leaves both lists empty.
-            int firstXY = -1, lastCutLast = -1;
+            int firstXY = -1, lastCut = -1;
             int modalG = -1, modalDrill = 0;
             Mot m;
             for (int i = 0; i < all.Length; i++)
@@ -602,13 +602,13 @@ namespace TextureLib
                 if (!ParseLine(all[i], ref modalG, ref modalDrill, out m)) continue;
                 if (!(m.HasX || m.HasY)) continue;
                 if (firstXY < 0) firstXY = i;
-                if (m.G >= 1 || (m.G < 0 && modalG >= 1)) lastCutLast = i;
+                if (m.G >= 1 || (m.G < 0 && modalG >= 1)) lastCut = i;
             }
             if (firstXY < 0) { head.AddRange(all); return; }
             // With X/Y lines but no feed move, the tail starts after the first X/Y line.
-            if (lastCutLast < 0) lastCutLast = firstXY;
+            if (lastCut < 0) lastCut = firstXY;
             for (int i = 0; i < firstXY; i++) head.Add(all[i]);
-            for (int i = lastCutLast + 1; i < all.Length; i++) tail.Add(all[i]);
+            for (int i = lastCut + 1; i < all.Length; i++) tail.Add(all[i]);
         }
 
         /// <summary>最后一条切削运动行号（0 起始；没有则 -1）。</summary>
@@ -668,11 +668,11 @@ namespace TextureLib
                     List<string> pendingZ = new List<string>();
                     // Lines after the last cut are not processed here. They are appended verbatim
                     // once the mid-plunge pass is done.
-                    int cutIdxR = LastCutIndex(srcPath);
+                    int cutIdx = LastCutIndex(srcPath);
                     while ((line = sr.ReadLine()) != null)
                     {
                         linesIn++;
-                        if (cutIdxR >= 0 && linesIn > cutIdxR + 1) break; // 末行以后丢弃
+                        if (cutIdx >= 0 && linesIn > cutIdx + 1) break; // 末行以后丢弃
                         Mot m;
                         bool motion = ParseLine(line, ref modalG, ref modalDrill, out m);
                         if (m.HasF) srcF = m.F;   // 源文件当前的模态进给
@@ -768,7 +768,7 @@ namespace TextureLib
                                 if (!fullyInside)
                                 {
                                     // 部分在范围内：快移到裁剪起点后下刀
-                                    double lastZ0 = az0;
+                                    double plungeZ = az0;
                                     int currentZIdx = -1;
                                     // The first pending line whose Z value parses becomes the
                                     // plunge target and is not written again. Without one, the
@@ -778,7 +778,7 @@ namespace TextureLib
                                         int pos = pendingZ[iz].ToUpperInvariant().IndexOf('Z');
                                         double pzv;
                                         if (pos >= 0 && double.TryParse(pendingZ[iz].Substring(pos + 1).Trim('F', 'f', ' ', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out pzv))
-                                        { lastZ0 = pzv; currentZIdx = iz; break; }
+                                        { plungeZ = pzv; currentZIdx = iz; break; }
                                     }
                                     if (cz < -0.01 && !double.IsNaN(lastGoodPlungeZ))
                                     {
@@ -787,10 +787,10 @@ namespace TextureLib
                                     // Rapid to the entry point on the rectangle edge, in output
                                     // coordinates.
                                     ws.WriteLine("G0X" + Num(ax0 - tx) + "Y" + Num(ay0 - ty)); linesOut++;
-                                    double planF = (o.Device != null && o.Device.PlungeF > 0) ? o.Device.PlungeF : 4000;
-                                    ws.WriteLine("G1Z" + Num(lastZ0) + "F" + Int(planF)); linesOut++;
-                                    for (int iz2 = 0; iz2 < pendingZ.Count; iz2++)
-                                        if (iz2 != currentZIdx) { ws.WriteLine(pendingZ[iz2]); linesOut++; }
+                                    double plungeF = (o.Device != null && o.Device.PlungeF > 0) ? o.Device.PlungeF : 4000;
+                                    ws.WriteLine("G1Z" + Num(plungeZ) + "F" + Int(plungeF)); linesOut++;
+                                    for (int iz = 0; iz < pendingZ.Count; iz++)
+                                        if (iz != currentZIdx) { ws.WriteLine(pendingZ[iz]); linesOut++; }
                                     pendingZ.Clear();
                                     ws.WriteLine("G1X" + Num(ax1 - tx) + "Y" + Num(ay1 - ty) + (m.HasZ ? "Z" + Num(nz) : "") + (double.IsNaN(srcF) ? "" : "F" + Int(srcF)));
                                     linesOut++;
@@ -845,21 +845,21 @@ namespace TextureLib
                 // "G1Z5.000", "G1Z-2F4000".
                 InsertMidPlunge(dstPath, 5.0);
                 // 补拷原文件中切削末行之后的剩余行
-                int lc2 = LastCutIndex(srcPath);
-                if (lc2 >= 0)
+                int lastCutIdx = LastCutIndex(srcPath);
+                if (lastCutIdx >= 0)
                 {
-                    using (FileStream fi3 = new FileStream(srcPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20))
-                    using (StreamReader sr3 = new StreamReader(fi3, Gbk, false, 1 << 20))
-                    using (StreamWriter ws3 = new StreamWriter(dstPath, true, Gbk, 1 << 20))
+                    using (FileStream fi = new FileStream(srcPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20))
+                    using (StreamReader sr = new StreamReader(fi, Gbk, false, 1 << 20))
+                    using (StreamWriter ws = new StreamWriter(dstPath, true, Gbk, 1 << 20))
                     {
-                        long rem = 0; string lr;
-                        while ((lr = sr3.ReadLine()) != null)
+                        long rem = 0; string line;
+                        while ((line = sr.ReadLine()) != null)
                         {
                             rem++;
-                            // rem is 1-based and lc2 is 0-based, so copying starts on the line
+                            // rem is 1-based and lastCutIdx is 0-based, so copying starts on the line
                             // after the last cut.
-                            if (rem <= lc2 + 1) continue;
-                            ws3.WriteLine(lr); linesOut++;
+                            if (rem <= lastCutIdx + 1) continue;
+                            ws.WriteLine(line); linesOut++;
                         }
                     }
                 }
@@ -890,8 +890,8 @@ namespace TextureLib
         {
             // Uses a fresh modal state, so the answer depends only on this line. Any X/Y/Z word, a
             // G0–G3 or a drill code counts.
-            int mg = -1, md = 0; Mot m;
-            return ParseLine(line, ref mg, ref md, out m);
+            int modalG = -1, modalDrill = 0; Mot m;
+            return ParseLine(line, ref modalG, ref modalDrill, out m);
         }
 
         private static void Track(ref double minX, ref double maxX, ref double minY, ref double maxY, ref double minZ, ref double maxZ, double x, double y, double z)
@@ -978,8 +978,8 @@ namespace TextureLib
                                            double x0, double y0, double x1, double y1, int g,
                                            double r, bool hasI, double iv, bool hasJ, double jv)
         {
-            double cxA, cyA, R, a0, sweepV;
-            ArcGeom(x0, y0, x1, y1, g, r, hasI, iv, hasJ, jv, out cxA, out cyA, out R, out a0, out sweepV);
+            double cx, cy, R, a0, sweep;
+            ArcGeom(x0, y0, x1, y1, g, r, hasI, iv, hasJ, jv, out cx, out cy, out R, out a0, out sweep);
             if (R < 1e-9) return;
             // The sweep is cut into 36 slices, and k runs 1..35; the endpoints are left to the
             // caller. For a full circle the samples are 10° apart, so an extreme can be missed by
@@ -987,8 +987,8 @@ namespace TextureLib
             const int NS = 36;
             for (int k = 1; k < NS; k++)
             {
-                double a = a0 + sweepV * ((double)k / NS);
-                double x = cxA + R * Math.Cos(a), y = cyA + R * Math.Sin(a);
+                double a = a0 + sweep * ((double)k / NS);
+                double x = cx + R * Math.Cos(a), y = cy + R * Math.Sin(a);
                 if (x < minX) minX = x; if (x > maxX) maxX = x;
                 if (y < minY) minY = y; if (y > maxY) maxY = y;
             }
@@ -1091,7 +1091,7 @@ namespace TextureLib
         {
             VerifyResult vr = new VerifyResult();
             if (!File.Exists(path)) { vr.Errors.Add("文件不存在"); return vr; }
-            int mg = -1, md = 0, lineNo = 0; double x = 0, y = 0, z = 0;
+            int modalG = -1, modalDrill = 0, lineNo = 0; double x = 0, y = 0, z = 0;
             bool seenT = false, seenM3 = false, seenM30 = false, seenG17 = false;
             long cuts = 0, paths = 0, travelZ = 0, travelXY = 0;
             double minX = double.MaxValue, maxX = double.MinValue, minY = double.MaxValue, maxY = double.MinValue, minZ = double.MaxValue, maxZ = double.MinValue;
@@ -1116,7 +1116,7 @@ namespace TextureLib
                         }
                         if (up.Contains("M30")) seenM30 = true;
                         Mot m;
-                        if (!ParseLine(line, ref mg, ref md, out m)) continue;
+                        if (!ParseLine(line, ref modalG, ref modalDrill, out m)) continue;
                         double nx = m.HasX ? m.X : x, ny = m.HasY ? m.Y : y, nz = m.HasZ ? m.Z : z;
                         // Horizontal movement is judged against the previous position; Z starts at
                         // 0.
@@ -1232,8 +1232,8 @@ namespace TextureLib
                 string up = line.ToUpperInvariant();
                 double zv = 0; int p = up.IndexOf('Z');
                 bool zOk = p >= 0 && double.TryParse(up.Substring(p + 1).Trim('F', 'f', ' '), NumberStyles.Float, CultureInfo.InvariantCulture, out zv);
-                bool isG = !up.StartsWith("G1") && !up.StartsWith("G01");
-                if (zOk && isG && zv > -0.001 && zv < safe - 0.001)
+                bool notFeed = !up.StartsWith("G1") && !up.StartsWith("G01");
+                if (zOk && notFeed && zv > -0.001 && zv < safe - 0.001)
                 {
                     ws.WriteLine("G0Z" + Num(safe)); linesOut++;
                     ws.WriteLine("G1Z" + Num(zv) + "F" + Int(feedOut)); linesOut++;
@@ -1277,11 +1277,11 @@ namespace TextureLib
             double wy = (corner == "br" || corner == "tr") ? 0.0 : W;
 
             // 扫描模态 X/Y/I/J（同一行内只保留最后一次出现，正常 NC 每行最多一个就不冲突）
-            int xInd = -1, xLen = -1, yInd = -1, yLen = -1;
-            // xLen, yLen, iLen and jLen hold the exclusive end index of each word in the line, not
+            int xInd = -1, xEnd = -1, yInd = -1, yEnd = -1;
+            // xEnd, yEnd, iEnd and jEnd hold the exclusive end index of each word in the line, not
             // its length.
-            int iInd = -1, iLen = -1, jInd = -1, jLen = -1;
-            double m0X = 0, m0Y = 0, m0I = 0, m0J = 0;
+            int iInd = -1, iEnd = -1, jInd = -1, jEnd = -1;
+            double xVal = 0, yVal = 0, iVal = 0, jVal = 0;
             bool inParen = false;
             for (int i = 0; i < line.Length; i++)
             {
@@ -1295,22 +1295,22 @@ namespace TextureLib
                 int j = i + 1;
                 int v0 = j;
                 if (j < line.Length && (line[j] == '-' || line[j] == '+')) j++;
-                bool ap = false;
+                bool seenDot = false;
                 while (j < line.Length)
                 {
                     char d = line[j];
                     if (d >= '0' && d <= '9') { j++; continue; }
-                    if (d == '.' && !ap) { ap = true; j++; continue; }
+                    if (d == '.' && !seenDot) { seenDot = true; j++; continue; }
                     break;
                 }
                 string vs = line.Substring(v0, j - v0);
                 double v;
                 if (vs.Length > 0 && double.TryParse(vs, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                 {
-                    if (uc == 'X') { xInd = i; xLen = j; m0X = v; }
-                    else if (uc == 'Y') { yInd = i; yLen = j; m0Y = v; }
-                    else if (uc == 'I') { iInd = i; iLen = j; m0I = v; }
-                    else           { jInd = i; jLen = j; m0J = v; }
+                    if (uc == 'X') { xInd = i; xEnd = j; xVal = v; }
+                    else if (uc == 'Y') { yInd = i; yEnd = j; yVal = v; }
+                    else if (uc == 'I') { iInd = i; iEnd = j; iVal = v; }
+                    else           { jInd = i; jEnd = j; jVal = v; }
                 }
                 // Moves past the digits just read so they are not scanned again as letters.
                 i = j - 1;
@@ -1320,13 +1320,13 @@ namespace TextureLib
             if (!hasX && !hasY) return line;
 
             // 起点用当前模态保持值，这样 X 行不会把 Y 带错
-            double curMX = hasX ? m0X : curX;
-            double curMY = hasY ? m0Y : curY;
+            double curMX = hasX ? xVal : curX;
+            double curMY = hasY ? yVal : curY;
             // 尚无完整模态坐标时原样输出
             if (double.IsNaN(curMX) || double.IsNaN(curMY))
             {
-                if (hasX) curX = m0X;
-                if (hasY) curY = m0Y;
+                if (hasX) curX = xVal;
+                if (hasY) curY = yVal;
                 return line;
             }
 
@@ -1344,16 +1344,16 @@ namespace TextureLib
             string combined = (hasX && hasY) ? null : "X" + Num(rnx) + "Y" + Num(rny);
             if (hasX && hasY)
             {
-                starts.Add(xInd); ends.Add(xLen); reps.Add("X" + Num(rnx));
-                starts.Add(yInd); ends.Add(yLen); reps.Add("Y" + Num(rny));
+                starts.Add(xInd); ends.Add(xEnd); reps.Add("X" + Num(rnx));
+                starts.Add(yInd); ends.Add(yEnd); reps.Add("Y" + Num(rny));
             }
-            else if (hasX) { starts.Add(xInd); ends.Add(xLen); reps.Add(combined); }
-            else { starts.Add(yInd); ends.Add(yLen); reps.Add(combined); }
+            else if (hasX) { starts.Add(xInd); ends.Add(xEnd); reps.Add(combined); }
+            else { starts.Add(yInd); ends.Add(yEnd); reps.Add(combined); }
             // I/J 同样旋转：I新 = J旧，J新 = -I旧
             if (iInd >= 0 || jInd >= 0)
             {
-                if (iInd >= 0) { starts.Add(iInd); ends.Add(iLen); reps.Add("I" + Num(m0J)); }
-                if (jInd >= 0) { starts.Add(jInd); ends.Add(jLen); reps.Add("J" + Num(-m0I)); }
+                if (iInd >= 0) { starts.Add(iInd); ends.Add(iEnd); reps.Add("I" + Num(jVal)); }
+                if (jInd >= 0) { starts.Add(jInd); ends.Add(jEnd); reps.Add("J" + Num(-iVal)); }
             }
             // 降序替换
             for (int i = 0; i < starts.Count - 1; i++)
@@ -1371,8 +1371,8 @@ namespace TextureLib
                 outLine = outLine.Substring(0, starts[k]) + reps[k] + outLine.Substring(ends[k]);
 
             // 模态写回原始坐标，下一行继续按原始坐标换算
-            if (hasX) curX = m0X;
-            if (hasY) curY = m0Y;
+            if (hasX) curX = xVal;
+            if (hasY) curY = yVal;
             return outLine;
         }
 
@@ -1401,12 +1401,12 @@ namespace TextureLib
                 // A letter with no digits after it reads as 0; a bare X is X0.
                 int sp = vs;
                 if (vs < len && (line[vs] == '-' || line[vs] == '+')) vs++;
-                bool ap = false;
+                bool seenDot = false;
                 while (vs < len)
                 {
                     char ch = line[vs];
                     if (ch >= '0' && ch <= '9') { vs++; continue; }
-                    if (ch == '.' && !ap) { ap = true; vs++; continue; }
+                    if (ch == '.' && !seenDot) { seenDot = true; vs++; continue; }
                     break;
                 }
                 double v = 0;
