@@ -90,15 +90,15 @@ namespace TextureLib
             }
 
             int board = 0;
-            int i2 = 0;
+            int i = 0;
             // No more than 200 boards are laid out.
-            while (i2 < sorted.Count && board < 200)
+            while (i < sorted.Count && board < 200)
             {
                 double curX = o.Margin, curY = o.Margin, rowH = 0;
                 bool placedAny = false;
-                while (i2 < sorted.Count)
+                while (i < sorted.Count)
                 {
-                    PartItem p = sorted[i2];
+                    PartItem p = sorted[i];
                     // Packing uses the outline widened by the tool radius on each side, but
                     // Placement keeps the part's own W and H.
                     double pw = p.W + inflate * 2, ph = p.H + inflate * 2;
@@ -111,7 +111,7 @@ namespace TextureLib
                     outP.Add(pl); placedAny = true;
                     curX += pw + o.Gap;
                     if (ph > rowH) rowH = ph;
-                    i2++;
+                    i++;
                 }
                 // If a part does not fit even on an empty board, layout stops. That part and every
                 // part after it count as unplaced.
@@ -134,38 +134,38 @@ namespace TextureLib
             if (o.ToolDia <= 0) { res.Error = "刀径要大于 0"; return res; }
             List<PartItem> all = Expand(parts);
             if (all.Count == 0) { res.Error = "零件尺寸都是 0"; return res; }
-            List<Placement> ls = Layout(all, o);
+            List<Placement> placements = Layout(all, o);
             double rad = o.ToolDia / 2;
 
             List<PartItem> used = new List<PartItem>();
-            for (int i0 = 0; i0 < ls.Count; i0++) used.Add(ls[i0].Part);
-            if (ls.Count == 0) { res.Error = "板放不下任何一个零件"; return res; }
-            res.Placed = ls.Count;
-            res.Unplaced = all.Count - ls.Count;
-            int bb = 1;
+            for (int i = 0; i < placements.Count; i++) used.Add(placements[i].Part);
+            if (placements.Count == 0) { res.Error = "板放不下任何一个零件"; return res; }
+            res.Placed = placements.Count;
+            res.Unplaced = all.Count - placements.Count;
+            int boardCount = 1;
             // The board count is the highest board index plus one, and it is never below 1.
-            for (int i1 = 0; i1 < ls.Count; i1++) if (ls[i1].Board + 1 > bb) bb = ls[i1].Board + 1;
-            res.Boards = bb;
+            for (int i = 0; i < placements.Count; i++) if (placements[i].Board + 1 > boardCount) boardCount = placements[i].Board + 1;
+            res.Boards = boardCount;
             double area = 0;
-            for (int i2 = 0; i2 < ls.Count; i2++) area += ls[i2].W * ls[i2].H;
+            for (int i = 0; i < placements.Count; i++) area += placements[i].W * placements[i].H;
             // Uses the parts' own area, not the widened outlines. One 600×400 part on one
             // 1220×2440 board gives 240000 / 2976800 ≈ 0.081.
-            res.UsedRate = area / (o.BoardW * o.BoardH * bb);
+            res.UsedRate = area / (o.BoardW * o.BoardH * boardCount);
 
             StringBuilder sb = new StringBuilder();
-            foreach (string h in Expand(o.HeadTemplate, o)) { string line = h; sb.AppendLine(line); }
+            foreach (string h in ExpandTemplate(o.HeadTemplate, o)) { sb.AppendLine(h); }
 
             int passTotal = 0;
             int lastBoard = -1;
-            for (int k = 0; k < ls.Count; k++)
+            for (int k = 0; k < placements.Count; k++)
             {
                 PartItem p = used[k];
-                double x0 = ls[k].X, y0 = ls[k].Y;
+                double x0 = placements[k].X, y0 = placements[k].Y;
                 List<PtD> raw = p.IsPoly ? OffsetPoly(p.Poly, rad) : RectPath(p.W, p.H, rad);
                 List<PtD> loop = new List<PtD>();
                 // The closing point of raw is dropped and the loop is then closed again with its
                 // first translated point. raw must already end where it began.
-                for (int i3 = 0; i3 < raw.Count - 1; i3++) loop.Add(new PtD(x0 + raw[i3].X, y0 + raw[i3].Y));
+                for (int i = 0; i < raw.Count - 1; i++) loop.Add(new PtD(x0 + raw[i].X, y0 + raw[i].Y));
                 loop.Add(loop[0]);
 
                 double depthT = p.Thick + 0.1;
@@ -179,15 +179,15 @@ namespace TextureLib
                     depths.RemoveAt(depths.Count - 2);
                 // Depths are worked out for every placement, but only the selected board's parts
                 // emit moves. Placed, Boards and UsedRate still cover all boards.
-                if (boardOnly >= 0 && ls[k].Board != boardOnly) continue;
+                if (boardOnly >= 0 && placements[k].Board != boardOnly) continue;
 
-                bool firstPart = ls[k].Board != lastBoard;
+                bool firstPart = placements[k].Board != lastBoard;
                 // In whole-file output, a change of board retracts to SafeZ and issues M00, which
                 // stops the program so the board can be swapped. Single-board output never emits
                 // M00.
                 if (firstPart && k > 0 && boardOnly < 0)
                 { Emit(sb, "G00 Z" + Num(o.SafeZ)); Emit(sb, "M00"); }
-                lastBoard = ls[k].Board;
+                lastBoard = placements[k].Board;
 
                 double per = Perimeter(loop);
                 // The start point is the place on the loop nearest the middle of the part's right
@@ -197,14 +197,13 @@ namespace TextureLib
 
                 bool first = true;
                 double prevCut = 0;
-                foreach (double depthRaw in depths)
+                foreach (double depth in depths)
                 {
-                    double depth = depthRaw;
-                    double delta = -depth;
+                    double cutZ = -depth;
                     // The ramp descends at 10 degrees along the outline, so its length is the drop
                     // divided by tan 10°. For a first pass from 0 to -6 that is 6 / 0.1763 ≈ 34.03
                     // mm of travel.
-                    double step = (prevCut - delta) / Math.Tan(10 * Math.PI / 180);
+                    double step = (prevCut - cutZ) / Math.Tan(10 * Math.PI / 180);
                     if (step < 0.01) step = 0.01;
                     // Limiting the ramp to 90% of the perimeter leaves a length for the
                     // rest-of-loop walk. The 0.01 floor above keeps Walk from collapsing to a
@@ -222,33 +221,33 @@ namespace TextureLib
                         Emit(sb, "G1Z0.000F" + Int(o.PlungeF));
                         first = false;
                     }
-                    List<PtD> e1 = Walk(loop, sOff, step);
-                    bool headerConsumed = false;
-                    for (int i3 = 1; i3 < e1.Count; i3++)
+                    List<PtD> ramp = Walk(loop, sOff, step);
+                    bool feedWritten = false;
+                    for (int i = 1; i < ramp.Count; i++)
                     {
-                        string line = "G1X" + Num(e1[i3].X) + "Y" + Num(e1[i3].Y);
+                        string line = "G1X" + Num(ramp[i].X) + "Y" + Num(ramp[i].Y);
                         // 每点的 Z 按走过的长度下降，拐角的坡也保持 10°
-                        line += "Z" + Num(prevCut + (delta - prevCut) * Perimeter(e1.GetRange(0, i3 + 1)) / step);
+                        line += "Z" + Num(prevCut + (cutZ - prevCut) * Perimeter(ramp.GetRange(0, i + 1)) / step);
                         // Feed is modal, so F is written only on the first cutting move of each
                         // pass.
-                        if (!headerConsumed) { line += "F" + Int(o.CutF); headerConsumed = true; }
+                        if (!feedWritten) { line += "F" + Int(o.CutF); feedWritten = true; }
                         Emit(sb, line);
                     }
-                    List<PtD> e2 = Walk(loop, sOff + step, per - step);
-                    for (int i3 = 1; i3 < e2.Count; i3++) Emit(sb, "G1X" + Num(e2[i3].X) + "Y" + Num(e2[i3].Y));
+                    List<PtD> rest = Walk(loop, sOff + step, per - step);
+                    for (int i = 1; i < rest.Count; i++) Emit(sb, "G1X" + Num(rest[i].X) + "Y" + Num(rest[i].Y));
                     // After the full lap at depth, the ramp stretch plus 5 mm is cut again, so the
                     // slope the ramp left behind is taken down to this depth.
-                    List<PtD> eo = Walk(loop, sOff, step + 5);
-                    for (int i3 = 1; i3 < eo.Count; i3++) Emit(sb, "G1X" + Num(eo[i3].X) + "Y" + Num(eo[i3].Y));
+                    List<PtD> overlap = Walk(loop, sOff, step + 5);
+                    for (int i = 1; i < overlap.Count; i++) Emit(sb, "G1X" + Num(overlap[i].X) + "Y" + Num(overlap[i].Y));
                     // The next pass starts where this overlap ended, so each ramp entry lies
                     // further round the loop. The value is kept within 0 to the perimeter.
                     sOff = (sOff + step + 5) % per;
-                    prevCut = delta;
+                    prevCut = cutZ;
                     passTotal++;
                 }
             }
 
-            foreach (string h in Expand(o.TailTemplate, o)) { string line = h; sb.AppendLine(line); }
+            foreach (string h in ExpandTemplate(o.TailTemplate, o)) { sb.AppendLine(h); }
 
             try { File.WriteAllText(dstPath, sb.ToString(), Gbk); }
             catch (Exception ex) { res.Error = ex.Message; return res; }
@@ -271,13 +270,13 @@ namespace TextureLib
             for (int i = 1; i < loop.Count; i++)
             {
                 PtD a = loop[i - 1], b = loop[i];
-                double ddx = b.X - a.X, ddy = b.Y - a.Y;
-                double len = Math.Sqrt(ddx * ddx + ddy * ddy);
+                double dx = b.X - a.X, dy = b.Y - a.Y;
+                double len = Math.Sqrt(dx * dx + dy * dy);
                 // t is the projection of the target onto the segment, clamped to 0..1. The return
                 // value is the distance along the loop to the nearest point.
-                double t = len < 1e-9 ? 0 : ((target.X - a.X) * ddx + (target.Y - a.Y) * ddy) / (len * len);
+                double t = len < 1e-9 ? 0 : ((target.X - a.X) * dx + (target.Y - a.Y) * dy) / (len * len);
                 if (t < 0) t = 0; else if (t > 1) t = 1;
-                double cx = a.X + ddx * t, cy = a.Y + ddy * t;
+                double cx = a.X + dx * t, cy = a.Y + dy * t;
                 double d = (cx - target.X) * (cx - target.X) + (cy - target.Y) * (cy - target.Y);
                 if (d < best) { best = d; bestOff = acc + len * t; }
                 acc += len;
@@ -290,8 +289,8 @@ namespace TextureLib
             double t = 0;
             for (int i = 1; i < loop.Count; i++)
             {
-                double ddx = loop[i].X - loop[i - 1].X, ddy = loop[i].Y - loop[i - 1].Y;
-                t += Math.Sqrt(ddx * ddx + ddy * ddy);
+                double dx = loop[i].X - loop[i - 1].X, dy = loop[i].Y - loop[i - 1].Y;
+                t += Math.Sqrt(dx * dx + dy * dy);
             }
             return t;
         }
@@ -314,20 +313,20 @@ namespace TextureLib
             for (int i = 1; i < ext.Count; i++)
             {
                 PtD a = ext[i - 1], b = ext[i];
-                double ddx = b.X - a.X, ddy = b.Y - a.Y;
-                double len = Math.Sqrt(ddx * ddx + ddy * ddy);
+                double dx = b.X - a.X, dy = b.Y - a.Y;
+                double len = Math.Sqrt(dx * dx + dy * dy);
                 double a0 = acc, a1 = acc + len; acc = a1;
                 if (a1 <= start + 1e-9) continue;
                 if (!started)
                 {
                     double t = len < 1e-9 ? 0 : (start - a0) / len;
-                    pts.Add(new PtD(a.X + ddx * t, a.Y + ddy * t));
+                    pts.Add(new PtD(a.X + dx * t, a.Y + dy * t));
                     started = true;
                 }
                 if (a1 >= end - 1e-9)
                 {
                     double t = len < 1e-9 ? 0 : (end - a0) / len;
-                    pts.Add(new PtD(a.X + ddx * t, a.Y + ddy * t));
+                    pts.Add(new PtD(a.X + dx * t, a.Y + dy * t));
                     break;
                 }
                 pts.Add(b);
@@ -344,12 +343,12 @@ namespace TextureLib
             for (int i = 1; i < loop.Count; i++)
             {
                 PtD a = loop[i - 1], b = loop[i];
-                double ddx = b.X - a.X, ddy = b.Y - a.Y;
-                double len = Math.Sqrt(ddx * ddx + ddy * ddy);
+                double dx = b.X - a.X, dy = b.Y - a.Y;
+                double len = Math.Sqrt(dx * dx + dy * dy);
                 if (acc + len >= dist - 1e-9)
                 {
                     double t = len < 1e-9 ? 0 : (dist - acc) / len;
-                    return new PtD(a.X + ddx * t, a.Y + ddy * t);
+                    return new PtD(a.X + dx * t, a.Y + dy * t);
                 }
                 acc += len;
             }
@@ -414,7 +413,7 @@ namespace TextureLib
             return a / 2;
         }
 
-        static string[] Expand(string tpl, CutOptions o)
+        static string[] ExpandTemplate(string tpl, CutOptions o)
         {
             if (string.IsNullOrEmpty(tpl)) return new string[0];
             string t = tpl.Replace("\r\n", "\n").Replace("\r", "\n");

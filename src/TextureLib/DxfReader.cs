@@ -99,8 +99,8 @@ namespace TextureLib
                         }
                         else if (ent == "SEQEND")
                         {
-                            int k2 = j + 1; while (k2 < pairs.Count && pairs[k2].Key != 0) k2++;
-                            j = k2; break;
+                            int after = j + 1; while (after < pairs.Count && pairs[after].Key != 0) after++;
+                            j = after; break;
                         }
                         else break;
                     }
@@ -126,28 +126,28 @@ namespace TextureLib
                 }
                 else if (type == "CIRCLE" || type == "ARC")
                 {
-                    double cx = 0, cy = 0, rr = 0, a1 = 0, a2 = 360;
+                    double cx = 0, cy = 0, r = 0, a1 = 0, a2 = 360;
                     for (int k = start; k < end; k++)
                     {
                         int code = pairs[k].Key;
                         if (code == 10) cx = D(pairs[k].Value);
                         else if (code == 20) cy = D(pairs[k].Value);
-                        else if (code == 40) rr = D(pairs[k].Value);
+                        else if (code == 40) r = D(pairs[k].Value);
                         else if (code == 50) a1 = D(pairs[k].Value);
                         else if (code == 51) a2 = D(pairs[k].Value);
                     }
                     // Entities with zero or negative radius are skipped.
-                    if (rr <= 0) { idx = end; continue; }
+                    if (r <= 0) { idx = end; continue; }
                     if (type == "CIRCLE") { a1 = 0; a2 = 360; }
                     // Arcs run counterclockwise from code 50 to 51; adding 360 handles arcs
                     // crossing 0°, e.g. 350→10 becomes 350→370, a 20° arc. Equal angles become a
                     // full turn.
                     if (a2 <= a1) a2 += 360;
-                    double arcLen = Math.Abs((a2 - a1) * Math.PI / 180.0) * rr;
+                    double arcLen = Math.Abs((a2 - a1) * Math.PI / 180.0) * r;
                     // Step is about 2% of the radius, at least 0.5, with the count clamped to
                     // 24..240. Example: full circle r=100 is 628.3 long, step 2 gives 315, clamped
                     // to 240.
-                    int seg = (int)Math.Ceiling(arcLen / Math.Max(0.5, rr * 0.02));
+                    int seg = (int)Math.Ceiling(arcLen / Math.Max(0.5, r * 0.02));
                     if (seg < 24) seg = 24; if (seg > 240) seg = 240;
                     var pts = new List<PtD>();
                     // k runs to seg inclusive so the chain ends exactly at a2; a circle's last
@@ -155,7 +155,7 @@ namespace TextureLib
                     for (int k = 0; k <= seg; k++)
                     {
                         double a = (a1 + (a2 - a1) * k / seg) * Math.PI / 180.0;
-                        pts.Add(new PtD(cx + rr * Math.Cos(a), cy + rr * Math.Sin(a)));
+                        pts.Add(new PtD(cx + r * Math.Cos(a), cy + r * Math.Sin(a)));
                     }
                     chains.Add(pts);
                 }

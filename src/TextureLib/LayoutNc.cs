@@ -50,7 +50,7 @@ namespace TextureLib
             r.UsedRate = pieceW * pieceH * count / (boardW * boardH);
 
             // 先把单块裁好，再原地复制拼板
-            string tmp1 = dstPath + ".piece.tmp";
+            string piecePath = dstPath + ".piece.tmp";
             // The temporary single-piece file is deleted in finally whether or not the layout
             // succeeds; delete errors are ignored.
             try
@@ -62,13 +62,13 @@ namespace TextureLib
                 double seedW = Math.Min(pieceW, src.MaxX - src.MinX);
                 double seedH = Math.Min(pieceH, src.MaxY - src.MinY);
 
-                var op = new TextureLib.CropOptions();
+                var op = new CropOptions();
                 op.X0 = src.MinX; op.Y0 = src.MinY; op.W = seedW; op.H = seedH;
                 op.OriginCorner = "bl";
-                var cr = NcEngine.CropOnly(srcPath, tmp1, op);
+                var cr = NcEngine.CropOnly(srcPath, piecePath, op);
                 if (cr == null || !cr.Ok) { r.Error = "裁单块失败：" + (cr == null ? "" : cr.Error); return r; }
 
-                string[] lines = File.ReadAllLines(tmp1, Gbk);
+                string[] lines = File.ReadAllLines(piecePath, Gbk);
                 // 分出程序头、刀路、程序尾
                 int firstMove = -1, lastMove = -1;
                 // The first and last lines carrying an X or Y number bound the body; lines without
@@ -120,7 +120,7 @@ namespace TextureLib
                 return r;
             }
             catch (Exception ex) { r.Error = ex.Message; return r; }
-            finally { try { if (File.Exists(tmp1)) File.Delete(tmp1); } catch { } }
+            finally { try { if (File.Exists(piecePath)) File.Delete(piecePath); } catch { } }
         }
 
         static List<string> RewriteHead(List<string> head, string toolNo, string spindle, double safeZ)
