@@ -225,7 +225,7 @@ namespace CropArchive
             float ox = (float)((pw - outerW * scale) / 2.0 + r * scale);
             float oy = (float)((ph - outerH * scale) / 2.0 + r * scale);
             if (ox < 76) ox = 76; if (oy < 28) oy = 28;
-            float x = (float)(ox + w * scale), y = (float)(oy + h * scale);
+            float y = (float)(oy + h * scale);
             mx = (pt.X - ox) / scale;
             // Screen Y grows downward, so it is measured up from the board's bottom edge to match
             // NC Y.
@@ -260,31 +260,31 @@ namespace CropArchive
 
             // 板材边界
             float x = ox, y = oy;
-            float rr2 = (float)(ox + w * scale), bb = (float)(oy + h * scale);
+            float right = (float)(ox + w * scale), bottom = (float)(oy + h * scale);
             float rad = (float)(r * scale);
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(240, 245, 252)))
-                g.FillRectangle(fill, x, y, rr2 - x, bb - y);
+                g.FillRectangle(fill, x, y, right - x, bottom - y);
             using (Pen p = new Pen(Color.FromArgb(150, 170, 200), 1.4f))
-                g.DrawRectangle(p, x, y, rr2 - x, bb - y);
+                g.DrawRectangle(p, x, y, right - x, bottom - y);
             // 扩展贴合区
             using (Pen dp = new Pen(Ui.Accent, 1.6f))
             {
                 dp.DashStyle = DashStyle.Dash;
                 // The dashed rectangle is the tool-centre path, the board grown by r on every
                 // side.
-                g.DrawRectangle(dp, x - rad, y - rad, rr2 - x + 2 * rad, bb - y + 2 * rad);
+                g.DrawRectangle(dp, x - rad, y - rad, right - x + 2 * rad, bottom - y + 2 * rad);
             }
 
             // 下刀点：右上 TR / 右下 BR 在右侧，左上 TL / 左下 BL 在左侧
             bool toRight = corner == "br" || corner == "tr";
             bool toUp = corner == "tl" || corner == "tr";
-            float cx = toRight ? (rr2 + rad) : (x - rad);   // 示意位置
-            float cy = toUp ? (y - rad) : (bb + rad);
+            float cx = toRight ? (right + rad) : (x - rad);   // 示意位置
+            float cy = toUp ? (y - rad) : (bottom + rad);
             if (!double.IsNaN(startX) && !double.IsNaN(startY))
             {
                 // 从下刀点坐标反推屏幕坐标（NC Y 向上，屏幕 Y 向下）
                 cx = (float)(x + startX * scale);
-                cy = (float)(bb - startY * scale);
+                cy = (float)(bottom - startY * scale);
             }
             using (SolidBrush sb = new SolidBrush(Color.FromArgb(226, 96, 22)))
             using (Pen p = new Pen(Color.FromArgb(226, 96, 22), 1.5f))
@@ -293,7 +293,7 @@ namespace CropArchive
                 g.DrawEllipse(p, cx - 9, cy - 9, 18, 18);
             }
             using (Font f = new Font("Microsoft YaHei UI", 8.5f, FontStyle.Bold))
-            using (Brush bb2 = new SolidBrush(Color.FromArgb(226, 96, 22)))
+            using (Brush labelBr = new SolidBrush(Color.FromArgb(226, 96, 22)))
             {
                 SizeF tsz = g.MeasureString("下刀点", f);
                 float tx = toRight ? cx + 12 : cx - 12 - tsz.Width;
@@ -304,7 +304,7 @@ namespace CropArchive
                 float ty = toUp ? cy - 8 - tsz.Height : cy + 8;
                 if (ty < 2) ty = cy + 8;
                 if (ty + tsz.Height > ph - 2) ty = cy - 8 - tsz.Height;
-                g.DrawString("下刀点", f, bb2, tx, ty);
+                g.DrawString("下刀点", f, labelBr, tx, ty);
             }
 
             // 尺寸标注
@@ -315,17 +315,17 @@ namespace CropArchive
                 string lw = Math.Round(w, 1).ToString("0.#") + " mm";
                 string lh = Math.Round(h, 1).ToString("0.#") + " mm";
                 SizeF sw = g.MeasureString(lw, f), sh = g.MeasureString(lh, f);
-                g.DrawString(lw, f, b, (x + rr2) / 2 - sw.Width / 2, bb + 26);
-                g.DrawString(lh, f, b, x - 12 - sh.Width, (y + bb) / 2 - sh.Height / 2);
-                g.DrawLine(pl, x, bb + 8, rr2, bb + 8);
-                g.DrawLine(pl, x - 8, y, x - 8, bb);
+                g.DrawString(lw, f, b, (x + right) / 2 - sw.Width / 2, bottom + 26);
+                g.DrawString(lh, f, b, x - 12 - sh.Width, (y + bottom) / 2 - sh.Height / 2);
+                g.DrawLine(pl, x, bottom + 8, right, bottom + 8);
+                g.DrawLine(pl, x - 8, y, x - 8, bottom);
             }
 
             // 原点：刀路角（扩展贴合区左下角）
             float hx, hy;
             // This is the path origin: the board's lower-left corner moved out by r. It matches
             // (0,0) in PatchNc.Build.
-            hx = x - rad; hy = bb + rad;
+            hx = x - rad; hy = bottom + rad;
             using (Pen cp = new Pen(Color.FromArgb(226, 96, 22), 1.6f))
             {
                 const float arm = 9;
@@ -414,11 +414,11 @@ namespace CropArchive
             double totalZ = o.Thick + o.OverCut;
             var depths = new List<double>();
             double cur = 0;
-            int gd = 0;
-            while (cur + o.StepDown < totalZ - 0.001 && gd++ < 500) { cur += o.StepDown; depths.Add(cur); }
+            int guard = 0;
+            while (cur + o.StepDown < totalZ - 0.001 && guard++ < 500) { cur += o.StepDown; depths.Add(cur); }
             // Worked example with Thick 18, OverCut 0.1 and StepDown 6: totalZ is 18.1 and the
             // loop yields 6, 12, 18. Only 0.1 would remain after 18, which is under 0.6, so 18 is
-            // dropped and the passes become 6, 12, 18.1. The gd counter caps the loop at 500
+            // dropped and the passes become 6, 12, 18.1. The guard counter caps the loop at 500
             // passes.
             if (depths.Count > 0 && totalZ - cur < 0.6) depths.RemoveAt(depths.Count - 1);
             depths.Add(totalZ);
@@ -440,7 +440,7 @@ namespace CropArchive
 
             double prevCutZ = 0;
             double totalLen = LoopLength(closed);
-            double firstTab = 0;
+            double rampStart = 0;
             bool first = true;
             foreach (var zRaw in depths)
             {
@@ -449,16 +449,16 @@ namespace CropArchive
                 // The ramp descends at 10° along the contour, so its length is the drop divided by
                 // tan 10°. A 6 mm step gives about 6 / 0.1763 ≈ 34.0 mm, and the last 6.1 mm step
                 // above gives about 34.6 mm.
-                double tabH = step / Math.Tan(10 * Math.PI / 180);
-                if (tabH < 0.01) tabH = 0.01;
+                double rampLen = step / Math.Tan(10 * Math.PI / 180);
+                if (rampLen < 0.01) rampLen = 0.01;
                 // The ramp is capped at 90% of the loop so that a full ramp plus the rest of the
                 // circle still fits in one lap. The 0.01 floor keeps WalkPath from taking its
                 // single-point branch when two depths coincide.
-                if (totalLen > 1 && tabH > totalLen * 0.9) tabH = totalLen * 0.9;
+                if (totalLen > 1 && rampLen > totalLen * 0.9) rampLen = totalLen * 0.9;
 
                 if (first)
                 {
-                    Pt p0 = PointAt(closed, firstTab);
+                    Pt p0 = PointAt(closed, rampStart);
                     sb.AppendLine("G0X" + N(p0.X) + "Y" + N(p0.Y));
                     sb.AppendLine("G0Z" + N(o.LocalSafeZ));
                     sb.AppendLine("G1Z0.000F" + F(o.PlungeF));
@@ -466,31 +466,31 @@ namespace CropArchive
                 }
 
                 // 下坡
-                var down = WalkPath(closed, firstTab, tabH);
-                bool cutF = false;
+                var down = WalkPath(closed, rampStart, rampLen);
+                bool feedSet = false;
                 for (int i = 1; i < down.Count; i++)
                 {
                     string line = "G1X" + N(down[i].X) + "Y" + N(down[i].Y);
                     // 每点的 Z 按走过的长度下降，拐角的坡也保持 10°
-                    line += "Z" + N(prevCutZ + (cutZ - prevCutZ) * LoopLength(down.GetRange(0, i + 1)) / tabH);
+                    line += "Z" + N(prevCutZ + (cutZ - prevCutZ) * LoopLength(down.GetRange(0, i + 1)) / rampLen);
                     // Feed is modal, so it is written only on the first cutting move of each pass.
                     // Plunge moves use PlungeF instead.
-                    if (!cutF) { line += "F" + F(o.CutF); cutF = true; }
+                    if (!feedSet) { line += "F" + F(o.CutF); feedSet = true; }
                     sb.AppendLine(line);
                 }
                 // 一圈
-                var circle = WalkPath(closed, firstTab + tabH, totalLen - tabH);
+                var circle = WalkPath(closed, rampStart + rampLen, totalLen - rampLen);
                 for (int i = 1; i < circle.Count; i++)
                     sb.AppendLine("G1X" + N(circle[i].X) + "Y" + N(circle[i].Y));
                 // 上坡：起点接刚下去的点，本身是外轮廓，不会切进材料
-                var up = WalkPath(closed, firstTab, tabH + 5);
+                var up = WalkPath(closed, rampStart, rampLen + 5);
                 for (int i = 1; i < up.Count; i++)
                     sb.AppendLine("G1X" + N(up[i].X) + "Y" + N(up[i].Y));
 
                 // The next pass starts where this one ended, so no rapid is needed between passes.
-                // The ramp entry also moves by tabH + 5 each time. The modulo keeps the value
+                // The ramp entry also moves by rampLen + 5 each time. The modulo keeps the value
                 // within one loop length.
-                firstTab = (firstTab + tabH + 5) % totalLen;
+                rampStart = (rampStart + rampLen + 5) % totalLen;
                 prevCutZ = cutZ;
             }
 

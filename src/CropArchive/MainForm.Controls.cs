@@ -121,7 +121,7 @@ namespace CropArchive
                         // The directory is quoted so paths with spaces reach explorer as one
                         // argument. A failure to open is ignored because the file is already
                         // written.
-                        System.Diagnostics.Process.Start("explorer.exe", "\"" + dir + "\"");
+                        Process.Start("explorer.exe", "\"" + dir + "\"");
                     }
                     catch { }
                 }
@@ -544,7 +544,7 @@ namespace CropArchive
             return wrap;
         }
 
-        // ==================== 补板预设方法 ====================
+        // ==================== 排版板材、裁剪尺寸预设方法 ====================
         private void AddLayBoardPreset(Control g, string text, int x, int y, int w)
         {
             var b = Ui.Chip(text, w, 34);

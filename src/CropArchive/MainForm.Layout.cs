@@ -214,7 +214,7 @@ namespace CropArchive
                 ofd.Title = "导入排版表格";
                 if (ofd.ShowDialog(this) != DialogResult.OK) return;
 
-                string fe; if (!ExtAllowed(ofd.FileName, new string[] { ".xlsx" }, "只能导入 .xlsx 表格（用「下载表格模板」另存的文件）。", out fe)) { MessageBox.Show(fe, "不支持的格式", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                string extMsg; if (!ExtAllowed(ofd.FileName, new string[] { ".xlsx" }, "只能导入 .xlsx 表格（用「下载表格模板」另存的文件）。", out extMsg)) { MessageBox.Show(extMsg, "不支持的格式", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 List<string[]> rows; string err;
                 if (!XlsxLite.Read(ofd.FileName, out rows, out err))
                 { MessageBox.Show("读取失败：" + err, "导入表格", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
@@ -265,7 +265,7 @@ namespace CropArchive
                 ofd.Title = "导入 DXF 轮廓";
                 if (ofd.ShowDialog(this) != DialogResult.OK) return;
 
-                string fe; if (!ExtAllowed(ofd.FileName, new string[] { ".dxf" }, "只能导入 .dxf 图形（AutoCAD 另存为 DXF）。", out fe)) { MessageBox.Show(fe, "不支持的格式", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                string extMsg; if (!ExtAllowed(ofd.FileName, new string[] { ".dxf" }, "只能导入 .dxf 图形（AutoCAD 另存为 DXF）。", out extMsg)) { MessageBox.Show(extMsg, "不支持的格式", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 List<PartItem> items; string err;
                 if (!DxfReader.TryRead(ofd.FileName, out items, out err))
                 { MessageBox.Show("导入失败：" + err, "导入 DXF", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
@@ -345,7 +345,7 @@ namespace CropArchive
             using (Brush capBr = new SolidBrush(Ui.Sub))
             using (Brush fill = new SolidBrush(Color.FromArgb(232, 240, 253)))
             using (Pen pen = new Pen(Ui.Accent))
-            using (Font nameFont = new Font("Microsoft YaHei UI", 7f, System.Drawing.FontStyle.Bold))
+            using (Font nameFont = new Font("Microsoft YaHei UI", 7f, FontStyle.Bold))
             using (Font dimFont = new Font("Microsoft YaHei UI", 7f))
             using (Brush dimBr = new SolidBrush(Color.FromArgb(90, 120, 170)))
             using (Brush numBr = new SolidBrush(Ui.Accent))
@@ -391,9 +391,9 @@ namespace CropArchive
                             g.DrawString(seq.ToString(), nameFont, numBr, px + 2, py + 1);
                     }
                 }
-                string cap2 = "共 " + pl.Count + " 件 · 需要 " + boards + " 张板";
-                SizeF s2 = g.MeasureString(cap2, cap);
-                g.DrawString(cap2, cap, capBr, w - s2.Width - 20, h - 22);
+                string summary = "共 " + pl.Count + " 件 · 需要 " + boards + " 张板";
+                SizeF summarySize = g.MeasureString(summary, cap);
+                g.DrawString(summary, cap, capBr, w - summarySize.Width - 20, h - 22);
             }
         }
 
@@ -433,7 +433,7 @@ namespace CropArchive
             string tool = string.IsNullOrEmpty(dev.ToolNo) ? "1" : dev.ToolNo.Trim();
             string spindle = string.IsNullOrEmpty(dev.Spindle) ? "18000" : dev.Spindle.Trim();
 
-            TextureLib.LayoutResult r = TextureLib.LayoutNc.Build(_ncPath, outPath, pw, ph, boardW, boardH, gap, cap, tool, spindle, dev.SafeZ, _dvHead == null ? "" : _dvHead.Text, _dvTail == null ? "" : _dvTail.Text);
+            LayoutResult r = LayoutNc.Build(_ncPath, outPath, pw, ph, boardW, boardH, gap, cap, tool, spindle, dev.SafeZ, _dvHead == null ? "" : _dvHead.Text, _dvTail == null ? "" : _dvTail.Text);
             if (!r.Ok)
             {
                 MessageBox.Show("排版失败：\r\n" + r.Error, "排版", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -480,7 +480,6 @@ namespace CropArchive
                         + "\r\n下刀 " + res.Passes + " 次，行数 " + res.Lines
                         + "\r\n利用率 " + (res.UsedRate * 100).ToString("0.0") + "%",
                         "排版完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    RefreshActiveBody();
                     RefreshActiveBody();
                 }
                 else
