@@ -80,8 +80,8 @@ namespace CropArchive
 
                 // The transform rewrites the file already written at outPath, so it must come
                 // after WriteAllText. Origin index 0 with no rotation leaves the file untouched.
-                int originIdx = _pwOrigin2 == null ? 0 : _pwOrigin2.SelectedIndex;
-                bool rotated = _pwRotate2 != null && _pwRotate2.SelectedIndex == 1;
+                int originIdx = _pwOrigin == null ? 0 : _pwOrigin.SelectedIndex;
+                bool rotated = _pwRotate != null && _pwRotate.SelectedIndex == 1;
                 if (originIdx != 0 || rotated)
                     TransformPatchNc(outPath, originIdx, rotated);
 
@@ -737,18 +737,18 @@ namespace CropArchive
             pathCard.Controls.Add(_pwStart);
 
             pathCard.Controls.Add(Ui.CardLblAt("新原点", 206, 74, 62));
-            _pwOrigin2 = Ui.Cmb(112);
-            _pwOrigin2.Location = new Point(270, 74);
-            _pwOrigin2.Items.AddRange(new object[] { "左下角", "右下角", "左上角", "右上角" });
-            _pwOrigin2.SelectedIndex = 0;
-            pathCard.Controls.Add(_pwOrigin2);
+            _pwOrigin = Ui.Cmb(112);
+            _pwOrigin.Location = new Point(270, 74);
+            _pwOrigin.Items.AddRange(new object[] { "左下角", "右下角", "左上角", "右上角" });
+            _pwOrigin.SelectedIndex = 0;
+            pathCard.Controls.Add(_pwOrigin);
 
             pathCard.Controls.Add(Ui.CardLblAt("方向", 14, 108, 62));
-            _pwRotate2 = Ui.Cmb(112);
-            _pwRotate2.Location = new Point(78, 108);
-            _pwRotate2.Items.AddRange(new object[] { "竖放", "横放" });
-            _pwRotate2.SelectedIndex = 0;
-            pathCard.Controls.Add(_pwRotate2);
+            _pwRotate = Ui.Cmb(112);
+            _pwRotate.Location = new Point(78, 108);
+            _pwRotate.Items.AddRange(new object[] { "竖放", "横放" });
+            _pwRotate.SelectedIndex = 0;
+            pathCard.Controls.Add(_pwRotate);
             Label pathTip = Ui.CardLbl("横放：整个刀路转 90°", Ui.FSmall, Ui.Sub);
             pathTip.Bounds = new Rectangle(206, 111, 196, 22);
             pathCard.Controls.Add(pathTip);

@@ -87,7 +87,7 @@ namespace CropArchive
         Image _icCropA, _icCropN, _icPatchA, _icPatchN, _icLayoutA, _icLayoutN;
         PictureBox _patchPic;
         NumericUpDown _pwW, _pwH, _pwThick;
-        ComboBox _pwDir, _pwStart, _pwOrigin2, _pwRotate2;
+        ComboBox _pwDir, _pwStart, _pwOrigin, _pwRotate;
         TextBox _pwName;
         Label _pwDirLbl, _pwWarn;
         bool _pwAutoName = true, _pwSettingName;

@@ -64,8 +64,8 @@ namespace CropArchive.Tests
                 run.Get<NumericUpDown>("_pwW").Value = 300;
                 run.Get<NumericUpDown>("_pwH").Value = 400;
                 run.Get<NumericUpDown>("_pwThick").Value = 18;
-                run.Get<ComboBox>("_pwOrigin2").SelectedIndex = 3;
-                run.Get<ComboBox>("_pwRotate2").SelectedIndex = 1;
+                run.Get<ComboBox>("_pwOrigin").SelectedIndex = 3;
+                run.Get<ComboBox>("_pwRotate").SelectedIndex = 1;
                 // 刀号 3 清空再打 8，框里就是 8
                 TextBox tool = run.Get<TextBox>("_dvTool");
                 tool.Text = "3";
