@@ -51,7 +51,7 @@ namespace CropArchive
             private sealed class RoundBorderPainter {
                 public Panel panel;
                 public void OnPaint(Object s, PaintEventArgs e) {
-                    using (Pen pen = new Pen(Color.FromArgb(214, 222, 234))) {
+                    using (Pen pen = new Pen(Ui.Stroke)) {
                         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                         // Width - 1 and Height - 1 keep the right and bottom border inside the
                         // panel.
